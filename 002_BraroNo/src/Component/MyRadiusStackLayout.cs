@@ -1,0 +1,24 @@
+using Xamarin.Forms;
+
+namespace BraroNo.Component
+{
+	public class MyRadiusStackLayout : StackLayout
+	{
+		/// <summary>
+		/// Only a plain property, so it cannot be set through a binding.
+		/// </summary>
+		float _radius = 0;
+		public float Radius
+		{
+			get { return _radius; }
+			set
+			{
+				// Setting the same value raises no change notification.
+				if (_radius == value)
+					return;
+				_radius = value;
+				OnPropertyChanged("Radius");
+			}
+		}
+	}
+}

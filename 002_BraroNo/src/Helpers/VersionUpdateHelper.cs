@@ -1,0 +1,65 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using BraroNo.Models;
+using storyplayer;
+using storyplayer.Models;
+
+namespace BraroNo.Helpers
+{
+	public class VersionUpdateHelper
+	{
+		public List<VersionInfo> VersionInfos { get; private set; }
+		public VersionInfo NewestVersion { get; set; }
+		public bool HasNewVersion { get { return NewestVersion != null; }}
+		public bool HasVersionError { get; private set; }
+
+		readonly IAppUpdateClient _appUpdateClient;
+
+		public VersionUpdateHelper(IAppUpdateClient client)
+		{
+			_appUpdateClient = client;
+		}
+
+		/// <summary>
+		/// HasVersionError is only ever set to true here, never cleared. The versions list is
+		/// assigned even when an error is reported.
+		/// </summary>
+		public async Task Init()
+		{
+			var result = await App.RpcClient.CheckMyVersion (_appUpdateClient.Platform,
+				_appUpdateClient.Channel, _appUpdateClient.SystemVersion, _appUpdateClient.VersionName);
+			if (result.Item1 != null) {
+				HasVersionError = true;
+			}
+
+			VersionInfos = result.Item2;
+			// The first entry returned is treated as the newest version.
+			NewestVersion = VersionInfos.Any () ? VersionInfos [0] : null;
+		}
+
+		/// <summary>
+		/// Throws unless Init found a version. Any previous download is deleted before the new one
+		/// starts.
+		/// </summary>
+		public Task DownloadNewestVersion()
+		{
+			if (!HasNewVersion) {
+				throw new AppUpdateException ("no new version");
+			}
+
+			_appUpdateClient.Delete ();
+			return _appUpdateClient.DownloadAsync (NewestVersion.Url);
+		}
+
+		public void InstallNewestVersion()
+		{
+			// Installs whatever the client last downloaded, so this should follow a completed
+			// DownloadNewestVersion.
+			_appUpdateClient.Install ();
+		}
+
+	}
+	
+}

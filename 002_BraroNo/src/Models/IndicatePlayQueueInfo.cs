@@ -1,0 +1,9 @@
+namespace BraroNo.Models
+{
+	/// <summary>
+	/// Adds no members to PlayHistoryRecord; only the type differs.
+	/// </summary>
+	public class IndicatePlayQueueInfo : PlayHistoryRecord
+	{
+	}
+}

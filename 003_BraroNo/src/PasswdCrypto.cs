@@ -1,0 +1,17 @@
+using Java.Lang;
+using StoryPlayer.Core;
+using System;
+using System.Text;
+
+namespace BraroNo
+{
+    public class PasswdCrypto : Java.Lang.Object, IRsaCrypto
+    {
+
+        public byte[] GetRsaPwd(string password)
+        {
+            return RsaCrypto.Encrypt(Encoding.ASCII.GetBytes(password));
+        }
+
+    }
+}

@@ -1,0 +1,27 @@
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace StoryDecrypt
+{
+    public enum SourceType
+    {
+        /// <summary>
+        /// BaseChannel is 0, so an unset SourceType reads as BaseChannel.
+        /// </summary>
+        BaseChannel = 0,
+        NoSource,
+        MyChannel,
+        RecentlyChannel
+    }
+
+    public interface IKeyProvider
+    {
+        string ResId { get; set; }
+        ulong ChannelId { get; set; }
+        SourceType SrcType { get; set; }
+
+        Task<IKeyInfo> GetKeyInfo(uint pos, CancellationToken cancellationToken);
+        Task<IKeyInfo> GetKeyInfo(uint pos);
+        Task<IKeyInfo> GetKeyInfo(uint pos, string resId);
+    }
+}

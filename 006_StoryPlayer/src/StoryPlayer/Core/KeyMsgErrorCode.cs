@@ -1,0 +1,23 @@
+namespace StoryPlayer.Core
+{
+    public enum KeyMsgErrorCode
+    {
+        /// <summary>
+        /// Codes 1 to 7 form one group, 100 to 102 a second, and 500 stands alone.
+        /// </summary>
+        Unknown           = 0,
+        AuthenticationError = 1,
+        NotHaveBaby = 2,
+        GetKeyTooEarly  = 3,
+        NoSuchPlayQueue = 4,
+        NoItemPlaying = 5,
+        NotPlayingItem = 6,
+        NoFileSegment = 7,
+
+        InvalidOperation = 100,
+        DecryptError = 101,
+        InvalidParam = 102,
+
+        InternalError = 500,
+    }
+}
