@@ -11,7 +11,15 @@ namespace StoryDecrypt
         BaseChannel = 0,
         NoSource,
         MyChannel,
-        RecentlyChannel
+        RecentlyChannel,
+
+        // Names callers use for the sources above
+        CHANNEL = BaseChannel,
+        MUSIC_RANDOM_POOL = NoSource, // a list played with no channel selected
+        NARRATOR = NoSource, // a narrator's list is played with no channel
+        ContentDown = NoSource, // only such a list can step back
+        USER_FAV = MyChannel,
+        USER_HISTORY = RecentlyChannel
     }
 
     public interface IKeyProvider

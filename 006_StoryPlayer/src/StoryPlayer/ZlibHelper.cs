@@ -90,7 +90,7 @@ namespace StoryPlayer
         /// <param name="count">从偏移量开始要读取的字节数</param>
         /// <param name="outBytes"></param>
         /// <param name="dictionary">预设字典</param>
-        public static void Decompress(byte[] inBytes, int offset, int count, out byte[] outBytes, byte[] dictionary = null)
+        public static void Decompress(byte[] inBytes, int offset, int count, ref byte[] outBytes, byte[] dictionary = null)
         {
             ValidParams(inBytes, offset, count);
             if (count == 0)

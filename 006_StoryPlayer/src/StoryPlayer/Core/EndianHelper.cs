@@ -64,27 +64,26 @@ namespace StoryPlayer.Core
 
         /// <summary>
         /// The array must hold exactly sizeof(T) big-endian bytes: it is reversed whole on
-        /// little-endian hosts, so extra bytes would shift the value. Returns a boxed value for the
-        /// caller to cast; other types throw.
+        /// little-endian hosts, so extra bytes would shift the value. Other types throw.
         /// </summary>
-        internal static object ToIntegeral<T>(this byte[] e) where T : struct
+        internal static T ToIntegeral<T>(this byte[] e) where T : struct
         {
             var type = typeof (T);
             if (System.BitConverter.IsLittleEndian)
                 e = e.Reverse().ToArray();
 
             if (type == typeof (ushort))
-                return System.BitConverter.ToUInt16(e, 0);
+                return (T)(object)System.BitConverter.ToUInt16(e, 0);
             if (type == typeof (short))
-                return System.BitConverter.ToInt16(e, 0);
+                return (T)(object)System.BitConverter.ToInt16(e, 0);
             if (type == typeof (uint))
-                return System.BitConverter.ToUInt32(e, 0);
+                return (T)(object)System.BitConverter.ToUInt32(e, 0);
             if (type == typeof (int))
-                return System.BitConverter.ToInt32(e, 0);
+                return (T)(object)System.BitConverter.ToInt32(e, 0);
             if (type == typeof (ulong))
-                return System.BitConverter.ToUInt64(e, 0);
+                return (T)(object)System.BitConverter.ToUInt64(e, 0);
             if (type == typeof (long))
-                return System.BitConverter.ToInt64(e, 0);
+                return (T)(object)System.BitConverter.ToInt64(e, 0);
             throw new LocalKeyMsgException("Type");
         }
 

@@ -16,6 +16,13 @@ namespace StoryPlayer.Core
         Playing,
         Paused,
         Unknown,
+        Quit, // the app is leaving: the player service ends
+
+        // Names callers use for the states above
+        Initial = NonInit,
+        Idle = NonInit,
+        Stop = Stopped,
+        PLAYING = Playing,
     }
 
     public interface IMp3Player : IDisposable, INotifyPropertyChanged

@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using System.Threading;
-using PCLCrypto;
+using System.Security.Cryptography;
 
 namespace StoryPlayer.Core
 {
@@ -57,7 +57,7 @@ namespace StoryPlayer.Core
                 msg.MsgBody = (KeyMsgType) msg.Type switch
                 {
                     KeyMsgType.Ack => AckMsg.Parse(r),
-                    KeyMsgType.NAck => NAckMsg.Parse(r),
+                    KeyMsgType.Nack => NAckMsg.Parse(r),
                     KeyMsgType.SessionInfo => SessionInfo.Parse(r),
                     KeyMsgType.KeyInfo => (IMsgBody) KeyInfo.Parse(r),
                     _ => throw new DeserializeKeyMsgException("unknown response type: " + msg.Type)
@@ -88,7 +88,7 @@ namespace StoryPlayer.Core
             Buffer.BlockCopy(EndianHelper.ToByteArray(seqNum), 0, padArray, 0, 2);
             Buffer.BlockCopy(sessKey, 0, padArray, 6, sessKey.Length);
 
-            var md5 = WinRTCrypto.HashAlgorithmProvider.OpenAlgorithm(HashAlgorithm.Md5);
+            using var md5 = MD5.Create();
 
             //Iterate to get enough bits from result
             var i = 1;
@@ -99,7 +99,7 @@ namespace StoryPlayer.Core
                 // Construct the second 32 bits para.
                 Buffer.BlockCopy(EndianHelper.ToByteArray(i), 0, padArray, 2, 4);
 
-                var md5Ret = md5.HashData(padArray);
+                var md5Ret = md5.ComputeHash(padArray);
 
                 foreach (var decBit in md5Ret)
                 {

@@ -5,7 +5,6 @@ using System.IO;
 using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
-using StoryPlayer.Security;
 using Xamarin;
 
 namespace StoryPlayer.Core
@@ -229,7 +228,7 @@ namespace StoryPlayer.Core
 
                       return ki;
                    case NAckMsg nack:
-                      if (nack.ErrorCode != (int) KeyErrorCode.ServerBusy)
+                      if (nack.ErrorCode != (int) KeyMsgErrorCode.ServerBusy)
                          throw new RemoteKeyMsgException(
                             "Error Code: " + nack.ErrorCode.ToString(CultureInfo.InvariantCulture) + " ResId: " +
                             resId + " Position: " + pos, nack.ErrorCode);

@@ -3,7 +3,7 @@ namespace StoryPlayer.Core
     public enum KeyMsgErrorCode
     {
         /// <summary>
-        /// Codes 1 to 7 form one group, 100 to 102 a second, and 500 stands alone.
+        /// Codes 1 to 7 form one group, 100 to 102 a second, and 500 and 503 the server's own.
         /// </summary>
         Unknown           = 0,
         AuthenticationError = 1,
@@ -19,5 +19,6 @@ namespace StoryPlayer.Core
         InvalidParam = 102,
 
         InternalError = 500,
+        ServerBusy = 503, // GetKey is asked again at once
     }
 }

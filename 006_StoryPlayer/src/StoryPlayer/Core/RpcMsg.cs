@@ -383,8 +383,8 @@ namespace StoryPlayer.Core
         public RpcResponse ParseToDecompressResponse(byte[] decompressDictionary = null)
         {
             var respByte = (byte[])Fields[2];
-            byte[] outbytes;
-            ZlibHelper.Decompress(respByte, 0, respByte.Length, out outbytes, decompressDictionary);
+            byte[] outbytes = null;
+            ZlibHelper.Decompress(respByte, 0, respByte.Length, ref outbytes, decompressDictionary);
             Fields[2] = UnpackObject(Unpacker.Create(new MemoryStream(outbytes)));
             Type = (int)RpcMsgType.Response;
             return ParseToResponse();

@@ -9,6 +9,7 @@ namespace StoryPlayer.Core
         Request = 0,
         Response = 1,
         Notification = 2,
+        Notify = Notification,
         CompressedResp = 9,
     }
 }

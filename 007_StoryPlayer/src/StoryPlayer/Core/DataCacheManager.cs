@@ -5,7 +5,6 @@ using System.Threading;
 using System.IO;
 using storyplayer;
 using SQLite;
-using Android;
 
 namespace StoryPlayer.Core
 {

@@ -244,6 +244,27 @@ namespace StoryPlayer.Core
         }
 
         /// <summary>
+        /// Store the whole file, as sent by a server that ignores Range: every block is then present.
+        /// </summary>
+        /// <param name="stream">The file's data.</param>
+        public void StoreFile(Stream stream)
+        {
+            lock (_lockObj)
+            {
+                if(_fileStream == null)
+                    throw new InvalidOperationException("do not open");
+                _fileStream.SetLength(0);
+                stream.CopyTo(_fileStream);
+                _fileStream.Flush();
+                _cacheEntry.RealSize = (uint)_fileStream.Length;
+                if (_cacheEntry.FileSize == 0)
+                    _cacheEntry.FileSize = _cacheEntry.RealSize;
+                _cacheEntry.BlockMap = Enumerable.Repeat((byte)1, BlockCount).ToArray();
+                _db.Update(_cacheEntry);
+            }
+        }
+
+        /// <summary>
         /// Validates the specified block.
         /// </summary>
         /// <returns><c>true</c> if block.</returns>
