@@ -226,4 +226,32 @@ namespace StoryPlayer.Core
         public UInt32 size;
         public UInt32 fill;
     }
+
+    /// <summary>
+    /// Return codes of the libmpg123 calls: errors are MPG123_ERR and the values above MPG123_OK.
+    /// </summary>
+    public enum mpg123_errors
+    {
+        MPG123_DONE = -12,
+        MPG123_NEW_FORMAT = -11,
+        MPG123_NEED_MORE = -10,
+        MPG123_ERR = -1,
+        MPG123_OK = 0
+    }
+
+    /// <summary>
+    /// The calls of libmpg123's feed API (Debian package libmpg123-0) that Mp3Decoder makes.
+    /// </summary>
+    internal static class External
+    {
+        private const string Lib = "libmpg123.so.0";
+
+        [DllImport(Lib)] public static extern mpg123_errors mpg123_init();
+        [DllImport(Lib)] public static extern IntPtr mpg123_new(string decoder, out mpg123_errors error);
+        [DllImport(Lib)] public static extern void mpg123_delete(IntPtr mh);
+        [DllImport(Lib)] public static extern mpg123_errors mpg123_open_feed(IntPtr mh);
+        [DllImport(Lib)] public static extern mpg123_errors mpg123_decode(IntPtr mh, byte[] inmemory, nuint inmemsize, byte[] outmemory, nuint outmemsize, out nuint done);
+        [DllImport(Lib)] public static extern mpg123_errors mpg123_getformat(IntPtr mh, out CLong rate, out int channels, out int encoding);
+        [DllImport(Lib)] public static extern IntPtr mpg123_plain_strerror(mpg123_errors errcode);
+    }
 }
