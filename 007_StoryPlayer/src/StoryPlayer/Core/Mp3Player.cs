@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.IO;
+using Stream = System.IO.Stream;
 using System.Threading;
 using System.Threading.Tasks;
 using Android.Media;
