@@ -1,0 +1,64 @@
+// Stands for Refractored.Xam.Settings (Xam.Plugins.Settings): CrossSettings.Current's GetValueOrDefault and
+// AddOrUpdateValue as Helpers/Settings and UserFeedbackViewModel call them, kept as a small JSON key/value file
+// (settings.json) in the app's data folder.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Text.Json;
+using Refractored.Xam.Settings.Abstractions;
+
+namespace Refractored.Xam.Settings.Abstractions
+{
+    public interface ISettings
+    {
+        T GetValueOrDefault<T>(string key, T defaultValue = default(T));
+        void AddOrUpdateValue<T>(string key, T value);
+    }
+}
+
+namespace Refractored.Xam.Settings
+{
+    public static class CrossSettings
+    {
+        // The app's data folder: BRARONO_DATA, else the personal folder; the start may set it.
+        public static string Folder = Environment.GetEnvironmentVariable("BRARONO_DATA")
+                                      ?? Environment.GetFolderPath(Environment.SpecialFolder.Personal);
+
+        private static readonly Lazy<ISettings> Instance = new Lazy<ISettings>(() => new FileSettings(Path.Combine(Folder, "settings.json")));
+
+        public static ISettings Current => Instance.Value;
+
+        private class FileSettings : ISettings
+        {
+            private readonly string _path;
+            private readonly Dictionary<string, string> _values;
+
+            public FileSettings(string path)
+            {
+                _path = path;
+                _values = File.Exists(path)
+                    ? JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(path))
+                    : new Dictionary<string, string>();
+            }
+
+            public T GetValueOrDefault<T>(string key, T defaultValue = default(T))
+            {
+                lock (_values)
+                    return _values.TryGetValue(key, out var s)
+                        ? (T)Convert.ChangeType(s, typeof(T), CultureInfo.InvariantCulture)
+                        : defaultValue;
+            }
+
+            public void AddOrUpdateValue<T>(string key, T value)
+            {
+                lock (_values)
+                {
+                    _values[key] = Convert.ToString(value, CultureInfo.InvariantCulture);
+                    Directory.CreateDirectory(Path.GetDirectoryName(_path));
+                    File.WriteAllText(_path, JsonSerializer.Serialize(_values));
+                }
+            }
+        }
+    }
+}
