@@ -1,5 +1,4 @@
 using Java.Lang;
-using StoryPlayer.Core.Interfaces;
 using System;
 using System.IO;
 using System.Linq;

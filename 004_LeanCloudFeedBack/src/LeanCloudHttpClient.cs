@@ -13,7 +13,7 @@ namespace LeanCloudFeedBack {
     /// so nothing is shared between calls.
     /// </summary>
     public class LeanCloudHttpClient {
-        private static readonly Uri BaseUrl = new Uri("https://api.leancloud.cn/1.1/");
+        public static Uri BaseUrl = new Uri("https://api.leancloud.cn/1.1/");
         private readonly string _applicationId;
         private readonly string _clientKey;
         private static readonly DateTime Epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);

@@ -553,7 +553,7 @@ namespace BraroNo.Helpers {
 			await CallAsync("pq_mark_fail_skip")(Tuple.Create<object, object>((Int32)srcType, channelId), mediaId);
 		}
 
-		public async Task PqSetTemp(Int32[] mediaIds, Int32 curId) {
+		public async Task PqSetTemp(Int32[] mediaIds, Int32? curId = null) {
 			await CallAsync("pq_set_temp")(mediaIds, curId);
 		}
 

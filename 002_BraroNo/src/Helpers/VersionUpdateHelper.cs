@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using BraroNo.Models;
 using storyplayer;
-using storyplayer.Models;
 
 namespace BraroNo.Helpers
 {
@@ -23,16 +22,13 @@ namespace BraroNo.Helpers
 		}
 
 		/// <summary>
-		/// HasVersionError is only ever set to true here, never cleared. The versions list is
-		/// assigned even when an error is reported.
+		/// The reply's first item is the server's system version, not an error, so it does not
+		/// set HasVersionError.
 		/// </summary>
 		public async Task Init()
 		{
 			var result = await App.RpcClient.CheckMyVersion (_appUpdateClient.Platform,
 				_appUpdateClient.Channel, _appUpdateClient.SystemVersion, _appUpdateClient.VersionName);
-			if (result.Item1 != null) {
-				HasVersionError = true;
-			}
 
 			VersionInfos = result.Item2;
 			// The first entry returned is treated as the newest version.

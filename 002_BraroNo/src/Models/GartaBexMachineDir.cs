@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using StoryPlayer.Core;
 using BraroNo.Helpers;
-using BraroNo.Helpers.Log;
 
 namespace BraroNo.Models
 {

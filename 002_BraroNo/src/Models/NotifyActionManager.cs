@@ -2,6 +2,10 @@ using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using BraroNo.Utils;
+using System.Linq;
+using BraroNo.DependencyServices;
+using StoryPlayer.Core;
+using Xamarin.Forms;
 
 namespace BraroNo.Models
 {
@@ -51,6 +55,35 @@ namespace BraroNo.Models
         };
 
         private static string[] AllowMethod = {"pushtext", "pushurl", "pushaction", "newsupdate"};
+
+        /// <summary>
+        /// The server's notifications: newsupdate(); pushtext(type, title, content);
+        /// pushurl(type, title, content, url); pushaction(type, param). Each passes only when its
+        /// type's filter bit is on (newsupdate is of type "news").
+        /// </summary>
+        public void RpcNotifyEventHandler(object sender, RpcNotify notify)
+        {
+            if (!AllowMethod.Contains(notify.Method))
+                return;
+            var p = notify.Params.Select(Convert.ToString).ToArray();
+            if (!IsValidType(notify.Method == "newsupdate" ? "news" : p[0]))
+                return;
+            switch (notify.Method)
+            {
+                case "newsupdate":
+                    NewsUpdate?.Invoke(this, EventArgs.Empty);
+                    break;
+                case "pushtext":
+                    DependencyService.Get<INotificationController>().PushNotificationWithExtra(p[1], p[2]);
+                    break;
+                case "pushurl":
+                    DependencyService.Get<INotificationController>().PushUrl(p[1], p[2], p[3]);
+                    break;
+                case "pushaction":
+                    DealNotifyAction(p[0], p[1]);
+                    break;
+            }
+        }
 
         public void DealNotifyAction(Dictionary<string, string> dict)
         {

@@ -6,8 +6,6 @@ using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using BraroNo.Helpers;
 using StoryPlayer.Core;
-using StoryPlayer.Media;
-using StoryPlayer.Record;
 using Xamarin.Forms;
 
 namespace BraroNo.Models

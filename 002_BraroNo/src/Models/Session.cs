@@ -226,7 +226,7 @@ namespace BraroNo.Models
 
 		void LoadSetting()
 		{
-			_setting = SystemSettings.Load(_db);
+			_setting = _fd.Settings;
 		}
 
 		public void SaveSetting()

@@ -1,4 +1,3 @@
-using BraroNo.Shared.JsonCodecs;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

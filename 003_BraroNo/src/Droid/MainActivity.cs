@@ -92,7 +92,7 @@ namespace BraroNo.Droid
             {
                 fd = SharedObjects.Foundation = new Foundation();
                 var dataPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyDocuments);
-                fd.Init(new SQLite.Net.Platform.XamarinAndroid.SQLitePlatformAndroid(), dataPath, new Logging(), null, null, appSource);
+                fd.Init(new SQLite.Net.Platform.XamarinAndroid.SQLitePlatformAndroid(), dataPath, new Logging(), null, appSource);
                 //break circle dependencies.
                 fd.CacheDir = ApplicationContext.CacheDir.AbsolutePath;
 
