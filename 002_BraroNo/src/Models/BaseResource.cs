@@ -240,7 +240,7 @@ namespace BraroNo.Models
             // Stores an ImageSource, not a Style. The manifest name must match the embedded
             // resource path.
             generalResource.Add("DefaultNarratorImage", 
-                ImageSource.FromResource("BraroNo.Images.DefaultNarrator.png", null));
+                ImageSource.FromResource("BraroNo.Images.DefaultNarrator.png", (System.Reflection.Assembly)null));
 
             ///////////////////////////////////////////////////////////////////////////////////////
             var merged0Resource = generalResource;

@@ -20,13 +20,13 @@ namespace BraroNo.Models
                 switch (Code)
 	            {
                     case "zh_cn":
-                        return ImageSource.FromResource("BraroNo.Images.Channels.channel_cn.png",null);
+                        return ImageSource.FromResource("BraroNo.Images.Channels.channel_cn.png", (System.Reflection.Assembly)null);
                     case "zh_gz":
-                        return ImageSource.FromResource("BraroNo.Images.Channels.channel_gz.png", null);
+                        return ImageSource.FromResource("BraroNo.Images.Channels.channel_gz.png", (System.Reflection.Assembly)null);
                     case "en":
-                        return ImageSource.FromResource("BraroNo.Images.Channels.channel_en.png", null);
+                        return ImageSource.FromResource("BraroNo.Images.Channels.channel_en.png", (System.Reflection.Assembly)null);
                     default:
-                        return  ImageSource.FromResource("BraroNo.Images.Player.DefaultImage.png", null);
+                        return  ImageSource.FromResource("BraroNo.Images.Player.DefaultImage.png", (System.Reflection.Assembly)null);
 		        }
             }
         }

@@ -284,7 +284,7 @@ namespace BraroNo.Models
 
             Insights.Track( "SelectMedia", new Dictionary<string, string> { { "PlayQueueInfo", pqItem.FileTitle } } );
 
-            SelectMedia( null, feeder, initiative );
+            SelectMedia( (ChannelInfo)null, feeder, initiative );
             var items = await feeder();
 
             // FindIndex gives -1 when the item is not in the fed list.

@@ -30,7 +30,7 @@ namespace BraroNo.ViewModels
 			MessagingCenter.Send (vm, "RpcError", errorDesc);
 		}
 
-		public virtual void OnPropertyChanged (string propertyName)
+		public virtual void OnPropertyChanged ([System.Runtime.CompilerServices.CallerMemberName] string propertyName = null)
 		{
 			// The local copy keeps a handler removed between the null check and the call from
 			// causing a null invoke.
