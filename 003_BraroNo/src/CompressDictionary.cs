@@ -6,6 +6,8 @@ using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 
+[assembly: Xamarin.Forms.Dependency(typeof(BraroNo.CompressDictionary))]
+
 namespace BraroNo
 {
     public class CompressDictionary:Java.Lang.Object,ICompressDictionary

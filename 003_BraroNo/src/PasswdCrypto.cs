@@ -3,6 +3,8 @@ using StoryPlayer.Core;
 using System;
 using System.Text;
 
+[assembly: Xamarin.Forms.Dependency(typeof(BraroNo.PasswdCrypto))]
+
 namespace BraroNo
 {
     public class PasswdCrypto : Java.Lang.Object, IRsaCrypto

@@ -8,36 +8,49 @@ using SQLite.Net.Interop;
 
 namespace SQLite.Net
 {
-    public class SQLiteConnection : global::SQLite.SQLiteConnection
+    public class SQLiteConnection
     {
+        private readonly global::SQLite.SQLiteConnection _db;
+
         public SQLiteConnection(ISQLitePlatform platform, string databasePath, bool storeDateTimeAsTicks = true)
-            : base(databasePath, storeDateTimeAsTicks)
         {
+            _db = new global::SQLite.SQLiteConnection(databasePath, storeDateTimeAsTicks);
         }
 
         // sqlite-net knows a key only by its own attribute types, so a key marked with this library's
         // [PrimaryKey]/[AutoIncrement] reaches it as its implicit key, the property named Id. sqlite-net keeps the
         // first mapping it makes of a type, so the one made here serves the later calls on this connection.
-        public new global::SQLite.CreateTableResult CreateTable<T>(global::SQLite.CreateFlags createFlags = global::SQLite.CreateFlags.None) where T : new()
+        public int CreateTable<T>() where T : new()
         {
+            var flags = global::SQLite.CreateFlags.None;
             var key = typeof(T).GetRuntimeProperties().FirstOrDefault(p => p.Name == "Id" && p.IsDefined(typeof(PrimaryKeyAttribute)));
             if (key != null)
-                createFlags |= global::SQLite.CreateFlags.ImplicitPK
-                               | (key.IsDefined(typeof(AutoIncrementAttribute)) ? global::SQLite.CreateFlags.AutoIncPK : 0);
-            return base.CreateTable<T>(createFlags);
+                flags |= global::SQLite.CreateFlags.ImplicitPK
+                         | (key.IsDefined(typeof(AutoIncrementAttribute)) ? global::SQLite.CreateFlags.AutoIncPK : 0);
+            return (int)_db.CreateTable<T>(flags);
         }
 
-        public new T Get<T>(object pk) where T : new()
+        public T Get<T>(object pk) where T : new()
         {
             try
             {
-                return base.Get<T>(pk);
+                return _db.Get<T>(pk);
             }
             catch (global::SQLite.SQLiteException e)
             {
                 throw new SQLiteException((Result)e.Result, e.Message);
             }
         }
+
+        public T Find<T>(object pk) where T : new() => _db.Find<T>(pk);
+
+        public global::SQLite.TableQuery<T> Table<T>() where T : new() => _db.Table<T>();
+
+        public int Insert(object obj) => _db.Insert(obj);
+
+        public int InsertOrReplace(object obj) => _db.InsertOrReplace(obj);
+
+        public int Delete(object obj) => _db.Delete(obj);
     }
 
     public class SQLiteException : Exception

@@ -1,6 +1,6 @@
 // Stands for Refractored.Xam.Settings (Xam.Plugins.Settings): CrossSettings.Current's GetValueOrDefault and
 // AddOrUpdateValue as Helpers/Settings and UserFeedbackViewModel call them, kept as a small JSON key/value file
-// (settings.json) in the app's data folder.
+// (settings.json) in the app's data folder (stubs/Android's Application.DataFolder).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -21,11 +21,8 @@ namespace Refractored.Xam.Settings
 {
     public static class CrossSettings
     {
-        // The app's data folder: BRARONO_DATA, else the personal folder; the start may set it.
-        public static string Folder = Environment.GetEnvironmentVariable("BRARONO_DATA")
-                                      ?? Environment.GetFolderPath(Environment.SpecialFolder.Personal);
-
-        private static readonly Lazy<ISettings> Instance = new Lazy<ISettings>(() => new FileSettings(Path.Combine(Folder, "settings.json")));
+        private static readonly Lazy<ISettings> Instance =
+            new Lazy<ISettings>(() => new FileSettings(Path.Combine(Android.App.Application.DataFolder, "settings.json")));
 
         public static ISettings Current => Instance.Value;
 

@@ -5,6 +5,7 @@ using Android.Content;
 using Android.Net;
 using BraroNo.Utils;
 using XLabs.Platform.Device;
+[assembly: Xamarin.Forms.Dependency(typeof(BraroNo.Droid.DependencyService.Device))]
 namespace BraroNo.Droid.DependencyService
 {
     /// <summary>
