@@ -65,14 +65,17 @@ namespace BraroNo.Models
         {
             if (!AllowMethod.Contains(notify.Method))
                 return;
+            if (notify.Method == "newsupdate")
+            {
+                if (IsNewsValid())
+                    NewsUpdate?.Invoke(this, EventArgs.Empty);
+                return;
+            }
             var p = notify.Params.Select(Convert.ToString).ToArray();
-            if (!IsValidType(notify.Method == "newsupdate" ? "news" : p[0]))
+            if (!IsValidType(p[0]))
                 return;
             switch (notify.Method)
             {
-                case "newsupdate":
-                    NewsUpdate?.Invoke(this, EventArgs.Empty);
-                    break;
                 case "pushtext":
                     DependencyService.Get<INotificationController>().PushNotificationWithExtra(p[1], p[2]);
                     break;
