@@ -1,11 +1,12 @@
 using Java.Lang;
-using StoryPlayer.Core.Interfaces;
 using System;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
+
+[assembly: Xamarin.Forms.Dependency(typeof(BraroNo.CompressDictionary))]
 
 namespace BraroNo
 {
