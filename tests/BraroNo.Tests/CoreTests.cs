@@ -145,7 +145,10 @@ namespace BraroNo.Tests
             var fd = new Foundation();
             fd.Session = new Session(fd);
             fd.Session.RpcConnected.IsPaused = fd.Session.UserLogined.IsPaused = false;
-            Application.Current = new App { Foundation = fd };
+            // App's constructor builds the whole UI; this test needs only App.RpcClient's Foundation.
+            var app = (App)System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(typeof(App));
+            app.Foundation = fd;
+            Application.Current = app;
             await fd.RpcClient.ConnectAsync();
             _ = fd.RpcClient.Loop();
 

@@ -108,7 +108,7 @@ namespace BraroNo.Component
 					}else{
 						RightBtn.IsVisible = true;
 						if (cb != null && cb.Name != string.Empty) {
-							var babyIcon = cb.Gender == GenderType.boy ? BabyBoy : BabyGirl;
+							var babyIcon = cb.Gender == GenderType.male ? BabyBoy : BabyGirl;
 
 							// Boy gets the boy icon and anything else gets the girl icon, except
 							// notset/unknow, which use the default icon.

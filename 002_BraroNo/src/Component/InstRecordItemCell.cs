@@ -1,5 +1,4 @@
 using BraroNo.Helpers;
-using StoryPlayer.Core.Model;
 using Xamarin.Forms;
 
 namespace BraroNo.Component

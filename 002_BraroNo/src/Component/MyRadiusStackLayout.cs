@@ -2,8 +2,26 @@ using Xamarin.Forms;
 
 namespace BraroNo.Component
 {
+	public enum Corner
+	{
+		TopLeft,
+		TopRight,
+		BottomLeft,
+		BottomRight
+	}
+
 	public class MyRadiusStackLayout : StackLayout
 	{
+		/// <summary>
+		/// The corners the renderer rounds; none given means all four.
+		/// </summary>
+		public Corner[] Corners { get; }
+
+		public MyRadiusStackLayout(params Corner[] corners)
+		{
+			Corners = corners;
+		}
+
 		/// <summary>
 		/// Only a plain property, so it cannot be set through a binding.
 		/// </summary>

@@ -1,4 +1,3 @@
-using BraroNo.ColorHelper;
 using BraroNo.Helpers;
 using System;
 using System.Windows.Input;

@@ -255,7 +255,7 @@ namespace BraroNo.ViewModels
 
 						var state = ((BraroNo.Models.StoryItem)s).PlayState;
 
-						if (state == PlayState.PLAYING)
+						if (state == PlayState.Playing)
 						{
 							i1.IsPlaying = true;
 						}

@@ -10,6 +10,10 @@ namespace BraroNo.ViewModels
     {
         Text,
         TextAndUrl,
-        TextImageAndUrl
+        TextImageAndUrl,
+        // What is shared: a story, a channel, what is playing.
+        Story,
+        Channel,
+        Play
     }
 }

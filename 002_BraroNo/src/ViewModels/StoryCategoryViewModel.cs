@@ -52,7 +52,7 @@ namespace BraroNo.ViewModels
             p.Add(_title);
             // The path array is captured once here, so later changes to the caller's list do not
             // affect requests.
-            GetInstFromServer = (limit, offset) => App.RpcClient.GetCategorysInstances(limit, offset, p.ToArray());
+            GetInstFromServer = (limit, offset) => App.RpcClient.GetCategorysInstances(limit, offset, p.ToArray(), null);
 
             _pqSum = new List<PlayQueueInfo>();
         }

@@ -69,7 +69,7 @@ namespace BraroNo.Views
             var iconImg = new Image(){WidthRequest = 100};
             // The resource name has to match the embedded image's manifest name exactly; with no
             // match the image stays blank and nothing is thrown.
-            iconImg.Source = Xamarin.Forms.ImageSource.FromResource("BraroNo.Images.Center.GartabexIcon.png",null);
+            iconImg.Source = Xamarin.Forms.ImageSource.FromResource("BraroNo.Images.Center.GartabexIcon.png");
            
             //标语
             var title = new Label()

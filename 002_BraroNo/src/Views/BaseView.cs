@@ -5,13 +5,10 @@ using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using BraroNo.Component;
-using BraroNo.Service.Models;
 using BraroNo.ViewModels;
 using BraroNo.Views;
 using StoryPlayer;
-using StoryPlayer.Story;
 using Xamarin.Forms;
-using Stream = BraroNo.Service.Models.Stream;
 
 namespace BraroNo.Views
 {

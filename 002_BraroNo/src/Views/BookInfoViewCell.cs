@@ -4,7 +4,7 @@ using Xamarin.Forms;
 using BraroNo.DependencyServices;
 using BraroNo.Utils;
 using SQLite.Net;
-using Foundation = BraroNo.StoryPlayer.Foundation;
+using Foundation = BraroNo.Foundation;
 
 namespace BraroNo.Views
 {

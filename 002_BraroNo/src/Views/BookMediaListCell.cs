@@ -2,12 +2,11 @@ using System;
 using System.Collections.Generic;
 using BraroNo.ViewModels;
 using BraroNo.Component;
-using StoryPlayer.RemoteMedia;
 using Xamarin.Forms;
 using BraroNo.Utils;
 using BraroNo.DependencyServices;
 using SQLite.Net;
-using Foundation = BraroNo.StoryPlayer.Foundation;
+using Foundation = BraroNo.Foundation;
 
 namespace BraroNo.Views
 {

@@ -7,7 +7,7 @@ using BraroNo.DependencyServices;
 using BraroNo.Utils;
 using Xamarin.Forms;
 using SQLite.Net;
-using Foundation = BraroNo.StoryPlayer.Foundation;
+using Foundation = BraroNo.Foundation;
 
 namespace BraroNo.Views
 {
@@ -158,7 +158,7 @@ namespace BraroNo.Views
                             Text = "账号",
                             Style = btnTop,
                             HorizontalOptions = LayoutOptions.End,
-                            Command = new Command(async () => await SafePushAsync(new MyselfView(_fd)))
+                            Command = new Command(async () => await SafePushAsync(new PersonalInfoView(_fd)))
                         }
                 },
             };

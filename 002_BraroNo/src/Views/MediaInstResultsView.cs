@@ -7,6 +7,8 @@ using BraroNo.Models;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Collections.Generic;
+using ImageButton = BraroNo.Component.ImageButton;
+using Reader = BraroNo.Models.SignInfo;
 
 namespace BraroNo.Views
 {

@@ -3,6 +3,7 @@ using Xamarin.Forms.Xaml;
 using BraroNo.Component;
 using BraroNo.Models;
 using BraroNo.Utils;
+using StoryChannelItem = BraroNo.Models.PlayQueueInfo;
 
 namespace BraroNo.Views
 {

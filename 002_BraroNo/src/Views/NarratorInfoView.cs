@@ -214,7 +214,7 @@ namespace BraroNo.Views
         /// </summary>
         class MediaTemplateSelector : DataTemplateSelector
         {
-            public override DataTemplate SelectTemplate(object item, BindableObject container)
+            protected override DataTemplate OnSelectTemplate(object item, BindableObject container)
             {
                 if (item is PlayQueueInfo)
                 {
@@ -226,7 +226,7 @@ namespace BraroNo.Views
 
         class InfoTemplateSelector : DataTemplateSelector
         {
-            public override DataTemplate SelectTemplate(object item, BindableObject container)
+            protected override DataTemplate OnSelectTemplate(object item, BindableObject container)
             {
                 if (item is NarratorInfo)
                 {

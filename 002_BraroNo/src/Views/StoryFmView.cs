@@ -3,12 +3,10 @@ using Xamarin.Forms;
 using BraroNo.ViewModels;
 using BraroNo.Component;
 using BraroNo.Models;
-using StoryPlayer.Utils;
 
 using BraroNo.Utils;
 using StoryPlayer;
 using XLabs.Ioc;
-using XLabs.Platform.Services.IO;
 using System.Collections.Generic;
 using System;
 
