@@ -2,7 +2,7 @@
 // images, the update file, the feedback REST API) on 127.0.0.1, state in memory seeded from data/.
 //   dotnet run --project stubs/Backend [-- rpcPort keyPort httpPort [dataDir]]      (defaults 2389 4200 8080)
 // A line typed at the console pushes a notification to every connected client: `method [param | param ...]`,
-// e.g. `newsupdate`, `pushtext hello`, `pushurl title | text | http://...`, `pushaction storyfmupdate | {}`.
+// e.g. `newsupdate`, `pushtext greeting | title | text`, `pushurl ad | title | text | http://...`, `pushaction storyfmupdate | {}`.
 using System.Net;
 using System.Net.Sockets;
 

@@ -51,7 +51,7 @@ namespace Backend
                     c.User = s.Sessions.GetValueOrDefault(Convert.ToHexString(Bytes(P(0)))) ?? throw new AppError(301);
                     return Account(c.User);
                 case "user_login_s":
-                    var known = s.Users.FirstOrDefault(u => u.Name == S(0)) ?? throw new AppError(404);
+                    var known = s.Users.FirstOrDefault(u => u.Name != null && u.Name == S(0)) ?? throw new AppError(404);
                     c.User = known;
                     return new object[] { NewSession(known), Account(known) };
                 case "is_user_name_available":
@@ -283,7 +283,7 @@ namespace Backend
             var at = b.Cursor.GetValueOrDefault(stream) % Math.Max(1, list.Count);
             var batch = list.Skip(at).Concat(list).Take(Math.Min(3, list.Count)).ToList();
             b.Cursor[stream] = at + batch.Count;
-            return s.Pqt(batch, u);
+            return s.Pqt(batch, u, true);
         }
     }
 }

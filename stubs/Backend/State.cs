@@ -121,10 +121,11 @@ namespace Backend
         public bool Requestable(User u, Inst i) => !i.File.Paid || u.Level != "regular"
             || Machines.Values.Any(m => m.Owner == u && m.Dirs.Any(d => d.Insts.Contains(i.InstId)));
 
-        public object[] Pqt(IEnumerable<Inst> insts, User u) => new object[] { PqHead, insts.Select(i => (object)new object[] {
+        /// <summary>A play-queue table; a radio stream's rows are all requestable (every member may hear the radio channels).</summary>
+        public object[] Pqt(IEnumerable<Inst> insts, User u, bool stream = false) => new object[] { PqHead, insts.Select(i => (object)new object[] {
             i.InstId, i.File.FileId, i.Product.ProducerId, i.Product.ProductId, i.Product.Title, i.Product.Synopsis, i.File.Title,
             i.File.Synopsis, Url(i.Audio), i.Ident, i.TimeLen, new[] { Img(i.File.Cover ?? i.Product.Cover) }.Where(x => x != null).ToArray(),
-            Sign(i.Narrator), Bookmarked(u, i), Blacklisted(u, i), Requestable(u, i) }).ToArray() };
+            Sign(i.Narrator), Bookmarked(u, i), Blacklisted(u, i), stream || Requestable(u, i) }).ToArray() };
 
         public object[] Page(IEnumerable<Inst> all, object limit, object offset, User u)
         {
