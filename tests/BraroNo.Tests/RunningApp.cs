@@ -1,0 +1,74 @@
+using Backend;
+using BraroNo.Host;
+using Stubs.Forms;
+using Xamarin.Forms;
+using Xunit;
+
+// The app and the Forms stand-in are process-wide: tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace BraroNo.Tests
+{
+    // The app started through the host's own wiring, on a main thread of its own, against servers in-process.
+    public sealed class RunningApp : IDisposable
+    {
+        public readonly Servers Servers;
+        public readonly string DataDir;
+        public readonly List<(string Method, object[] Args)> Calls = new();
+        public readonly List<string> Shown = new();
+        public Foundation Fd { get; private set; }
+        CancellationTokenSource _cts;
+
+        public RunningApp(Servers servers = null, string dataDir = null)
+        {
+            Servers = servers ?? new Servers();
+            DataDir = dataDir ?? Directory.CreateTempSubdirectory("braro").FullName;
+            if (servers == null)
+            {
+                var ports = Servers.Start();
+                UriManager.RpcPort = ports.Rpc;
+                UriManager.KeySvrPort = ports.Key;
+            }
+            Servers.Called += (method, args) => { lock (Calls) Calls.Add((method, args)); };
+            FormsPlatform.Shown += OnShown;
+        }
+
+        void OnShown(string line) { lock (Shown) Shown.Add(line); }
+
+        public async Task<RunningApp> Start()
+        {
+            Android.App.Application.DataFolder = DataDir;
+            Android.Media.AudioTrack.AudioOut = Path.Combine(DataDir, "out.pcm");
+            FormsPlatform.Init();
+            _cts = new CancellationTokenSource();
+            new Thread(() => FormsPlatform.Run(_cts.Token)) { IsBackground = true }.Start();
+            Fd = await Device.InvokeOnMainThreadAsync(() => Host.Program.Start());
+            return this;
+        }
+
+        public bool Called(string method) { lock (Calls) return Calls.Any(c => c.Method == method); }
+
+        public static async Task Until(Func<bool> condition, int seconds = 20)
+        {
+            for (var end = DateTime.Now.AddSeconds(seconds); !condition(); await Task.Delay(100))
+                if (DateTime.Now > end) throw new TimeoutException();
+        }
+
+        // As the process ends: the app's loops and connections stop, the servers keep their state.
+        public async Task Close()
+        {
+            FormsPlatform.Shown -= OnShown;
+            Fd.Session.StopGateKeeper();
+            try { await Fd.StoryPlayer.Stop(); } catch (OperationCanceledException) { }
+            await Fd.RpcClient.Disconnect();
+            _cts.Cancel();
+            SharedObjects.Foundation = null;
+        }
+
+        public void Dispose()
+        {
+            if (SharedObjects.Foundation != null) Close().Wait();
+            Servers.Dispose();
+        }
+    }
+}
