@@ -16,7 +16,7 @@ namespace BraroNo.Tests
             await app.Close();
 
             var again = await new RunningApp(app.Servers, app.DataDir).Start();
-            await RunningApp.Until(() => again.Called("recover_login"));
+            await RunningApp.Until(() => again.Called("recover_login") && again.Fd.Session?.User?.Account != null);
             Assert.False(again.Called("quick_register_user"));
             Assert.Equal(sid, again.Fd.Session.User.Account.Sid);
             await again.Close();
