@@ -30,7 +30,9 @@ namespace BraroNo.Tests
                 var fd = new Foundation();
                 fd.Session = new Session(fd);
                 fd.Session.RpcConnected.IsPaused = fd.Session.UserLogined.IsPaused = false;
-                Application.Current = new App { Foundation = fd };
+                var app = (App)System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(typeof(App));
+                app.Foundation = fd;
+                Application.Current = app;
                 rpc = fd.RpcClient;
             }
             await rpc.Disconnect();
