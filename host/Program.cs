@@ -28,6 +28,8 @@ namespace BraroNo.Host
             var server = Environment.GetEnvironmentVariable("BRARONO_SERVER") ?? "127.0.0.1";
             UriManager.RpcHost = UriManager.KeySvrHost = server;
             LeanCloudHttpClient.BaseUrl = new Uri($"http://{server}:8080/1.1/");
+            // The package's version is the one this project declares (also when a test is the process).
+            Android.App.Application.VersionName = typeof(Program).Assembly.GetName().Version.ToString(3);
 
             var fd = SharedObjects.Foundation = new Foundation();
             var dataPath = Android.App.Application.DataFolder;
@@ -40,6 +42,8 @@ namespace BraroNo.Host
             fd.CacheDir = Android.App.Application.Context.CacheDir.AbsolutePath;
             fd.DataCacheManager = new StoryPlayer.Core.DataCacheManager(dataPath, fd.CacheDir, fd.Settings.CacheSize);
             fd.AppUpdateClient = new StoryPlayer.Core.AppUpdateClient();
+            // MainActivity shows the update's download in a notification with a progress bar.
+            fd.AppUpdateClient.ProgressChanged += e => Console.WriteLine($"[notification] 正在下载 | {(e.HasError ? "error" : $"{e.Done}/{e.Total}")}");
             fd.PropertyChanged += (sender, e) =>
             {
                 if (e.PropertyName == nameof(Foundation.StoryPlayer) && fd.StoryPlayer != null)

@@ -21,14 +21,22 @@ namespace Refractored.Xam.Settings
 {
     public static class CrossSettings
     {
-        private static readonly Lazy<ISettings> Instance =
-            new Lazy<ISettings>(() => new FileSettings(Path.Combine(Android.App.Application.DataFolder, "settings.json")));
+        private static FileSettings _instance;
 
-        public static ISettings Current => Instance.Value;
+        /// <summary>The store of the app's data folder as it is now (a test starts each app on a folder of its own).</summary>
+        public static ISettings Current
+        {
+            get
+            {
+                var path = Path.Combine(Android.App.Application.DataFolder, "settings.json");
+                lock (typeof(CrossSettings))
+                    return _instance?._path == path ? _instance : _instance = new FileSettings(path);
+            }
+        }
 
         private class FileSettings : ISettings
         {
-            private readonly string _path;
+            internal readonly string _path;
             private readonly Dictionary<string, string> _values;
 
             public FileSettings(string path)

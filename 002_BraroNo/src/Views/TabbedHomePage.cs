@@ -31,9 +31,9 @@ namespace BraroNo.Views
         {
             Fd = fd;
             Children.Add(new PlayerView(fd));
-            // The two channel tabs are added from a background task, so only the player tab is
-            // certain to exist when the constructor returns.
-            var task = Task.Run(() => {
+            // The two channel tabs are added later on the main thread (not beside the page's own
+            // set-up there), so only the player tab is certain to exist when the constructor returns.
+            var task = Device.InvokeOnMainThreadAsync(() => {
                 Children.Add(new StoryFmView(fd));
                 Children.Add(new OptionalFmView(fd));
             });
@@ -50,12 +50,13 @@ namespace BraroNo.Views
         protected override void OnAppearing()
         {
             base.OnAppearing();
-            // Every handler subscribed here is removed in OnDisappearing; the four message keys
-            // must match on both sides.
+            // Every handler subscribed here is removed in OnDisappearing, except "AppLoading": the
+            // overlay it pushes hides this page, and its end must still pop the overlay.
             MessagingCenter.Subscribe<BaseViewModel, string>(this, "RpcError", (sender, message) =>
             {
                 Device.BeginInvokeOnMainThread(async () => await DisplayAlert("发生错误", message, "确定"));
             });
+            MessagingCenter.Unsubscribe<object, bool>(this, "AppLoading");
             MessagingCenter.Subscribe<object, bool>(this, "AppLoading", (sender, isDisconnected) =>
             {
                 if (isDisconnected)
@@ -145,7 +146,6 @@ namespace BraroNo.Views
         {
             base.OnDisappearing();
             MessagingCenter.Unsubscribe<BaseViewModel, string>(this, "RpcError");
-            MessagingCenter.Unsubscribe<object, bool>(this, "AppLoading");
             MessagingCenter.Unsubscribe<object>(this, "AppVersionError");
             MessagingCenter.Unsubscribe<object, ToolBarPage>(this, "CurrentPageChange");
         }
