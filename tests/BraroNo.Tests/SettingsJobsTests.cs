@@ -1,4 +1,6 @@
+using System.Text;
 using BraroNo.Component;
+using BraroNo.ViewModels;
 using BraroNo.Views;
 using Stubs.Forms;
 using Xamarin.Forms;
@@ -9,6 +11,26 @@ namespace BraroNo.Tests
     // J19-J25: the settings screens, update, about, server pushes and feedback, driven as a user's taps reach them.
     public partial class SettingsJobsTests
     {
+        // What the app writes to standard output (its notifications) while a test runs.
+        sealed class Output : TextWriter
+        {
+            readonly TextWriter _was = Console.Out;
+            readonly StringBuilder _text = new();
+            public Output() => Console.SetOut(this);
+            public override Encoding Encoding => Encoding.UTF8;
+            public override void Write(char value) { lock (_text) _text.Append(value); _was.Write(value); }
+            public int Count(string part) { lock (_text) return _text.ToString().Split(part).Length - 1; }
+            protected override void Dispose(bool disposing) => Console.SetOut(_was);
+        }
+
+        // As a fresh process: an RPC client of its own (the global instance of an earlier start still carries that app's
+        // notification handlers).
+        static Task<RunningApp> Start(RunningApp app)
+        {
+            DependencyService.Register<StoryPlayer.Core.IMsgPackRpcClient, StoryPlayer.Core.TcpMsgPackRpcClient>();
+            return app.Start();
+        }
+
         static Task OnMain(Action action) => Device.InvokeOnMainThreadAsync(action);
 
         static Page Top => Application.Current.MainPage.Navigation.ModalStack.LastOrDefault()
@@ -42,13 +64,13 @@ namespace BraroNo.Tests
         [Fact]
         public async Task J19_PlaybackSettings()
         {
-            using var app = await new RunningApp().Start();
+            using var app = await Start(new RunningApp());
             var settings = await OpenSettings(app);
             await OnMain(() => { Tap(settings, "自动播放"); Tap(settings, "在3G/4G下播放"); });
             Assert.Equal(("停用", "启用"), (Row(settings, "自动播放").Text, Row(settings, "在3G/4G下播放").Text));
             await app.Close();
 
-            var again = await new RunningApp(app.Servers, app.DataDir).Start();
+            var again = await Start(new RunningApp(app.Servers, app.DataDir));
             await RunningApp.Until(() => again.Fd.StoryPlayer?.CurrentStoryItem != null);
             await Task.Delay(1000);
             Assert.NotEqual(StoryPlayer.Core.PlayState.Playing, again.Fd.StoryPlayer.CurrentStoryItem.PlayState);
@@ -56,11 +78,57 @@ namespace BraroNo.Tests
             await again.Close();
         }
 
+        // J20: the five switches are stored as the filter string; a push of a kind switched off is not shown.
+        [Fact]
+        public async Task J20_NotificationFilter()
+        {
+            using var output = new Output();
+            using var app = await Start(new RunningApp());
+            var settings = await OpenSettings(app);
+            await OnMain(() => Tap(settings, "通知选项"));
+            await RunningApp.Until(() => Top.BindingContext is NotifyFilterViewModel);
+            await OnMain(() =>
+            {
+                var list = All(Top).OfType<ListView>().First();
+                FormsPlatform.TapItem(list, list.ItemsSource.OfType<NotifyFilterItem>().First(i => i.Text == "节日问候"));
+            });
+            Assert.Equal("11110", BraroNo.Helpers.Settings.NotifyFilter);
+            app.Servers.Push("pushtext", "greeting", "节日快乐", "问候");
+            app.Servers.Push("pushtext", "ad", "优惠", "广告");
+            await RunningApp.Until(() => output.Count("[notification] 优惠 | 广告") > 0);
+            Assert.Equal(0, output.Count("节日快乐"));
+            await app.Close();
+        }
+
+        // J24: newsupdate shows the newest unseen news once; pushtext and pushurl show a notification; pushaction
+        // storyfmupdate plays the recent channel.
+        [Fact]
+        public async Task J24_ServerPushes()
+        {
+            using var output = new Output();
+            using var app = await Start(new RunningApp());
+            await RunningApp.Until(() => app.Called("pq_mark_start"));
+            lock (app.Servers.State)
+                app.Servers.State.C.News.Add(new Backend.News { Id = 3, Title = "新频道上线", Desc = "最近更新", Url = "news1.html", Priority = 2 });
+            app.Servers.Push("newsupdate");
+            app.Servers.Push("pushtext", "greeting", "节日快乐", "问候");
+            app.Servers.Push("pushurl", "ad", "优惠", "广告", "http://127.0.0.1/ad.html");
+            app.Servers.Push("pushaction", "storyfmupdate", "{}");
+            await RunningApp.Until(() => output.Count("[notification] 新频道上线 | 最近更新") > 0 && output.Count("[notification] 节日快乐 | 问候") > 0
+                && output.Count("[notification] 优惠 | 广告 | http://127.0.0.1/ad.html") > 0 && app.Fd.StoryPlayer.CurrentChannelId == -2);
+            var pulls = app.Calls.Count(c => c.Method == "pull_news");
+            app.Servers.Push("newsupdate");
+            await RunningApp.Until(() => app.Calls.Count(c => c.Method == "pull_news") > pulls);
+            await Task.Delay(500);
+            Assert.Equal(1, output.Count("新频道上线"));
+            await app.Close();
+        }
+
         // J23: the about page shows its texts and the version the host declares.
         [Fact]
         public async Task J23_About()
         {
-            using var app = await new RunningApp().Start();
+            using var app = await Start(new RunningApp());
             var settings = await OpenSettings(app);
             await OnMain(() => Tap(settings, "关于"));
             await RunningApp.Until(() => Top is AboutView);

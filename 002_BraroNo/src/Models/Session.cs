@@ -91,6 +91,9 @@ namespace BraroNo.Models
 		{
 			if (tuple.Item1 > TimeSpan.Zero)
 				await Task.Delay(tuple.Item1);
+			// Stopped while this pass waited: it must not connect again.
+			if (_gatekeeper == null)
+				return;
 
 			var rpcTask = tuple.Item2;
 			var rpcConnected = tuple.Item3;
