@@ -1,6 +1,6 @@
 // Stands for Plugin.Connectivity's CrossConnectivity.Current.ConnectionTypes (Foundation.FreeNet): the kinds of
 // this machine's network interfaces that are up. Loopback counts as Desktop, since the stand-in servers are
-// reached through it.
+// reached through it. Current is settable, for a run on another kind of network (a test's cellular one).
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.NetworkInformation;
@@ -26,7 +26,7 @@ namespace Plugin.Connectivity
 {
     public static class CrossConnectivity
     {
-        public static IConnectivity Current { get; } = new MachineConnectivity();
+        public static IConnectivity Current { get; set; } = new MachineConnectivity();
 
         private class MachineConnectivity : IConnectivity
         {

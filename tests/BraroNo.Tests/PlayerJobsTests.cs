@@ -1,0 +1,93 @@
+using BraroNo.Component;
+using BraroNo.Models;
+using BraroNo.ViewModels;
+using BraroNo.Views;
+using Plugin.Connectivity;
+using Plugin.Connectivity.Abstractions;
+using Stubs.Forms;
+using Xamarin.Forms;
+using Xunit;
+using ImageButton = BraroNo.Component.ImageButton;
+using PlayState = StoryPlayer.Core.PlayState;
+
+namespace BraroNo.Tests
+{
+    // Issue 8: the jobs on the player (J2-J6), driven as a user's taps reach the pages of the running app.
+    public class PlayerJobsTests
+    {
+        // The player's buttons as PlayerButtons gives them.
+        const int Story = 0, Speaker = 1, Expand = 2, Timer = 3, Dislike = 4, Play = 6, Next = 7, Like = 8;
+
+        static IEnumerable<Element> Tree(Element e) => new[] { e }.Concat(((IElementController)e).LogicalChildren.SelectMany(Tree));
+        static TabbedPage Home => (TabbedPage)((NavigationPage)Application.Current.MainPage).RootPage;
+        static Page Top => ((NavigationPage)Application.Current.MainPage).CurrentPage;
+        static ImageButton[] PlayerButtons() => Tree(Home.Children[0]).OfType<ImageButton>().TakeLast(9).ToArray();
+        static ListView[] Lists(Page page) => Tree(page).OfType<ListView>().ToArray();
+        static IEnumerable<object> Items(ListView list) => list.ItemsSource.Cast<object>();
+        static Task OnMain(Action action) => Device.InvokeOnMainThreadAsync(action);
+        static Task Click(int button) => OnMain(() => PlayerButtons()[button].SendClicked());
+        static Task TapItem<T>(ListView list, Func<T, bool> which) => OnMain(() => FormsPlatform.TapItem(list, Items(list).OfType<T>().First(which)));
+        static void TapView(View view) => ((TapGestureRecognizer)view.GestureRecognizers[0]).SendTapped(view);
+        static PlayState? State(RunningApp app) => app.Fd.StoryPlayer.CurrentStoryItem?.PlayState;
+        static long Pcm(RunningApp app) => new FileInfo(Path.Combine(app.DataDir, "out.pcm")).Length;
+        static bool Marked(RunningApp app, string method, int id)
+        {
+            lock (app.Calls) return app.Calls.Any(c => c.Method == method && Convert.ToInt32(c.Args[1]) == id);
+        }
+
+        static async Task<RunningApp> Playing()
+        {
+            var app = await new RunningApp().Start();
+            await RunningApp.Until(() => app.Fd.StoryPlayer != null && State(app) == PlayState.Playing);
+            return app;
+        }
+
+        class Cellular : IConnectivity
+        {
+            public IEnumerable<ConnectionType> ConnectionTypes => new[] { ConnectionType.Cellular };
+        }
+
+        // J2: play/pause toggles the story; like bookmarks it for the baby and a second tap removes it; next skips it
+        // (pq_mark_skip); dislike blacklists it and skips it; on a cellular network without "play on 3G/4G" the app asks
+        // before playing, and "不是" keeps it silent.
+        [Fact]
+        public async Task PlayerControls()
+        {
+            using var app = await Playing();
+            var baby = app.Servers.State.Users.Single().Babies.Single();
+            await Click(Play);
+            await RunningApp.Until(() => State(app) == PlayState.Paused);
+            var liked = app.Fd.StoryPlayer.CurrentStoryInfo.MediaId;
+            await Click(Like);
+            await RunningApp.Until(() => baby.Bookmarks.Contains(liked));
+            await Click(Like);
+            await RunningApp.Until(() => !baby.Bookmarks.Contains(liked));
+            await Click(Play);
+            await RunningApp.Until(() => State(app) == PlayState.Playing);
+            await Click(Next);
+            await RunningApp.Until(() => Marked(app, "pq_mark_skip", liked) && State(app) == PlayState.Playing);
+            var disliked = 0;
+            await OnMain(() => { disliked = app.Fd.StoryPlayer.CurrentStoryInfo.MediaId; PlayerButtons()[Dislike].SendClicked(); });
+            await RunningApp.Until(() => Marked(app, "pq_mark_skip", disliked));
+            Assert.Contains(app.Servers.State.Users.Single().Blacklist, b => b.Id == disliked);
+
+            var machine = CrossConnectivity.Current;
+            CrossConnectivity.Current = new Cellular();
+            try
+            {
+                await RunningApp.Until(() => State(app) == PlayState.Paused);
+                FormsPlatform.EnqueueAlertAnswer("不是");
+                await Click(Play);
+                await RunningApp.Until(() => app.Shown.ToArray().Any(l => l.Contains("3G/4G") && l.EndsWith("-> 不是")));
+                var heard = Pcm(app);
+                await Task.Delay(1000);
+                Assert.Equal(heard, Pcm(app));
+            }
+            finally
+            {
+                CrossConnectivity.Current = machine;
+            }
+            await app.Close();
+        }
+    }
+}
