@@ -151,6 +151,7 @@ namespace BraroNo.Views
                                 await _fd.Session.User.Logout();
                                 _BabySelector.ForceRefesh();
                                 await _fd.StoryPlayer.ReloadAndPlay();
+                                await _fd.StoryPlayer.Loop(null, true);
                             })
                         },
                         new Button

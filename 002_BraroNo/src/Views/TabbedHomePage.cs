@@ -31,9 +31,9 @@ namespace BraroNo.Views
         {
             Fd = fd;
             Children.Add(new PlayerView(fd));
-            // The two channel tabs are added from a background task, so only the player tab is
-            // certain to exist when the constructor returns.
-            var task = Task.Run(() => {
+            // The two channel tabs are added on the main thread after the constructor, so only the
+            // player tab is certain to exist when the constructor returns.
+            var task = Device.InvokeOnMainThreadAsync(() => {
                 Children.Add(new StoryFmView(fd));
                 Children.Add(new OptionalFmView(fd));
             });

@@ -1,0 +1,119 @@
+using BraroNo.Component;
+using BraroNo.Views;
+using Stubs.Forms;
+using Xamarin.Forms;
+using Xunit;
+
+namespace BraroNo.Tests
+{
+    // The account jobs (issue 10), driven through the running app as a user's taps reach the pages.
+    public class AccountJobsTests
+    {
+        static NavigationPage Nav => (NavigationPage)Application.Current.MainPage;
+
+        static Task Ui(Action a) => Device.InvokeOnMainThreadAsync(a);
+
+        static IEnumerable<Element> All(Element e) =>
+            new[] { e }.Concat(((IElementController)e).LogicalChildren.SelectMany(All));
+
+        static T Find<T>(Element root, Func<T, bool> match = null) where T : Element =>
+            All(root).OfType<T>().First(x => match == null || match(x));
+
+        static Button Button(Page page, string text) => Find<Button>(page, b => b.Text == text && b.IsVisible && ((Element)b.Parent as VisualElement)?.IsVisible != false);
+
+        static async Task<Page> Top(string name)
+        {
+            await RunningApp.Until(() => Nav.CurrentPage.GetType().Name == name);
+            return Nav.CurrentPage;
+        }
+
+        // The app after start-up, with its account made and the personal centre opened from the player's bottom bar.
+        static async Task<CenterView> Center(RunningApp app)
+        {
+            await RunningApp.Until(() => app.Called("play_queue_of_baby_channel"));
+            await Ui(() =>
+            {
+                var player = ((TabbedHomePage)Nav.RootPage).Children.OfType<PlayerView>().First();
+                var center = player.ToolBarList.CenterButton;
+                center.GestureRecognizers.OfType<TapGestureRecognizer>().First().SendTapped(center);
+            });
+            return (CenterView)await Top(nameof(CenterView));
+        }
+
+        // As the keyboard leaves the field: the renderer reports the focus change.
+        static void Leave(Entry entry)
+        {
+            ((IElementController)entry).SetValueFromRenderer(VisualElement.IsFocusedPropertyKey, true);
+            ((IElementController)entry).SetValueFromRenderer(VisualElement.IsFocusedPropertyKey, false);
+        }
+
+        static Backend.User ServerUser(RunningApp app)
+        {
+            lock (app.Servers.State) return app.Fd.Session.User.Account is { } a ? app.Servers.State.Sessions[Convert.ToHexString(a.Sid)] : null;
+        }
+
+        static string ShownText(Page page) => string.Join("|", All(page).OfType<Label>().Where(l => l.IsVisible).Select(l => l.Text));
+
+        // J13: leaving the name field checks it; "注册" completes the anonymous account, which is no longer temporary.
+        [Fact]
+        public async Task Register()
+        {
+            using var app = await new RunningApp().Start();
+            var center = await Center(app);
+            lock (app.Servers.State) app.Servers.State.Users.Add(new Backend.User { Id = 99, Name = "taken" });
+            await Ui(() => Button(center, "注册").SendClicked());
+            var page = await Top("RegisterAndLoginView");
+            Entry[] entries = null;
+            await Ui(() =>
+            {
+                entries = All(page).OfType<Entry>().ToArray();
+                entries[0].Text = "taken";
+                Leave(entries[0]);
+            });
+            await RunningApp.Until(() => ShownText(page).Contains("用户名已被占用"));
+            await Ui(() => { entries[0].Text = "newmum"; Leave(entries[0]); });
+            await RunningApp.Until(() => ShownText(page).Contains("用户名可以使用"));
+            FormsPlatform.EnqueueAlertAnswer("确认");
+            await Ui(() => { entries[1].Text = entries[2].Text = "secret1"; Button(page, "注册").SendClicked(); });
+            await RunningApp.Until(() => app.Shown.Any(s => s.Contains("注册成功")));
+            Assert.Equal("newmum", ServerUser(app).Name);
+            Assert.False(app.Fd.Session.User.Account.TempUser);
+        }
+
+        // J14: an empty or short name is refused on the page; a registered name logs in, its babies load and its channel plays.
+        [Fact]
+        public async Task LogIn()
+        {
+            using var app = await new RunningApp().Start();
+            var center = await Center(app);
+            var lily = new Backend.Baby { Id = 900, Name = "Lily" };
+            lock (app.Servers.State) app.Servers.State.Users.Add(new Backend.User { Id = 98, Name = "grandpa", Babies = { lily }, Baby = 900 });
+            await Ui(() => Button(center, "登录").SendClicked());
+            var page = await Top("RegisterAndLoginView");
+            await Ui(() => Button(page, "登录").SendClicked());
+            await RunningApp.Until(() => ShownText(page).Contains("用户名不能为空"));
+            var entries = All(page).OfType<Entry>().ToArray();
+            await Ui(() => entries[0].Text = "gra");
+            Assert.Contains("用户名至少需要4位", ShownText(page));
+            await Ui(() => { entries[0].Text = "grandpa"; entries[1].Text = "any password"; Button(page, "登录").SendClicked(); });
+            await Top(nameof(CenterView));
+            await RunningApp.Until(() => lily.History.Count > 0);
+            Assert.Equal("Lily", app.Fd.Session.User.CurrentBaby.Name);
+        }
+
+        // J15: "注销" leaves the named account for a new anonymous one, whose baby channel then plays.
+        [Fact]
+        public async Task LogOut()
+        {
+            using var app = await new RunningApp().Start();
+            var center = await Center(app);
+            lock (app.Servers.State) app.Servers.State.Users.Add(new Backend.User { Id = 98, Name = "grandpa" });
+            await app.Fd.Session.User.Login("grandpa", "any password");
+            var named = ServerUser(app);
+            await Ui(() => Button(center, "注销").SendClicked());
+            await RunningApp.Until(() => ServerUser(app) is { } u && u != named && u.Babies.Any(b => b.History.Count > 0));
+            Assert.Null(ServerUser(app).Name);
+            Assert.NotNull(Button(center, "注册"));
+        }
+    }
+}
