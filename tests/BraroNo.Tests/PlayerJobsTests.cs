@@ -38,7 +38,8 @@ namespace BraroNo.Tests
         static async Task<RunningApp> Playing()
         {
             var app = await new RunningApp().Start();
-            await RunningApp.Until(() => app.Fd.StoryPlayer != null && State(app) == PlayState.Playing);
+            // Playing, and the loading overlay (努力连接中...) gone.
+            await RunningApp.Until(() => app.Fd.StoryPlayer != null && State(app) == PlayState.Playing && Application.Current.MainPage.Navigation.ModalStack.Count == 0);
             return app;
         }
 
@@ -87,6 +88,30 @@ namespace BraroNo.Tests
             {
                 CrossConnectivity.Current = machine;
             }
+            await app.Close();
+        }
+
+        // J3: "Story" shows the playing story's book info, abstract, related and suggested stories; a story the account
+        // may not play alerts and plays nothing; another requestable story plays.
+        [Fact]
+        public async Task StoryDetails()
+        {
+            using var app = await Playing();
+            app.Servers.State.C.Products[0].Files[1].Paid = true;
+            await Click(Play);
+            await Click(Story);
+            await RunningApp.Until(() => Top is BookInfoView v && v.ViewModel.NeedShowSuggest);
+            var texts = await Device.InvokeOnMainThreadAsync(() => Tree(Top).OfType<Label>().Select(l => l.Text).ToList());
+            Assert.Equal(1001, app.Fd.StoryPlayer.CurrentStoryInfo.MediaId);
+            Assert.Contains("童话出版社", texts);
+            Assert.Contains("兔妈妈出门前的叮嘱。", texts);
+            var lists = Lists(Top);
+            FormsPlatform.EnqueueAlertAnswer("迟点再说");
+            await TapItem<PlayQueueInfo>(lists[0], i => i.MediaId == 1002);
+            await RunningApp.Until(() => app.Shown.ToArray().Any(l => l.Contains("抱歉！此故事目前未完全开放收听权限！")));
+            await TapItem<PlayQueueInfo>(lists[1], i => i.MediaId == 1003);
+            await RunningApp.Until(() => Marked(app, "pq_mark_start", 1003));
+            Assert.False(Marked(app, "pq_mark_start", 1002));
             await app.Close();
         }
     }

@@ -278,6 +278,7 @@ namespace BraroNo.Views
 					Padding = new Thickness(0, 65 * scaleY, 0, 0),
 					Spacing = 60 * scaleY,
 					Children = {
+                        bookInfoBlocker,
                         stackAbstract,
                         stackSiblings,
                         siblingList,
