@@ -114,5 +114,52 @@ namespace BraroNo.Tests
             Assert.False(Marked(app, "pq_mark_start", 1002));
             await app.Close();
         }
+
+        // J4: "Speaker" shows the playing story's narrator and their stories, more at the end of the list; tapping one
+        // plays it; a narrator of the catalogue's grid with no stories shows "还没有故事哦~".
+        [Fact]
+        public async Task Narrator()
+        {
+            using var app = await Playing();
+            var s = app.Servers.State;
+            lock (s)
+            {
+                var fox = s.Insts[1004];
+                for (var id = 3000; id < 3008; id++)
+                    s.Insts[id] = new Backend.Inst { InstId = id, Narrator = 9001, Audio = fox.Audio, Ident = fox.Ident, File = fox.File, Product = fox.Product, TimeLen = fox.TimeLen };
+                s.C.Narrators.Add(new Backend.Narrator { UserId = 9004, DisplayName = "新来的" });
+            }
+            await Click(Speaker);
+            await RunningApp.Until(() => Top is NarratorInfoView v && !v.ViewModel.IsBusy && v.ViewModel.NarratorInfos.Count == 10);
+            var list = Lists(Top).Single();
+            var header = await Device.InvokeOnMainThreadAsync(() => Tree(((IListViewController)list).HeaderElement).OfType<Label>().Select(l => l.Text).ToList());
+            Assert.Contains("兔子姐姐", header);
+            await OnMain(() => list.SendCellAppearing(new ViewCell { BindingContext = Items(list).Last() }));
+            await RunningApp.Until(() => Items(list).Count() == 11);
+            await TapItem<PlayQueueInfo>(list, i => i.MediaId == 3007);
+            await RunningApp.Until(() => Marked(app, "pq_mark_start", 3007));
+
+            await OnMain(() => Top.Navigation.PopAsync());
+            await OnMain(() => Tree(Home.Children[0]).OfType<ImageButton>().ElementAt(2).SendClicked());
+            GridListView[] grids = null;
+            await RunningApp.Until(() => Home.CurrentPage is OptionalFmView v && (grids = Tree(v).OfType<GridListView>().ToArray()).All(g => g.Children.Count > 0));
+            await OnMain(() => TapView(grids.SelectMany(g => g.Children).Single(c => (c.BindingContext as UserWithTypeItem)?.UserId == 9004)));
+            await RunningApp.Until(() => Top is NarratorInfoView v && !v.ViewModel.IsBusy && v.ViewModel.CurrentNarratorInfo.NarratorName == "新来的");
+            Assert.True(Tree(Top).OfType<Label>().Single(l => l.Text == "还没有故事哦~").IsVisible);
+            await app.Close();
+        }
+
+        // J5: "Expend" shows the playing story's extra content (media_inst_details) grouped by kind, its book last.
+        [Fact]
+        public async Task ExtendedContent()
+        {
+            using var app = await Playing();
+            await Click(Expand);
+            await RunningApp.Until(() => Top is ExpandView v && Items(Lists(v).Single()).Any());
+            var groups = Items(Lists(Top).Single()).Cast<Grouping<MediaContentExtCore.ExtType, MediaContentExtCore>>().ToList();
+            Assert.Equal(new[] { MediaContentExtCore.ExtType.Question, MediaContentExtCore.ExtType.Book }, groups.Select(g => g.Key));
+            Assert.Equal("小兔子为什么不开门？", groups[0].Single().Content);
+            await app.Close();
+        }
     }
 }
