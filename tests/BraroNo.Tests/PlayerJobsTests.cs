@@ -161,5 +161,39 @@ namespace BraroNo.Tests
             Assert.Equal("小兔子为什么不开门？", groups[0].Single().Content);
             await app.Close();
         }
+
+        // J6: 10 minutes picked from Settings' "定时停止播放" starts the timer and the row shows the time left; "取消定时"
+        // clears it; when the time runs out (the timer's own ticks, its time left cut short) the player stops.
+        [Fact]
+        public async Task SleepTimer()
+        {
+            using var app = await Playing();
+            await OnMain(() => TapView(Tree(Home.Children[0]).OfType<RelativeLayoutButton>().First()));
+            await RunningApp.Until(() => Top is CenterView);
+            await TapItem<SettingItem>(Lists(Top).Single(), i => i.Title == "设置");
+            await RunningApp.Until(() => Top is SettingView);
+            var settings = Lists(Top).Single();
+            var row = Items(settings).Cast<SettingItem>().Single(i => i.Title == "定时停止播放");
+            async Task Pick(string choice)
+            {
+                await TapItem<SettingItem>(settings, i => i == row);
+                await RunningApp.Until(() => Top is TimerView);
+                await TapItem<TimerItem>(Lists(Top).Single(), t => t.Text == choice);
+                await RunningApp.Until(() => Top is SettingView);
+            }
+            await Pick("10分钟");
+            await RunningApp.Until(() => row.Text?.StartsWith("09:5") == true);
+            await Pick("取消定时");
+            Assert.Equal("", row.Text);
+            await Pick("10分钟");
+            var timer = app.Fd.PlayerTimer;
+            timer.Left = TimeSpan.FromSeconds(1);
+            await RunningApp.Until(() => app.Fd.PlayerTimer != timer);
+            Assert.Equal("", row.Text);
+            var heard = Pcm(app);
+            await Task.Delay(1000);
+            Assert.Equal(heard, Pcm(app));
+            await app.Close();
+        }
     }
 }

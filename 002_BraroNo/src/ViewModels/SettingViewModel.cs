@@ -136,7 +136,7 @@ namespace BraroNo.ViewModels
                 _fd.PlayerTimer.SecondChanged = SecondTimerCallBack;
             if (Items == null)
                 return;
-            if (_fd.PlayerTimer == null)
+            if (_fd.PlayerTimer == null || _fd.PlayerTimer.Left == TimeSpan.Zero)
                 _timerSetting.Text = "";
         }
 
