@@ -267,7 +267,7 @@ namespace StoryPlayer.Core
                         _audioTrack.Release();
                         tcs.TrySetCanceled();
                         OnPropertyChanged("PlayState");
-                        cancellationToken.ThrowIfCancellationRequested(); // throw TaskCanceledException
+                        cancellationToken.ThrowIfCancellationRequested(); // throw OperationCanceledException
                     }
 
                     var length = await inStream.ReadAsync(pcmData, 0, pcmData.Length, cancellationToken);
