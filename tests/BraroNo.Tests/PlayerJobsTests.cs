@@ -38,7 +38,8 @@ namespace BraroNo.Tests
         static async Task<RunningApp> Playing()
         {
             var app = await new RunningApp().Start();
-            await RunningApp.Until(() => app.Fd.StoryPlayer != null && State(app) == PlayState.Playing);
+            // Playing, and the loading overlay (努力连接中...) gone.
+            await RunningApp.Until(() => app.Fd.StoryPlayer != null && State(app) == PlayState.Playing && Application.Current.MainPage.Navigation.ModalStack.Count == 0);
             return app;
         }
 
@@ -87,6 +88,111 @@ namespace BraroNo.Tests
             {
                 CrossConnectivity.Current = machine;
             }
+            await app.Close();
+        }
+
+        // J3: "Story" shows the playing story's book info, abstract, related and suggested stories; a story the account
+        // may not play alerts and plays nothing; another requestable story plays.
+        [Fact]
+        public async Task StoryDetails()
+        {
+            using var app = await Playing();
+            app.Servers.State.C.Products[0].Files[1].Paid = true;
+            await Click(Play);
+            await Click(Story);
+            await RunningApp.Until(() => Top is BookInfoView v && v.ViewModel.NeedShowSuggest);
+            var texts = await Device.InvokeOnMainThreadAsync(() => Tree(Top).OfType<Label>().Select(l => l.Text).ToList());
+            Assert.Equal(1001, app.Fd.StoryPlayer.CurrentStoryInfo.MediaId);
+            Assert.Contains("童话出版社", texts);
+            Assert.Contains("兔妈妈出门前的叮嘱。", texts);
+            var lists = Lists(Top);
+            FormsPlatform.EnqueueAlertAnswer("迟点再说");
+            await TapItem<PlayQueueInfo>(lists[0], i => i.MediaId == 1002);
+            await RunningApp.Until(() => app.Shown.ToArray().Any(l => l.Contains("抱歉！此故事目前未完全开放收听权限！")));
+            await TapItem<PlayQueueInfo>(lists[1], i => i.MediaId == 1003);
+            await RunningApp.Until(() => Marked(app, "pq_mark_start", 1003));
+            Assert.False(Marked(app, "pq_mark_start", 1002));
+            await app.Close();
+        }
+
+        // J4: "Speaker" shows the playing story's narrator and their stories, more at the end of the list; tapping one
+        // plays it; a narrator of the catalogue's grid with no stories shows "还没有故事哦~".
+        [Fact]
+        public async Task Narrator()
+        {
+            using var app = await Playing();
+            var s = app.Servers.State;
+            lock (s)
+            {
+                var fox = s.Insts[1004];
+                for (var id = 3000; id < 3008; id++)
+                    s.Insts[id] = new Backend.Inst { InstId = id, Narrator = 9001, Audio = fox.Audio, Ident = fox.Ident, File = fox.File, Product = fox.Product, TimeLen = fox.TimeLen };
+                s.C.Narrators.Add(new Backend.Narrator { UserId = 9004, DisplayName = "新来的" });
+            }
+            await Click(Speaker);
+            await RunningApp.Until(() => Top is NarratorInfoView v && !v.ViewModel.IsBusy && v.ViewModel.NarratorInfos.Count == 10);
+            var list = Lists(Top).Single();
+            var header = await Device.InvokeOnMainThreadAsync(() => Tree(((IListViewController)list).HeaderElement).OfType<Label>().Select(l => l.Text).ToList());
+            Assert.Contains("兔子姐姐", header);
+            await OnMain(() => list.SendCellAppearing(new ViewCell { BindingContext = Items(list).Last() }));
+            await RunningApp.Until(() => Items(list).Count() == 11);
+            await TapItem<PlayQueueInfo>(list, i => i.MediaId == 3007);
+            await RunningApp.Until(() => Marked(app, "pq_mark_start", 3007));
+
+            await OnMain(() => Top.Navigation.PopAsync());
+            await OnMain(() => Tree(Home.Children[0]).OfType<ImageButton>().ElementAt(2).SendClicked());
+            GridListView[] grids = null;
+            await RunningApp.Until(() => Home.CurrentPage is OptionalFmView v && (grids = Tree(v).OfType<GridListView>().ToArray()).All(g => g.Children.Count > 0));
+            await OnMain(() => TapView(grids.SelectMany(g => g.Children).Single(c => (c.BindingContext as UserWithTypeItem)?.UserId == 9004)));
+            await RunningApp.Until(() => Top is NarratorInfoView v && !v.ViewModel.IsBusy && v.ViewModel.CurrentNarratorInfo.NarratorName == "新来的");
+            Assert.True(Tree(Top).OfType<Label>().Single(l => l.Text == "还没有故事哦~").IsVisible);
+            await app.Close();
+        }
+
+        // J5: "Expend" shows the playing story's extra content (media_inst_details) grouped by kind, its book last.
+        [Fact]
+        public async Task ExtendedContent()
+        {
+            using var app = await Playing();
+            await Click(Expand);
+            await RunningApp.Until(() => Top is ExpandView v && Items(Lists(v).Single()).Any());
+            var groups = Items(Lists(Top).Single()).Cast<Grouping<MediaContentExtCore.ExtType, MediaContentExtCore>>().ToList();
+            Assert.Equal(new[] { MediaContentExtCore.ExtType.Question, MediaContentExtCore.ExtType.Book }, groups.Select(g => g.Key));
+            Assert.Equal("小兔子为什么不开门？", groups[0].Single().Content);
+            await app.Close();
+        }
+
+        // J6: 10 minutes picked from Settings' "定时停止播放" starts the timer and the row shows the time left; "取消定时"
+        // clears it; when the time runs out (the timer's own ticks, its time left cut short) the player stops.
+        [Fact]
+        public async Task SleepTimer()
+        {
+            using var app = await Playing();
+            await OnMain(() => TapView(Tree(Home.Children[0]).OfType<RelativeLayoutButton>().First()));
+            await RunningApp.Until(() => Top is CenterView);
+            await TapItem<SettingItem>(Lists(Top).Single(), i => i.Title == "设置");
+            await RunningApp.Until(() => Top is SettingView);
+            var settings = Lists(Top).Single();
+            var row = Items(settings).Cast<SettingItem>().Single(i => i.Title == "定时停止播放");
+            async Task Pick(string choice)
+            {
+                await TapItem<SettingItem>(settings, i => i == row);
+                await RunningApp.Until(() => Top is TimerView);
+                await TapItem<TimerItem>(Lists(Top).Single(), t => t.Text == choice);
+                await RunningApp.Until(() => Top is SettingView);
+            }
+            await Pick("10分钟");
+            await RunningApp.Until(() => row.Text?.StartsWith("09:5") == true);
+            await Pick("取消定时");
+            Assert.Equal("", row.Text);
+            await Pick("10分钟");
+            var timer = app.Fd.PlayerTimer;
+            timer.Left = TimeSpan.FromSeconds(1);
+            await RunningApp.Until(() => app.Fd.PlayerTimer != timer);
+            Assert.Equal("", row.Text);
+            var heard = Pcm(app);
+            await Task.Delay(1000);
+            Assert.Equal(heard, Pcm(app));
             await app.Close();
         }
     }
