@@ -22,17 +22,22 @@ namespace Stubs.Forms
         /// <summary>Each line the platform shows (pages appearing and disappearing, alerts), also written to standard output.</summary>
         public static event Action<string> Shown;
 
-        /// <summary>As Forms.Init: the calling thread is the main thread until Run is called on another.</summary>
+        /// <summary>As Forms.Init: the calling thread is the main thread until Run is called on another. Again, it only
+        /// subscribes the alerts anew.</summary>
         public static void Init()
         {
             lock (Subscriber)
             {
-                if (_main != null) return;
-                _main = new MainThread { Thread = Thread.CurrentThread };
-                Device.PlatformServices = new PlatformServices(_main);
-                Device.Info = new PhoneInfo();
-                Device.SetIdiom(TargetIdiom.Phone);
-                DependencyService.Register<ISystemResourcesProvider, SystemResources>();
+                if (_main == null)
+                {
+                    _main = new MainThread { Thread = Thread.CurrentThread };
+                    Device.PlatformServices = new PlatformServices(_main);
+                    Device.Info = new PhoneInfo();
+                    Device.SetIdiom(TargetIdiom.Phone);
+                    DependencyService.Register<ISystemResourcesProvider, SystemResources>();
+                }
+                MessagingCenter.Unsubscribe<Page, AlertArguments>(Subscriber, Page.AlertSignalName);
+                MessagingCenter.Unsubscribe<Page, ActionSheetArguments>(Subscriber, Page.ActionSheetSignalName);
                 MessagingCenter.Subscribe<Page, AlertArguments>(Subscriber, Page.AlertSignalName, (page, a) =>
                     a.SetResult(Answer("alert", a.Title, a.Message, a.Cancel, a.Accept, a.Cancel) == a.Accept && a.Accept != null));
                 MessagingCenter.Subscribe<Page, ActionSheetArguments>(Subscriber, Page.ActionSheetSignalName, (page, a) =>

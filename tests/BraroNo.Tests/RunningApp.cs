@@ -1,3 +1,4 @@
+using System.Reflection;
 using Backend;
 using BraroNo.Host;
 using Stubs.Forms;
@@ -18,6 +19,7 @@ namespace BraroNo.Tests
         public readonly List<string> Shown = new();
         public Foundation Fd { get; private set; }
         CancellationTokenSource _cts;
+        Thread _main;
 
         public RunningApp(Servers servers = null, string dataDir = null)
         {
@@ -40,8 +42,13 @@ namespace BraroNo.Tests
             Android.App.Application.DataFolder = DataDir;
             Android.Media.AudioTrack.AudioOut = Path.Combine(DataDir, "out.pcm");
             FormsPlatform.Init();
+            // As a fresh process: an RPC client of its own, not the one an earlier start's handlers hold.
+            DependencyService.Register<StoryPlayer.Core.IMsgPackRpcClient, StoryPlayer.Core.TcpMsgPackRpcClient>();
+            // The host's notifications, also when an earlier test's DependencyService look-up ran before the host was loaded.
+            DependencyService.Register<DependencyServices.INotificationController, NotificationController>();
             _cts = new CancellationTokenSource();
-            new Thread(() => FormsPlatform.Run(_cts.Token)) { IsBackground = true }.Start();
+            _main = new Thread(() => FormsPlatform.Run(_cts.Token)) { IsBackground = true };
+            _main.Start();
             Fd = await Device.InvokeOnMainThreadAsync(() => Host.Program.Start());
             return this;
         }
@@ -62,7 +69,10 @@ namespace BraroNo.Tests
             try { await Fd.StoryPlayer.Stop(); } catch (OperationCanceledException) { }
             await Fd.RpcClient.Disconnect();
             _cts.Cancel();
+            _main.Join();
             SharedObjects.Foundation = null;
+            // The pages of this app hear no more messages (the next Start subscribes the platform's alerts again).
+            typeof(MessagingCenter).GetMethod("ClearSubscribers", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
         }
 
         public void Dispose()
