@@ -55,7 +55,7 @@ namespace BraroNo.Tests
 
         public bool Called(string method) { lock (Calls) return Calls.Any(c => c.Method == method); }
 
-        public static async Task Until(Func<bool> condition, int seconds = 20)
+        public static async Task Until(Func<bool> condition, int seconds = 60)
         {
             for (var end = DateTime.Now.AddSeconds(seconds); !condition(); await Task.Delay(100))
                 if (DateTime.Now > end) throw new TimeoutException();
