@@ -24,10 +24,11 @@ namespace BraroNo.Tests
         }
 
         // As a fresh process: an RPC client of its own (the global instance of an earlier start still carries that app's
-        // notification handlers).
+        // notification handlers) and the host's notifications (a test before may have put its own in their place).
         static Task<RunningApp> Start(RunningApp app)
         {
             DependencyService.Register<StoryPlayer.Core.IMsgPackRpcClient, StoryPlayer.Core.TcpMsgPackRpcClient>();
+            DependencyService.Register<DependencyServices.INotificationController, Host.NotificationController>();
             return app.Start();
         }
 
@@ -121,6 +122,35 @@ namespace BraroNo.Tests
             await RunningApp.Until(() => app.Calls.Count(c => c.Method == "pull_news") > pulls);
             await Task.Delay(500);
             Assert.Equal(1, output.Count("新频道上线"));
+            await app.Close();
+        }
+
+        // J21: the row shows used/total MB; a new total goes to the cache manager and the settings; clearing empties the
+        // cache folder but for the story that plays, and the row shows the new sizes.
+        [Fact]
+        public async Task J21_MediaCache()
+        {
+            using var app = await Start(new RunningApp());
+            await RunningApp.Until(() => app.Calls.Count(c => c.Method == "pq_mark_start") >= 2);
+            var settings = await OpenSettings(app);
+            var cached = Directory.GetFiles(app.Fd.CacheDir);
+            Assert.True(cached.Length >= 2);
+            Assert.Equal("1/300", Row(settings, "媒体文件缓存").Text);
+            await OnMain(() => Tap(settings, "媒体文件缓存"));
+            await RunningApp.Until(() => Top is DataCacheView);
+            var view = Top;
+            await OnMain(() =>
+            {
+                All(view).OfType<Entry>().Single().Text = "30";
+                All(view).OfType<Button>().Single(b => b.Text == "修改总缓存大小").SendClicked();
+            });
+            Assert.Equal((30L << 20, 30L << 20), (app.Fd.DataCacheManager.TotalCacheSize, app.Fd.Settings.CacheSize));
+            await OnMain(() => Tap(view, "清空缓存"));
+            await RunningApp.Until(() => app.Shown.Any(l => l.Contains("缓存已清空")));
+            Assert.Single(Directory.GetFiles(app.Fd.CacheDir).Intersect(cached));
+            await OnMain(() => All(view).OfType<Button>().Single(b => b.Text == "返回").SendClicked());
+            await RunningApp.Until(() => Top is SettingView);
+            Assert.Equal("1/30", Row(settings, "媒体文件缓存").Text);
             await app.Close();
         }
 

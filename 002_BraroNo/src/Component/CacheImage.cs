@@ -11,7 +11,7 @@ namespace BraroNo.Component
 	/// </summary>
 	public class CacheImage : Image
 	{
-		public static string CacheImagePath => Path.Combine(SharedObjects.Foundation.CacheDir, "images");
+		public static string CacheImagePath => Directory.CreateDirectory(Path.Combine(SharedObjects.Foundation.CacheDir, "images")).FullName;
 
 		public static readonly BindableProperty ImageInfoProperty =
 			BindableProperty.Create(nameof(ImageInfo), typeof(ImgInfo), typeof(CacheImage), null,

@@ -77,15 +77,16 @@ namespace BraroNo.Views
                 else
                 {
                     //移除AppLoading
-                    if (_loadingView != null && Navigation.ModalStack.Count > 0 && _loadingView == Navigation.ModalStack.Last())
+                    // Checked on the main thread, after the push that a disconnect queued there.
+                    Device.BeginInvokeOnMainThread(async () =>
                     {
-                        Device.BeginInvokeOnMainThread(async () =>
+                        if (_loadingView != null && Navigation.ModalStack.Count > 0 && _loadingView == Navigation.ModalStack.Last())
                         {
                             await Navigation.PopModalAsync(false);
                             // Cleared after the pop so the next disconnect builds a fresh overlay.
                             _loadingView = null;
-                        });
-                    }
+                        }
+                    });
                 }
             });
             MessagingCenter.Subscribe<object>(this, "AppVersionError", sender => {
