@@ -115,5 +115,67 @@ namespace BraroNo.Tests
             Assert.Null(ServerUser(app).Name);
             Assert.NotNull(Button(center, "注册"));
         }
+
+        // J16: babies are added (the first into the anonymous account's unnamed one; an empty name and a fourth baby are
+        // refused), edited, switched with the arrows (the queue follows) and deleted after the confirmation.
+        [Fact]
+        public async Task Babies()
+        {
+            using var app = await new RunningApp().Start();
+            var center = await Center(app);
+            var selector = Find<BabySelector>(center);
+            var arrows = selector.Children.OfType<StackLayoutButton>().ToArray();
+            BaseView page = null;
+            async Task Open(bool edit)
+            {
+                await RunningApp.Until(() => Icons(selector).Any(b => (bool)b.CommandParameter == edit));
+                await Ui(() => Icons(selector).First(b => (bool)b.CommandParameter == edit).SendClicked());
+                page = (BaseView)await Top(nameof(BabyInfoView));
+            }
+            async Task Submit(string name)
+            {
+                await Ui(() =>
+                {
+                    Find<Entry>(page).Text = name;
+                    Find<DatePicker>(page).Date = new DateTime(2020, 5, 17);
+                    Find<Picker>(page).SelectedIndex = 1;
+                    Button(page, "提交").SendClicked();
+                });
+            }
+            Backend.Baby[] Stored() { lock (app.Servers.State) return ServerUser(app).Babies.ToArray(); }
+
+            await Open(false);
+            await Submit("");
+            await RunningApp.Until(() => app.Shown.Any(s => s.Contains("没有填写宝宝名字")));
+            FormsPlatform.EnqueueAlertAnswer("是");
+            foreach (var name in new[] { "Anna", "Ben", "Cara" })
+            {
+                await Submit(name);
+                await Top(nameof(CenterView));
+                await Ui(() => arrows[1].SendClicked());
+                await Open(false);
+            }
+            await Submit("Dora");
+            await RunningApp.Until(() => app.Shown.Any(s => s.Contains("最多只能添加三个宝宝哦")));
+            Assert.Equal(new[] { "Anna", "Ben", "Cara" }, Stored().Select(b => b.Name));
+            Assert.Equal(("2020-05-17", "female"), (Stored()[0].Birthday, Stored()[0].Gender));
+            await Ui(() => Nav.PopAsync());
+            await Ui(() => arrows[0].SendClicked());
+            await Open(true);
+            await Submit("Carla");
+            await RunningApp.Until(() => Stored()[2].Name == "Carla");
+            await Top(nameof(CenterView));
+            lock (app.Servers.State) Stored()[1].Cursor.Clear();
+            await Ui(() => arrows[0].SendClicked());
+            await RunningApp.Until(() => ServerUser(app).Baby == Stored()[1].Id && Stored()[1].Cursor.Count > 0);
+
+            await Open(true);
+            FormsPlatform.EnqueueAlertAnswer("确定");
+            await Ui(() => Button(page, "删除宝宝").SendClicked());
+            await RunningApp.Until(() => Stored().Length == 2);
+            Assert.Equal(new[] { "Anna", "Carla" }, Stored().Select(b => b.Name));
+        }
+
+        static IEnumerable<Component.ImageButton> Icons(BabySelector selector) => All(selector).OfType<Component.ImageButton>().Where(b => b.IsVisible);
     }
 }

@@ -80,7 +80,7 @@ namespace BraroNo.Component
 
 		#endregion
 
-		protected override void OnPropertyChanged(string propertyName=null)
+		protected override void OnPropertyChanged([System.Runtime.CompilerServices.CallerMemberName] string propertyName=null)
 		{
 			if (propertyName == "CurrentBaby" || propertyName == "ShowAddBtn") {
 				// Snapshot taken before dispatch, so the UI shows the values from the time of the

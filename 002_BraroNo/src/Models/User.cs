@@ -295,6 +295,7 @@ namespace BraroNo.Models
         /// </summary>
         public async Task AddBabyAndSetCurrent(string name, DateTime birthday, GenderType gender, string[] languages)
         {
+            if (Babies.Count(b => b.Name != "") >= 3) throw new TooManyBabies();
             var baby = new BabyInfo { Name = name, Birthday = birthday, Gender = gender, Languages = RpcHelper.ConvertLanguagesArrayToStr(languages) };
             baby.BabyId = await _fd.RpcClient.CreateUserBaby(baby);
             CurrentBaby = baby;

@@ -50,12 +50,13 @@ namespace BraroNo.Views
         protected override void OnAppearing()
         {
             base.OnAppearing();
-            // Every handler subscribed here is removed in OnDisappearing; the four message keys
-            // must match on both sides.
+            // Every handler subscribed here is removed in OnDisappearing, except AppLoading: the page's
+            // own loading overlay hides it, and it must still hear the end of loading to remove it.
             MessagingCenter.Subscribe<BaseViewModel, string>(this, "RpcError", (sender, message) =>
             {
                 Device.BeginInvokeOnMainThread(async () => await DisplayAlert("发生错误", message, "确定"));
             });
+            MessagingCenter.Unsubscribe<object, bool>(this, "AppLoading");
             MessagingCenter.Subscribe<object, bool>(this, "AppLoading", (sender, isDisconnected) =>
             {
                 if (isDisconnected)
@@ -76,15 +77,15 @@ namespace BraroNo.Views
                 else
                 {
                     //移除AppLoading
-                    if (_loadingView != null && Navigation.ModalStack.Count > 0 && _loadingView == Navigation.ModalStack.Last())
+                    Device.BeginInvokeOnMainThread(async () =>
                     {
-                        Device.BeginInvokeOnMainThread(async () =>
+                        if (_loadingView != null && Navigation.ModalStack.Count > 0 && _loadingView == Navigation.ModalStack.Last())
                         {
                             await Navigation.PopModalAsync(false);
                             // Cleared after the pop so the next disconnect builds a fresh overlay.
                             _loadingView = null;
-                        });
-                    }
+                        }
+                    });
                 }
             });
             MessagingCenter.Subscribe<object>(this, "AppVersionError", sender => {
@@ -145,7 +146,6 @@ namespace BraroNo.Views
         {
             base.OnDisappearing();
             MessagingCenter.Unsubscribe<BaseViewModel, string>(this, "RpcError");
-            MessagingCenter.Unsubscribe<object, bool>(this, "AppLoading");
             MessagingCenter.Unsubscribe<object>(this, "AppVersionError");
             MessagingCenter.Unsubscribe<object, ToolBarPage>(this, "CurrentPageChange");
         }
