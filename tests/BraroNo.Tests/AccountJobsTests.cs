@@ -17,7 +17,7 @@ namespace BraroNo.Tests
             new[] { e }.Concat(((IElementController)e).LogicalChildren.SelectMany(All));
 
         static T Find<T>(Element root, Func<T, bool> match = null) where T : Element =>
-            All(root).OfType<T>().First(x => match == null || match(x));
+            All(root).OfType<T>().FirstOrDefault(x => match == null || match(x));
 
         static Button Button(Page page, string text) => Find<Button>(page, b => b.Text == text && b.IsVisible && ((Element)b.Parent as VisualElement)?.IsVisible != false);
 
@@ -52,7 +52,7 @@ namespace BraroNo.Tests
             lock (app.Servers.State) return app.Fd.Session.User.Account is { } a ? app.Servers.State.Sessions[Convert.ToHexString(a.Sid)] : null;
         }
 
-        static string ShownText(Page page) => string.Join("|", All(page).OfType<Label>().Where(l => l.IsVisible).Select(l => l.Text));
+        static string ShownText(Element page) => string.Join("|", All(page).OfType<Label>().Where(l => l.IsVisible).Select(l => l.Text));
 
         // J13: leaving the name field checks it; "注册" completes the anonymous account, which is no longer temporary.
         [Fact]
@@ -174,6 +174,82 @@ namespace BraroNo.Tests
             await Ui(() => Button(page, "删除宝宝").SendClicked());
             await RunningApp.Until(() => Stored().Length == 2);
             Assert.Equal(new[] { "Anna", "Carla" }, Stored().Select(b => b.Name));
+        }
+
+        // J17: "账号" shows the real name and birthday; "编辑" then "保存" sends them, and they show again after the next start.
+        [Fact]
+        public async Task AccountProfile()
+        {
+            using var app = await new RunningApp().Start();
+            lock (app.Servers.State) app.Servers.State.Users.Add(new Backend.User { Id = 98, Name = "grandpa", RealName = "Wang Li", Birthday = "1960-03-08" });
+            await app.Fd.Session.User.Login("grandpa", "any password");
+            var page = await Profile(app);
+            await Ui(() =>
+            {
+                Assert.Equal(("Wang Li", new DateTime(1960, 3, 8)), (Find<Entry>(page).Text, Find<DatePicker>(page).Date));
+                page.ToolBarList.ItemButton.SendClicked();
+                Find<Entry>(page).Text = "Wang Hua";
+                Find<DatePicker>(page).Date = new DateTime(1961, 4, 9);
+                page.ToolBarList.ItemButton.SendClicked();
+            });
+            await RunningApp.Until(() => ServerUser(app).RealName == "Wang Hua");
+            Assert.Equal("1961-04-09", ServerUser(app).Birthday);
+            await app.Close();
+
+            using var again = await new RunningApp(app.Servers, app.DataDir).Start();
+            page = await Profile(again);
+            await Ui(() => Assert.Equal(("Wang Hua", new DateTime(1961, 4, 9)), (Find<Entry>(page).Text, Find<DatePicker>(page).Date)));
+        }
+
+        static async Task<PersonalInfoView> Profile(RunningApp app)
+        {
+            var center = await Center(app);
+            await RunningApp.Until(() => Button(center, "账号") != null);
+            await Ui(() => Button(center, "账号").SendClicked());
+            return (PersonalInfoView)await Top(nameof(PersonalInfoView));
+        }
+
+        // J18: the membership level, its expiry and the bound story machines show; an empty, unknown or not added code or
+        // machine id is refused; the code and the machine a test adds to the stand-in are taken and then show.
+        [Fact]
+        public async Task MembershipAndStoryMachine()
+        {
+            using var app = await new RunningApp().Start();
+            lock (app.Servers.State) app.Servers.State.Users.Add(new Backend.User { Id = 98, Name = "grandpa" });
+            await app.Fd.Session.User.Login("grandpa", "any password");
+            var center = await Center(app);
+            await Ui(() => FormsPlatform.TapItem(Find<ListView>(center), ((ViewModels.CenterViewModel)center.BindingContext).OptionItems.First(o => o.Title == "升级权限")));
+            var mine = (BaseView)await Top(nameof(MyGartaBexView));
+            var list = Find<ListView>(mine);
+            await RunningApp.Until(() => ShownText((View)list.Header).Contains("普通用户") && list.ItemsSource.Cast<object>().SequenceEqual(new[] { "No machine" }));
+            async Task Submit(string code, params string[] answers)
+            {
+                await Ui(() => mine.ToolBarList.ItemButton.SendClicked());
+                var add = (BaseView)await Top(nameof(AddGartaBexView));
+                foreach (var answer in answers) FormsPlatform.EnqueueAlertAnswer(answer);
+                await Ui(() => { Find<Entry>(add).Text = code; add.ToolBarList.ItemButton.SendClicked(); });
+            }
+            bool Alert(string text) => app.Shown.Any(s => s.Contains(text));
+
+            await Submit("");
+            await RunningApp.Until(() => Alert("激活码无效 | 请输入激活码"));
+            await Ui(() => Find<Entry>(Nav.CurrentPage).Text = "GIFT-30");
+            await Ui(() => ((BaseView)Nav.CurrentPage).ToolBarList.ItemButton.SendClicked());
+            await RunningApp.Until(() => Alert("出错啦 | 激活码无效或已被使用"));
+            await Ui(() => Find<Entry>(Nav.CurrentPage).Text = "M2001");
+            await Ui(() => ((BaseView)Nav.CurrentPage).ToolBarList.ItemButton.SendClicked());
+            await RunningApp.Until(() => Alert("发生错误 | 不是有效序列号"));
+            await Ui(() => Nav.PopAsync());
+
+            app.Servers.AddActivationCode("GIFT-30", "junior", 30, "兑换30天高级会员", "已是高级会员");
+            await Submit("GIFT-30", "是");
+            await RunningApp.Until(() => Alert("使用激活码成功 | 已是高级会员"));
+            await RunningApp.Until(() => ShownText((View)list.Header).Contains("高级会员") && ShownText((View)list.Header).Contains("有效期至 " + DateTime.Now.AddDays(30).ToString("yyyy-MM-dd")));
+
+            app.Servers.AddStoryMachine("M2001", ("睡前", new[] { 1006 }));
+            await Submit("M2001");
+            await RunningApp.Until(() => list.ItemsSource.Cast<object>().OfType<Models.GartaBexInfo>().Any(g => g.Id == "M2001"));
+            Assert.Equal(new[] { "M2001" }, ServerUser(app).Kados);
         }
 
         static IEnumerable<Component.ImageButton> Icons(BabySelector selector) => All(selector).OfType<Component.ImageButton>().Where(b => b.IsVisible);

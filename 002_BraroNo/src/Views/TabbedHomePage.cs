@@ -50,8 +50,10 @@ namespace BraroNo.Views
         protected override void OnAppearing()
         {
             base.OnAppearing();
-            // Every handler subscribed here is removed in OnDisappearing, except AppLoading: the page's
-            // own loading overlay hides it, and it must still hear the end of loading to remove it.
+            // Every handler subscribed here is removed in OnDisappearing, except RpcError and AppLoading:
+            // the pages pushed over this one and its own loading overlay hide it, and their errors and
+            // the end of loading must still reach it.
+            MessagingCenter.Unsubscribe<BaseViewModel, string>(this, "RpcError");
             MessagingCenter.Subscribe<BaseViewModel, string>(this, "RpcError", (sender, message) =>
             {
                 Device.BeginInvokeOnMainThread(async () => await DisplayAlert("发生错误", message, "确定"));
@@ -145,7 +147,6 @@ namespace BraroNo.Views
         protected override void OnDisappearing()
         {
             base.OnDisappearing();
-            MessagingCenter.Unsubscribe<BaseViewModel, string>(this, "RpcError");
             MessagingCenter.Unsubscribe<object>(this, "AppVersionError");
             MessagingCenter.Unsubscribe<object, ToolBarPage>(this, "CurrentPageChange");
         }
