@@ -52,6 +52,8 @@ namespace BraroNo.Tests
             lock (app.Servers.State) return app.Fd.Session.User.Account is { } a ? app.Servers.State.Sessions[Convert.ToHexString(a.Sid)] : null;
         }
 
+        static IEnumerable<Component.ImageButton> Icons(BabySelector selector) => All(selector).OfType<Component.ImageButton>().Where(b => b.IsVisible);
+
         static string ShownText(Element page) => string.Join("|", All(page).OfType<Label>().Where(l => l.IsVisible).Select(l => l.Text));
 
         // J13: leaving the name field checks it; "注册" completes the anonymous account, which is no longer temporary.
@@ -222,36 +224,35 @@ namespace BraroNo.Tests
             var mine = (BaseView)await Top(nameof(MyGartaBexView));
             var list = Find<ListView>(mine);
             await RunningApp.Until(() => ShownText((View)list.Header).Contains("普通用户") && list.ItemsSource.Cast<object>().SequenceEqual(new[] { "No machine" }));
-            async Task Submit(string code, params string[] answers)
+            async Task Enter(string code, params string[] answers)
             {
-                await Ui(() => mine.ToolBarList.ItemButton.SendClicked());
                 var add = (BaseView)await Top(nameof(AddGartaBexView));
                 foreach (var answer in answers) FormsPlatform.EnqueueAlertAnswer(answer);
                 await Ui(() => { Find<Entry>(add).Text = code; add.ToolBarList.ItemButton.SendClicked(); });
             }
+            Task Add() => Ui(() => mine.ToolBarList.ItemButton.SendClicked());
             bool Alert(string text) => app.Shown.Any(s => s.Contains(text));
 
-            await Submit("");
+            await Add();
+            await Enter("");
             await RunningApp.Until(() => Alert("激活码无效 | 请输入激活码"));
-            await Ui(() => Find<Entry>(Nav.CurrentPage).Text = "GIFT-30");
-            await Ui(() => ((BaseView)Nav.CurrentPage).ToolBarList.ItemButton.SendClicked());
+            await Enter("GIFT-30");
             await RunningApp.Until(() => Alert("出错啦 | 激活码无效或已被使用"));
-            await Ui(() => Find<Entry>(Nav.CurrentPage).Text = "M2001");
-            await Ui(() => ((BaseView)Nav.CurrentPage).ToolBarList.ItemButton.SendClicked());
+            await Enter("M2001");
             await RunningApp.Until(() => Alert("发生错误 | 不是有效序列号"));
             await Ui(() => Nav.PopAsync());
 
             app.Servers.AddActivationCode("GIFT-30", "junior", 30, "兑换30天高级会员", "已是高级会员");
-            await Submit("GIFT-30", "是");
+            await Add();
+            await Enter("GIFT-30", "是");
             await RunningApp.Until(() => Alert("使用激活码成功 | 已是高级会员"));
             await RunningApp.Until(() => ShownText((View)list.Header).Contains("高级会员") && ShownText((View)list.Header).Contains("有效期至 " + DateTime.Now.AddDays(30).ToString("yyyy-MM-dd")));
 
             app.Servers.AddStoryMachine("M2001", ("睡前", new[] { 1006 }));
-            await Submit("M2001");
+            await Add();
+            await Enter("M2001");
             await RunningApp.Until(() => list.ItemsSource.Cast<object>().OfType<Models.GartaBexInfo>().Any(g => g.Id == "M2001"));
             Assert.Equal(new[] { "M2001" }, ServerUser(app).Kados);
         }
-
-        static IEnumerable<Component.ImageButton> Icons(BabySelector selector) => All(selector).OfType<Component.ImageButton>().Where(b => b.IsVisible);
     }
 }
