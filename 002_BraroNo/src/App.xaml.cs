@@ -145,7 +145,7 @@ namespace BraroNo
 				{
 					Device.BeginInvokeOnMainThread(() => MessagingCenter.Send<object, bool>(this, "AppLoading", true));
 				}
-				else
+				else if (!(page.Navigation.ModalStack.LastOrDefault() is AppLoadingView))
 				{
 					await page.Navigation.PushModalAsync(loadingView, false);
 				} 

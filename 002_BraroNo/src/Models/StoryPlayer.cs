@@ -598,7 +598,7 @@ namespace BraroNo.Models
                         task = App.RpcClient.PqMarkEnd( srcType, currentChannelId, currentInfo.MediaId, initiative );
                         markSkipNoHistory = false;
                     }
-                    catch ( TaskCanceledException )
+                    catch ( OperationCanceledException )
                     {
                         // Reports the unplayed fraction; 30 s into a 120 s track gives 1.0 - 0.25
                         // = 0.75.

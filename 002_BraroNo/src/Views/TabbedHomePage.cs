@@ -31,11 +31,11 @@ namespace BraroNo.Views
         {
             Fd = fd;
             Children.Add(new PlayerView(fd));
-            // The two channel tabs are added from a background task, so only the player tab is
-            // certain to exist when the constructor returns.
+            // The two channel tabs are built on a background task and added on the main thread, so
+            // only the player tab is certain to exist when the constructor returns.
             var task = Task.Run(() => {
-                Children.Add(new StoryFmView(fd));
-                Children.Add(new OptionalFmView(fd));
+                Page[] tabs = { new StoryFmView(fd), new OptionalFmView(fd) };
+                Device.BeginInvokeOnMainThread(() => { foreach (var tab in tabs) Children.Add(tab); });
             });
         }
 
@@ -50,12 +50,13 @@ namespace BraroNo.Views
         protected override void OnAppearing()
         {
             base.OnAppearing();
-            // Every handler subscribed here is removed in OnDisappearing; the four message keys
-            // must match on both sides.
+            // Every handler subscribed here is removed in OnDisappearing (AppLoading only once this
+            // page's overlay is gone); the four message keys must match on both sides.
             MessagingCenter.Subscribe<BaseViewModel, string>(this, "RpcError", (sender, message) =>
             {
                 Device.BeginInvokeOnMainThread(async () => await DisplayAlert("发生错误", message, "确定"));
             });
+            MessagingCenter.Unsubscribe<object, bool>(this, "AppLoading");
             MessagingCenter.Subscribe<object, bool>(this, "AppLoading", (sender, isDisconnected) =>
             {
                 if (isDisconnected)
@@ -66,8 +67,8 @@ namespace BraroNo.Views
                     Device.BeginInvokeOnMainThread(async () =>
                     {
 						// Checked again on the main thread because another push may have run
-						// between queueing and running.
-						if (!Navigation.ModalStack.Contains(_loadingView))
+						// between queueing and running; no overlay goes over another one (App's at start).
+						if (!Navigation.ModalStack.Contains(_loadingView) && !(Navigation.ModalStack.LastOrDefault() is AppLoadingView))
 						{
 							await Navigation.PushModalAsync(_loadingView, false);
 						}
@@ -76,15 +77,16 @@ namespace BraroNo.Views
                 else
                 {
                     //移除AppLoading
-                    if (_loadingView != null && Navigation.ModalStack.Count > 0 && _loadingView == Navigation.ModalStack.Last())
+                    // Checked on the main thread, after a push queued there before it.
+                    Device.BeginInvokeOnMainThread(async () =>
                     {
-                        Device.BeginInvokeOnMainThread(async () =>
+                        if (_loadingView != null && Navigation.ModalStack.Count > 0 && _loadingView == Navigation.ModalStack.Last())
                         {
                             await Navigation.PopModalAsync(false);
                             // Cleared after the pop so the next disconnect builds a fresh overlay.
                             _loadingView = null;
-                        });
-                    }
+                        }
+                    });
                 }
             });
             MessagingCenter.Subscribe<object>(this, "AppVersionError", sender => {
@@ -145,7 +147,9 @@ namespace BraroNo.Views
         {
             base.OnDisappearing();
             MessagingCenter.Unsubscribe<BaseViewModel, string>(this, "RpcError");
-            MessagingCenter.Unsubscribe<object, bool>(this, "AppLoading");
+            // The overlay hides this page, and the message that removes it must still arrive.
+            if (_loadingView == null)
+                MessagingCenter.Unsubscribe<object, bool>(this, "AppLoading");
             MessagingCenter.Unsubscribe<object>(this, "AppVersionError");
             MessagingCenter.Unsubscribe<object, ToolBarPage>(this, "CurrentPageChange");
         }
