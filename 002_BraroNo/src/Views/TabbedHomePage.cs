@@ -69,8 +69,8 @@ namespace BraroNo.Views
                     Device.BeginInvokeOnMainThread(async () =>
                     {
 						// Checked again on the main thread because another push may have run
-						// between queueing and running.
-						if (!Navigation.ModalStack.Contains(_loadingView))
+						// between queueing and running; no overlay goes over another one (App's at start).
+						if (!Navigation.ModalStack.Contains(_loadingView) && !(Navigation.ModalStack.LastOrDefault() is AppLoadingView))
 						{
 							await Navigation.PushModalAsync(_loadingView, false);
 						}
