@@ -60,7 +60,8 @@ namespace BraroNo.Tests
             await RunningApp.Until(() => State(app) == PlayState.Paused);
             var liked = app.Fd.StoryPlayer.CurrentStoryInfo.MediaId;
             await Click(Like);
-            await RunningApp.Until(() => baby.Bookmarks.Contains(liked));
+            // The app takes a second tap once its first request has come back (Bookmarked is null while one is out).
+            await RunningApp.Until(() => baby.Bookmarks.Contains(liked) && app.Fd.StoryPlayer.CurrentStoryInfo.Bookmarked == true);
             await Click(Like);
             await RunningApp.Until(() => !baby.Bookmarks.Contains(liked));
             await Click(Play);
