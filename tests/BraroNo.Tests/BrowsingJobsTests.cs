@@ -2,6 +2,7 @@ using BraroNo.Component;
 using BraroNo.Models;
 using BraroNo.ViewModels;
 using BraroNo.Views;
+using StoryPlayer.Core;
 using Stubs.Forms;
 using Xamarin.Forms;
 using Xunit;
@@ -40,6 +41,16 @@ namespace BraroNo.Tests
             await RunningApp.Until(() => Read(() => Nav.CurrentPage is T));
             return (T)Read(() => Nav.CurrentPage);
         }
+
+        // The row's cell as the list builds it for the item.
+        static T Cell<T>(ListView list, object item) where T : Cell
+        {
+            var cell = (T)((DataTemplateSelector)list.ItemTemplate).SelectTemplate(item, list).CreateContent();
+            cell.BindingContext = item;
+            return cell;
+        }
+
+        static Task Tap(View view) => OnMain(() => { ((TapGestureRecognizer)view.GestureRecognizers[0]).SendTapped(view); return 0; });
 
         static List<string> Titles(ListView list) => Rows(list).Cast<PlayQueueInfo>().Select(p => p.ShowTitle).ToList();
 
@@ -84,23 +95,63 @@ namespace BraroNo.Tests
 
             await OnMain(() => { Walk(fm).OfType<CustomButton>().First().SendClicked(); return 0; });
             var more = Find<ListView>(await Pushed<OptionalFmMoreView>());
-            Assert.Equal(new[] { "童话", "睡前", "英语" }, Read(() => Rows(more).Select(item =>
-            {
-                var cell = (TextCell)((DataTemplateSelector)more.ItemTemplate).SelectTemplate(item, more).CreateContent();
-                cell.BindingContext = item;
-                return cell.Text;
-            })));
+            Assert.Equal(new[] { "童话", "睡前", "英语" }, Read(() => Rows(more).Select(item => Cell<TextCell>(more, item).Text)));
             await OnMain(() => { FormsPlatform.TapItem(more, Rows(more)[0]); return 0; });
             var stories = Find<ExtendedListView>(await Pushed<MediaInstResultsView>());
             await RunningApp.Until(() => Rows(stories).Count == 4);
             Assert.Equal(new[] { "小兔子乖乖（上）", "小兔子乖乖（下）", "小兔子（粤语）", "小狐狸（粤语会员）" }, Titles(stories));
 
             await OnMain(() => Nav.PopToRootAsync());
-            var cantonese = Read(() => grids[2].Children[1]);
-            await OnMain(() => { ((TapGestureRecognizer)cantonese.GestureRecognizers[0]).SendTapped(cantonese); return 0; });
+            await Tap(Read(() => grids[2].Children[1]));
             stories = Find<ExtendedListView>(await Pushed<MediaInstResultsView>());
             await RunningApp.Until(() => Rows(stories).Count == 2);
             Assert.Equal(new[] { "小兔子（粤语）", "小狐狸（粤语会员）" }, Titles(stories));
+        }
+    
+        // J9: a story list shows title, narrator, length and the VIP mark; the play button plays the row's story and a
+        // second tap pauses it; the last row appearing loads the next page; a row tap opens the slide with the product info.
+        [Fact]
+        public async Task J9_StoryListPlaysAndPausesLoadsTheNextPageAndOpensTheSlide()
+        {
+            using var app = new RunningApp();
+            AddPaidStories(app.Servers.State, "睡前", 11);
+            await app.Start();
+            var fm = await ShowTab<OptionalFmView>(app);
+            var themes = Read(() => Walk(fm).OfType<GridListView>().First());
+            await RunningApp.Until(() => Read(() => themes.Children.Count == 3));
+            await Tap(Read(() => themes.Children[1]));
+            var list = Find<ExtendedListView>(await Pushed<MediaInstResultsView>());
+            await RunningApp.Until(() => Rows(list).Count == 10);
+            var (free, paid) = Read(() => (Cell<InstItemCell>(list, Rows(list)[0]), Cell<InstItemCell>(list, Rows(list)[1])));
+            Assert.Equal(("月亮船", "讲读者: 月亮叔叔", " 时长: 0:04", false, true),
+                Read(() => (free.TitleLabel.Text, free.NarratorLabel.Text, free.PlayTimeLabel.Text, free.VipImg.IsVisible, paid.VipImg.IsVisible)));
+
+            var sp = app.Fd.StoryPlayer;
+            await OnMain(() => { free.PlayButton.SendClicked(); return 0; });
+            await RunningApp.Until(() => sp.CurrentStoryInfo?.MediaId == 1003 && sp.CurrentStoryItem?.PlayState == PlayState.Playing);
+            await OnMain(() => { free.PlayButton.SendClicked(); return 0; });
+            await RunningApp.Until(() => sp.CurrentStoryItem?.PlayState == PlayState.Paused);
+
+            await OnMain(() => { list.SendCellAppearing(Cell<InstItemCell>(list, Rows(list)[9])); return 0; });
+            await RunningApp.Until(() => Rows(list).Count == 12);
+
+            await OnMain(() => { FormsPlatform.TapItem(list, Rows(list)[0]); return 0; });
+            await RunningApp.Until(() => Read(() => Nav.Navigation.ModalStack.LastOrDefault() is MediaInstSlideView slide
+                && Walk(slide).OfType<Label>().Any(l => l.Text == "        月亮船摇啊摇。")));
+        }
+
+        // Paid stories in the folder, as the stand-in's catalogue would hold them: one paid file recorded many times.
+        static void AddPaidStories(Backend.State s, string dir, int count)
+        {
+            var file = new Backend.MediaFile { FileId = 99, Title = "会员故事", Paid = true };
+            var product = new Backend.Product { ProductId = 99, Title = "会员故事", Dirs = { new() { dir } }, Files = { file } };
+            s.C.Products.Add(product);
+            for (var k = 0; k < count; k++)
+            {
+                var inst = s.Insts[1003];
+                file.Insts.Add(s.Insts[2000 + k] = new Backend.Inst { InstId = 2000 + k, Audio = inst.Audio, Dialect = inst.Dialect,
+                    Narrator = inst.Narrator, TimeLen = inst.TimeLen, ByteLen = inst.ByteLen, Ident = new byte[] { 99, (byte)k }, File = file, Product = product });
+            }
         }
     }
 }

@@ -91,6 +91,9 @@ namespace BraroNo.Models
 		{
 			if (tuple.Item1 > TimeSpan.Zero)
 				await Task.Delay(tuple.Item1);
+			// A pass that was waiting when the gatekeeper stopped ends here.
+			if (_gatekeeper == null)
+				return;
 
 			var rpcTask = tuple.Item2;
 			var rpcConnected = tuple.Item3;
@@ -118,7 +121,8 @@ namespace BraroNo.Models
 				}
 			}
 
-			if (rpcTask == null || rpcTask.IsFaulted || !IsconnectIng)
+			// A connection still being made (its task not yet ended) is not dropped and made again.
+			if (rpcTask == null || rpcTask.IsFaulted || !IsconnectIng && rpcTask.IsCompleted)
 			{
 				var exp = rpcTask?.Exception;
 				if (exp != null)

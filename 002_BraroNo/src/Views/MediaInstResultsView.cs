@@ -375,14 +375,18 @@ namespace BraroNo.Views
                                           stringFormat: "讲读者: {0}");
             cell.PlayTimeLabel.SetBinding(Label.TextProperty, nameof(PlayQueueInfo.ShowTimeLen),
                                           stringFormat: " 时长: {0}");
-             
-            cell.PlayTimeLabel.SetBinding(Label.TextProperty, nameof(PlayHistoryRecord.Time),
-                                          stringFormat: "播放时间: {0:yyyy-MM-dd HH:mm}");
 
-            // The time line is hidden when the bound time is not set, so rows without a play time
-            // show no date.
-            cell.PlayTimeLabel.SetBinding(IsVisibleProperty, nameof(PlayHistoryRecord.Time),
-                                          converter: new IsDateTimeInitedConverter());
+            // History rows (record cells) show the play time in place of the length.
+            if (!(cell is InstItemCell))
+            {
+                cell.PlayTimeLabel.SetBinding(Label.TextProperty, nameof(PlayHistoryRecord.Time),
+                                              stringFormat: "播放时间: {0:yyyy-MM-dd HH:mm}");
+
+                // The time line is hidden when the bound time is not set, so rows without a play time
+                // show no date.
+                cell.PlayTimeLabel.SetBinding(IsVisibleProperty, nameof(PlayHistoryRecord.Time),
+                                              converter: new IsDateTimeInitedConverter());
+            }
 
             // Command and visibility bind against the page's context, not the cell's item, because
             // PlayCommand and IsShowPlayButton live on the view model; the context is captured
