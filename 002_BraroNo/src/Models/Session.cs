@@ -121,7 +121,8 @@ namespace BraroNo.Models
 				}
 			}
 
-			if (rpcTask == null || rpcTask.IsFaulted || !IsconnectIng)
+			// A connection still being made (its task not yet ended) is not dropped and made again.
+			if (rpcTask == null || rpcTask.IsFaulted || !IsconnectIng && rpcTask.IsCompleted)
 			{
 				var exp = rpcTask?.Exception;
 				if (exp != null)
