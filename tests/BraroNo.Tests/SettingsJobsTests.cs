@@ -32,6 +32,8 @@ namespace BraroNo.Tests
             return app.Start();
         }
 
+        static int Shown(RunningApp app, string start) { lock (app.Shown) return app.Shown.Count(l => l.StartsWith(start)); }
+
         static Task OnMain(Action action) => Device.InvokeOnMainThreadAsync(action);
 
         static Page Top => Application.Current.MainPage.Navigation.ModalStack.LastOrDefault()
@@ -146,11 +148,50 @@ namespace BraroNo.Tests
             });
             Assert.Equal((30L << 20, 30L << 20), (app.Fd.DataCacheManager.TotalCacheSize, app.Fd.Settings.CacheSize));
             await OnMain(() => Tap(view, "清空缓存"));
-            await RunningApp.Until(() => app.Shown.Any(l => l.Contains("缓存已清空")));
+            await RunningApp.Until(() => Shown(app, "alert: 清空缓存 | 缓存已清空") > 0);
             Assert.Single(Directory.GetFiles(app.Fd.CacheDir).Intersect(cached));
             await OnMain(() => All(view).OfType<Button>().Single(b => b.Text == "返回").SendClicked());
             await RunningApp.Until(() => Top is SettingView);
             Assert.Equal("1/30", Row(settings, "媒体文件缓存").Text);
+            await app.Close();
+        }
+
+        // J22: a versionupdate push or the row "软件更新" checks; a newer version shows with its changes and "下载" downloads
+        // the update file into the files folder with progress, a failed download shows "下载新版本出错"; with none the
+        // checking view just closes.
+        [Fact]
+        public async Task J22_AppUpdate()
+        {
+            using var output = new Output();
+            using var app = await Start(new RunningApp());
+            var newest = app.Servers.State.C.Versions.Single(v => v.Version == "1.2.0");
+            async Task Download()
+            {
+                await RunningApp.Until(() => Top is NewVersionInfoView);
+                var texts = All(Top).OfType<Label>().Select(l => l.Text).ToList();
+                Assert.Contains("新版本 1.2.0-develop 已发布！", texts);
+                Assert.Contains("\n1.2.0\n1、睡前定时更准确\n2、频道列表加载更快\n", texts);
+                await OnMain(() => Tap(All(Top).OfType<LabelButton>().Single(b => b.Text == "下载")));
+            }
+
+            await RunningApp.Until(() => app.Called("pq_mark_start"));
+            (newest.Url, var url) = ("missing.apk", newest.Url);
+            app.Servers.Push("pushaction", "versionupdate", "{}");
+            await Download();
+            await RunningApp.Until(() => Shown(app, "alert: 发生错误 | 下载新版本出错") > 0);
+
+            newest.Url = url;
+            var settings = await OpenSettings(app);
+            await OnMain(() => Tap(settings, "软件更新"));
+            await Download();
+            var update = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "data", "update.apk"));
+            await RunningApp.Until(() => output.Count($"[notification] 正在下载 | {update.Length}/{update.Length}") == 1);
+            Assert.Equal(update, File.ReadAllBytes(Path.Combine(app.DataDir, "files", "newVersion.apk")));
+
+            lock (app.Servers.State) app.Servers.State.C.Versions.Remove(newest);
+            await OnMain(() => Tap(settings, "软件更新"));
+            await RunningApp.Until(() => Shown(app, "page disappeared: AppUpdateView") == 3 && Top is SettingView);
+            Assert.Equal(2, Shown(app, "page appeared: NewVersionInfoView"));
             await app.Close();
         }
 

@@ -30,6 +30,13 @@ namespace BraroNo.Views
         public TabbedHomePage(Foundation fd)
         {
             Fd = fd;
+            // Added once for the page (not on each appearance, which would check and offer the
+            // update once per appearance so far).
+            Fd.NotifyActonManager.VersionUpdateHandler += async (s, e) =>
+            {
+                var updateViewModel = new AppUpdateViewModel(Fd) { Navigation = this.Navigation };
+                await updateViewModel.GetNewVersion();
+            };
             Children.Add(new PlayerView(fd));
             // The two channel tabs are added later on the main thread (not beside the page's own
             // set-up there), so only the player tab is certain to exist when the constructor returns.
@@ -50,8 +57,8 @@ namespace BraroNo.Views
         protected override void OnAppearing()
         {
             base.OnAppearing();
-            // Every handler subscribed here is removed in OnDisappearing, except "AppLoading": the
-            // overlay it pushes hides this page, and its end must still pop the overlay.
+            // Every handler subscribed here is removed in OnDisappearing, except "AppLoading" while
+            // its own overlay hides this page: the overlay's end must still pop it.
             MessagingCenter.Subscribe<BaseViewModel, string>(this, "RpcError", (sender, message) =>
             {
                 Device.BeginInvokeOnMainThread(async () => await DisplayAlert("发生错误", message, "确定"));
@@ -123,13 +130,6 @@ namespace BraroNo.Views
                 // the range of Children.
                 SetCurrentPage((int)page);
             });
-            // Added on each appearance and never removed, so repeated appearances add more
-            // handlers.
-            Fd.NotifyActonManager.VersionUpdateHandler += async (s, e) =>
-            {
-                var updateViewModel = new AppUpdateViewModel(Fd) { Navigation = this.Navigation };
-                await updateViewModel.GetNewVersion();
-            };
 
             if (_firstTime)
             {
@@ -147,6 +147,8 @@ namespace BraroNo.Views
         {
             base.OnDisappearing();
             MessagingCenter.Unsubscribe<BaseViewModel, string>(this, "RpcError");
+            if (_loadingView == null)
+                MessagingCenter.Unsubscribe<object, bool>(this, "AppLoading");
             MessagingCenter.Unsubscribe<object>(this, "AppVersionError");
             MessagingCenter.Unsubscribe<object, ToolBarPage>(this, "CurrentPageChange");
         }
