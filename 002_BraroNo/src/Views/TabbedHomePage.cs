@@ -30,6 +30,13 @@ namespace BraroNo.Views
         public TabbedHomePage(Foundation fd)
         {
             Fd = fd;
+            // Added once for the page (not on each appearance, which would check and offer the
+            // update once per appearance so far).
+            Fd.NotifyActonManager.VersionUpdateHandler += async (s, e) =>
+            {
+                var updateViewModel = new AppUpdateViewModel(Fd) { Navigation = this.Navigation };
+                await updateViewModel.GetNewVersion();
+            };
             Children.Add(new PlayerView(fd));
             // The two channel tabs are added later on the main thread (not beside the page's own
             // set-up there), so only the player tab is certain to exist when the constructor returns.
@@ -125,13 +132,6 @@ namespace BraroNo.Views
                 // the range of Children.
                 SetCurrentPage((int)page);
             });
-            // Added on each appearance and never removed, so repeated appearances add more
-            // handlers.
-            Fd.NotifyActonManager.VersionUpdateHandler += async (s, e) =>
-            {
-                var updateViewModel = new AppUpdateViewModel(Fd) { Navigation = this.Navigation };
-                await updateViewModel.GetNewVersion();
-            };
 
             if (_firstTime)
             {
