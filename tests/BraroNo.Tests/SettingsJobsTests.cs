@@ -1,7 +1,11 @@
+using System.Reflection;
 using System.Text;
+using System.Text.Json.Nodes;
 using BraroNo.Component;
 using BraroNo.ViewModels;
 using BraroNo.Views;
+using LeanCloudFeedBack;
+using Refractored.Xam.Settings;
 using Stubs.Forms;
 using Xamarin.Forms;
 using Xunit;
@@ -207,6 +211,48 @@ namespace BraroNo.Tests
             Assert.Contains("哄睡伴读，启智神器", texts);
             Assert.Contains("当前版本号：" + typeof(Host.Program).Assembly.GetName().Version.ToString(3), texts);
             await app.Close();
+        }
+
+        // J25: the feedback page (no screen of the app opens it; the test shows it as one would): a message creates the
+        // thread on the stand-in and stores its id, the next adds a reply to it, an empty one is not sent; the next start
+        // fetches the thread by the stored id and replies to it.
+        [Fact]
+        public async Task J25_Feedback()
+        {
+            using var app = await Start(new RunningApp());
+            var http = new HttpClient { BaseAddress = LeanCloudHttpClient.BaseUrl = new Uri(app.Servers.State.BaseUrl + "1.1/") };
+            async Task<string[]> Contents(string path) =>
+                JsonNode.Parse(await http.GetStringAsync(path))["results"].AsArray().Select(r => (string)r["content"]).ToArray();
+            async Task Send(RunningApp on, string text, string answer)
+            {
+                var page = (Page)Activator.CreateInstance(typeof(App).Assembly.GetType("BraroNo.Views.UserFeedbackPage"));
+                await OnMain(() => Application.Current.MainPage.Navigation.PushModalAsync(page));
+                await RunningApp.Until(() => ((UserFeedbackViewModel)page.BindingContext).IsFree);
+                var answers = Shown(on, answer);
+                await OnMain(() =>
+                {
+                    All(page).OfType<Editor>().Single(e => e.Placeholder.StartsWith("亲")).Text = text;
+                    All(page).OfType<Button>().Single(b => b.Text == "提交").SendClicked();
+                });
+                await RunningApp.Until(() => Shown(on, answer) > answers);
+            }
+
+            await Send(app, "故事很好听", "alert: 反馈结果 | 反馈成功");
+            var id = CrossSettings.Current.GetValueOrDefault<string>(UserFeedbackViewModel.FeedbackObjectIdKey, null);
+            Assert.Equal(new[] { "故事很好听" }, await Contents($"feedback?where={{\"objectId\":\"{id}\"}}"));
+            await Send(app, "希望多些粤语故事", "alert: 反馈结果 | 反馈成功");
+            await Send(app, "", "alert: 温馨提醒 | 亲，反馈内容不能为空喔~");
+            Assert.Equal(new[] { "故事很好听", "希望多些粤语故事" }, await Contents($"feedback/{id}/threads"));
+            await app.Close();
+
+            // As the process ends, the agent's thread goes with it.
+            typeof(UserFeedbackAgent).GetField("_userFeedbackThread", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(UserFeedbackAgent.ShareInstance.Value, null);
+            var again = await Start(new RunningApp(app.Servers, app.DataDir));
+            LeanCloudHttpClient.BaseUrl = http.BaseAddress;
+            await Send(again, "谢谢", "alert: 反馈结果 | 反馈成功");
+            Assert.Equal(new[] { "故事很好听", "希望多些粤语故事", "谢谢" }, await Contents($"feedback/{id}/threads"));
+            Assert.Single(await Contents("feedback"));
+            await again.Close();
         }
     }
 }

@@ -74,8 +74,9 @@ namespace BraroNo.Views
                     Device.BeginInvokeOnMainThread(async () =>
                     {
 						// Checked again on the main thread because another push may have run
-						// between queueing and running.
-						if (!Navigation.ModalStack.Contains(_loadingView))
+						// between queueing and running (also App's start-up overlay, which
+						// must stay on top to be popped).
+						if (!(Navigation.ModalStack.LastOrDefault() is AppLoadingView))
 						{
 							await Navigation.PushModalAsync(_loadingView, false);
 						}
