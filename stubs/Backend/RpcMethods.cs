@@ -195,7 +195,9 @@ namespace Backend
                 case "search_media_simple":
                     U();
                     var hits = s.C.Products.Where(x => x.Title.Contains(S(2), StringComparison.OrdinalIgnoreCase)).Select(x => new object[] { 2, x.ProductId })
-                        .Concat(s.Insts.Values.Where(i => i.File.Title.Contains(S(2), StringComparison.OrdinalIgnoreCase)).Select(i => new object[] { 0, i.InstId })).ToList();
+                        // an instance once: not again when its product is a hit
+                        .Concat(s.Insts.Values.Where(i => i.File.Title.Contains(S(2), StringComparison.OrdinalIgnoreCase)
+                            && !i.Product.Title.Contains(S(2), StringComparison.OrdinalIgnoreCase)).Select(i => new object[] { 0, i.InstId })).ToList();
                     return new object[] { new object[] { GmidHead, hits.Skip(I(1)).Take(I(0)).ToArray() }, hits.Count };
                 case "media_dir_forest":
                     U();

@@ -1,4 +1,5 @@
 using BraroNo.Component;
+using ImageButton = BraroNo.Component.ImageButton;
 using BraroNo.Models;
 using BraroNo.ViewModels;
 using BraroNo.Views;
@@ -138,6 +139,25 @@ namespace BraroNo.Tests
             await OnMain(() => { FormsPlatform.TapItem(list, Rows(list)[0]); return 0; });
             await RunningApp.Until(() => Read(() => Nav.Navigation.ModalStack.LastOrDefault() is MediaInstSlideView slide
                 && Walk(slide).OfType<Label>().Any(l => l.Text == "        月亮船摇啊摇。")));
+        }
+
+        // J10: from the bottom bar's search, a hot-search suggestion runs its search (no match: the empty text shows);
+        // a typed keyword lists the stories whose titles match.
+        [Fact]
+        public async Task J10_SuggestionAndKeywordSearchFromTheBottomBar()
+        {
+            using var app = await new RunningApp().Start();
+            var player = await ShowTab<PlayerView>(app);
+            await Tap(Read(() => player.ToolBarList.SearchButton));
+            var page = await Pushed<MediaInstResultsView>();
+            var (suggestions, list) = Read(() => (Find<ListView>(page), Find<ExtendedListView>(page)));
+            await OnMain(() => { FormsPlatform.TapItem(suggestions, "魔法画册"); return 0; });
+            await RunningApp.Until(() => Read(() => Walk(page).OfType<Label>().Any(l => l.IsVisible && l.Text == "没有找到故事哟~")));
+            lock (app.Calls) Assert.Contains(app.Calls, c => c.Method == "search_media_simple" && (string)c.Args[2] == "魔法画册");
+
+            await OnMain(() => { Find<CustomEntry>(page).Text = "小兔子"; Find<ImageButton>(page).SendClicked(); return 0; });
+            await RunningApp.Until(() => Rows(list).Count > 0 && !Read(() => ((SearchViewModel)page.BindingContext).IsBusy));
+            Assert.Equal(new[] { "小兔子（粤语）", "小兔子乖乖（上）", "小兔子乖乖（下）" }, Titles(list));
         }
 
         // Paid stories in the folder, as the stand-in's catalogue would hold them: one paid file recorded many times.

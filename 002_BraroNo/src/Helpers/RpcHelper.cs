@@ -22,7 +22,8 @@ namespace BraroNo.Helpers {
 		private readonly IMsgPackRpcClient _rpcCall;
 
 		public RpcHelper() {
-			_rpcCall = DependencyService.Get<IMsgPackRpcClient>();
+			// Each helper owns its connection, so one Foundation's calls and teardown never reach another's.
+			_rpcCall = DependencyService.Get<IMsgPackRpcClient>(DependencyFetchTarget.NewInstance);
 			_rpcCall.Host = UriManager.RpcHost;
 			_rpcCall.Port = UriManager.RpcPort;
 			// Forwards notifications with the client's sender rather than this helper, so handlers

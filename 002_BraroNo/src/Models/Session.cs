@@ -91,9 +91,6 @@ namespace BraroNo.Models
 		{
 			if (tuple.Item1 > TimeSpan.Zero)
 				await Task.Delay(tuple.Item1);
-			// A pass that was waiting when the gatekeeper stopped ends here.
-			if (_gatekeeper == null)
-				return;
 
 			var rpcTask = tuple.Item2;
 			var rpcConnected = tuple.Item3;
