@@ -22,8 +22,7 @@ namespace BraroNo.Helpers {
 		private readonly IMsgPackRpcClient _rpcCall;
 
 		public RpcHelper() {
-			// Each helper owns its connection, so one Foundation's calls and teardown never reach another's.
-			_rpcCall = DependencyService.Get<IMsgPackRpcClient>(DependencyFetchTarget.NewInstance);
+			_rpcCall = DependencyService.Get<IMsgPackRpcClient>();
 			_rpcCall.Host = UriManager.RpcHost;
 			_rpcCall.Port = UriManager.RpcPort;
 			// Forwards notifications with the client's sender rather than this helper, so handlers
