@@ -160,6 +160,50 @@ namespace BraroNo.Tests
             Assert.Equal(new[] { "小兔子（粤语）", "小兔子乖乖（上）", "小兔子乖乖（下）" }, Titles(list));
         }
 
+        // J11: "我的收藏" lists the current baby's bookmarks in bookmark order, with the story just liked on the player last.
+        [Fact]
+        public async Task J11_FavouritesListTheBookmarksWithTheStoryLikedOnThePlayer()
+        {
+            using var app = await new RunningApp().Start();
+            var player = await ShowTab<PlayerView>(app);
+            lock (app.Servers.State) Backend.State.Current(app.Servers.State.Users.Single()).Bookmarks.Add(1004);
+            await RunningApp.Until(() => app.Fd.StoryPlayer.CurrentStoryInfo?.MediaId == 1001);
+            await OnMain(() =>
+            {
+                var bar = Walk(player).OfType<StackLayout>().First(l => l.Children.Count == 3 && l.Children.All(c => c is ImageButton || c is StackLayout));
+                ((ImageButton)bar.Children[2]).SendClicked();
+                return 0;
+            });
+            await RunningApp.Until(() => app.Called("baby_bookmark_media_inst"));
+
+            var list = Find<ExtendedListView>(await OpenFromCentre(player, "我的收藏"));
+            await RunningApp.Until(() => Rows(list).Count == 2);
+            Assert.Equal(new[] { "The Little Fox", "小兔子乖乖（上）" }, Titles(list));
+        }
+
+        // J12: "收听历史" lists the stories the current baby played, newest first, each with its play time.
+        [Fact]
+        public async Task J12_HistoryListsThePlayedStoriesNewestFirst()
+        {
+            using var app = await new RunningApp().Start();
+            var player = await ShowTab<PlayerView>(app);
+            await RunningApp.Until(() => app.Fd.StoryPlayer.CurrentStoryInfo?.MediaId == 1002);
+
+            var list = Find<ExtendedListView>(await OpenFromCentre(player, "收听历史"));
+            await RunningApp.Until(() => Rows(list).Count > 0);
+            Assert.Equal(new[] { "小兔子乖乖（下）", "小兔子乖乖（上）" }, Titles(list));
+            Assert.StartsWith("播放时间: " + DateTime.Now.ToString("yyyy-MM-dd"), Read(() => Cell<InstRecordItemCell>(list, Rows(list)[0]).PlayTimeLabel.Text));
+        }
+
+        // The personal centre from the bottom bar, and the page its row opens.
+        static async Task<MediaInstResultsView> OpenFromCentre(PlayerView player, string row)
+        {
+            await Tap(Read(() => player.ToolBarList.CenterButton));
+            var rows = Find<ListView>(await Pushed<CenterView>());
+            await OnMain(() => { FormsPlatform.TapItem(rows, Rows(rows).Cast<SettingItem>().Single(i => i.Title == row)); return 0; });
+            return await Pushed<MediaInstResultsView>();
+        }
+
         // Paid stories in the folder, as the stand-in's catalogue would hold them: one paid file recorded many times.
         static void AddPaidStories(Backend.State s, string dir, int count)
         {
