@@ -60,18 +60,19 @@ namespace BraroNo.Tests
             lock (app.Calls) return app.Calls.Any(c => c.Method == method && Convert.ToInt32(c.Args[0]) == id);
         }
 
-        // J7: the channel list shows my channel, recently and the server's channels; a tapped channel plays its queue
-        // and the next start begins with it.
+        // J7: the channel list shows my channel, recently and the server's channels and reloads when pulled; a tapped
+        // channel plays its queue and the next start begins with it.
         [Fact]
         public async Task J7_TappedChannelPlaysAndTheNextStartBeginsWithIt()
         {
             using var app = await new RunningApp().Start();
-            await RunningApp.Until(() => app.Called("pq_mark_start") && Home.Children.OfType<StoryFmView>().Any());
-            var fm = await OnMain(() => Home.CurrentPage = Home.Children.OfType<StoryFmView>().Single());
-            var list = await OnMain(() => Find<ListView>(fm));
+            var fm = await ShowTab<StoryFmView>(app);
+            var list = Read(() => Find<ListView>(fm));
             await RunningApp.Until(() => Rows(list).Count > 2);
             Assert.Equal(new[] { "我的频道", "最近更新", "卡哚故事频道", "睡前故事", "粤语故事" },
                 Rows(list).Cast<ChannelInfo>().Select(c => c.Title));
+            await OnMain(() => { list.BeginRefresh(); return 0; });
+            await RunningApp.Until(() => { lock (app.Calls) return app.Calls.Count(c => c.Method == "list_channels") == 2; });
 
             await OnMain(() => { FormsPlatform.TapItem(list, Rows(list)[3]); return 0; });
             await RunningApp.Until(() => Asked(app, "play_queue_of_channel", 2) && app.Fd.StoryPlayer.CurrentChannelId == 2);
@@ -81,7 +82,7 @@ namespace BraroNo.Tests
             await RunningApp.Until(() => Asked(again, "play_queue_of_channel", 2));
             await again.Close();
         }
-    
+
         // J8: the catalogue shows categories, narrators and dialects; "更多>" lists every category, a category opens its
         // stories, a dialect its stories.
         [Fact]
@@ -108,7 +109,7 @@ namespace BraroNo.Tests
             await RunningApp.Until(() => Rows(stories).Count == 2);
             Assert.Equal(new[] { "小兔子（粤语）", "小狐狸（粤语会员）" }, Titles(stories));
         }
-    
+
         // J9: a story list shows title, narrator, length and the VIP mark; the play button plays the row's story and a
         // second tap pauses it; the last row appearing loads the next page; a row tap opens the slide with the product info.
         [Fact]
