@@ -60,18 +60,19 @@ namespace BraroNo.Tests
             lock (app.Calls) return app.Calls.Any(c => c.Method == method && Convert.ToInt32(c.Args[0]) == id);
         }
 
-        // J7: the channel list shows my channel, recently and the server's channels; a tapped channel plays its queue
-        // and the next start begins with it.
+        // J7: the channel list shows my channel, recently and the server's channels and reloads when pulled; a tapped
+        // channel plays its queue and the next start begins with it.
         [Fact]
         public async Task J7_TappedChannelPlaysAndTheNextStartBeginsWithIt()
         {
             using var app = await new RunningApp().Start();
-            await RunningApp.Until(() => app.Called("pq_mark_start") && Home.Children.OfType<StoryFmView>().Any());
-            var fm = await OnMain(() => Home.CurrentPage = Home.Children.OfType<StoryFmView>().Single());
-            var list = await OnMain(() => Find<ListView>(fm));
+            var fm = await ShowTab<StoryFmView>(app);
+            var list = Read(() => Find<ListView>(fm));
             await RunningApp.Until(() => Rows(list).Count > 2);
             Assert.Equal(new[] { "我的频道", "最近更新", "卡哚故事频道", "睡前故事", "粤语故事" },
                 Rows(list).Cast<ChannelInfo>().Select(c => c.Title));
+            await OnMain(() => { list.BeginRefresh(); return 0; });
+            await RunningApp.Until(() => { lock (app.Calls) return app.Calls.Count(c => c.Method == "list_channels") == 2; });
 
             await OnMain(() => { FormsPlatform.TapItem(list, Rows(list)[3]); return 0; });
             await RunningApp.Until(() => Asked(app, "play_queue_of_channel", 2) && app.Fd.StoryPlayer.CurrentChannelId == 2);
@@ -81,7 +82,7 @@ namespace BraroNo.Tests
             await RunningApp.Until(() => Asked(again, "play_queue_of_channel", 2));
             await again.Close();
         }
-    
+
         // J8: the catalogue shows categories, narrators and dialects; "更多>" lists every category, a category opens its
         // stories, a dialect its stories.
         [Fact]
@@ -108,7 +109,7 @@ namespace BraroNo.Tests
             await RunningApp.Until(() => Rows(stories).Count == 2);
             Assert.Equal(new[] { "小兔子（粤语）", "小狐狸（粤语会员）" }, Titles(stories));
         }
-    
+
         // J9: a story list shows title, narrator, length and the VIP mark; the play button plays the row's story and a
         // second tap pauses it; the last row appearing loads the next page; a row tap opens the slide with the product info.
         [Fact]
@@ -158,6 +159,50 @@ namespace BraroNo.Tests
             await OnMain(() => { Find<CustomEntry>(page).Text = "小兔子"; Find<ImageButton>(page).SendClicked(); return 0; });
             await RunningApp.Until(() => Rows(list).Count > 0 && !Read(() => ((SearchViewModel)page.BindingContext).IsBusy));
             Assert.Equal(new[] { "小兔子（粤语）", "小兔子乖乖（上）", "小兔子乖乖（下）" }, Titles(list));
+        }
+
+        // J11: "我的收藏" lists the current baby's bookmarks in bookmark order, with the story just liked on the player last.
+        [Fact]
+        public async Task J11_FavouritesListTheBookmarksWithTheStoryLikedOnThePlayer()
+        {
+            using var app = await new RunningApp().Start();
+            var player = await ShowTab<PlayerView>(app);
+            lock (app.Servers.State) Backend.State.Current(app.Servers.State.Users.Single()).Bookmarks.Add(1004);
+            await RunningApp.Until(() => app.Fd.StoryPlayer.CurrentStoryInfo?.MediaId == 1001);
+            await OnMain(() =>
+            {
+                var bar = Walk(player).OfType<StackLayout>().First(l => l.Children.Count == 3 && l.Children.All(c => c is ImageButton || c is StackLayout));
+                ((ImageButton)bar.Children[2]).SendClicked();
+                return 0;
+            });
+            await RunningApp.Until(() => app.Called("baby_bookmark_media_inst"));
+
+            var list = Find<ExtendedListView>(await OpenFromCentre(player, "我的收藏"));
+            await RunningApp.Until(() => Rows(list).Count == 2);
+            Assert.Equal(new[] { "The Little Fox", "小兔子乖乖（上）" }, Titles(list));
+        }
+
+        // J12: "收听历史" lists the stories the current baby played, newest first, each with its play time.
+        [Fact]
+        public async Task J12_HistoryListsThePlayedStoriesNewestFirst()
+        {
+            using var app = await new RunningApp().Start();
+            var player = await ShowTab<PlayerView>(app);
+            await RunningApp.Until(() => app.Fd.StoryPlayer.CurrentStoryInfo?.MediaId == 1002);
+
+            var list = Find<ExtendedListView>(await OpenFromCentre(player, "收听历史"));
+            await RunningApp.Until(() => Rows(list).Count > 0);
+            Assert.Equal(new[] { "小兔子乖乖（下）", "小兔子乖乖（上）" }, Titles(list));
+            Assert.StartsWith("播放时间: " + DateTime.Now.ToString("yyyy-MM-dd"), Read(() => Cell<InstRecordItemCell>(list, Rows(list)[0]).PlayTimeLabel.Text));
+        }
+
+        // The personal centre from the bottom bar, and the page its row opens.
+        static async Task<MediaInstResultsView> OpenFromCentre(PlayerView player, string row)
+        {
+            await Tap(Read(() => player.ToolBarList.CenterButton));
+            var rows = Find<ListView>(await Pushed<CenterView>());
+            await OnMain(() => { FormsPlatform.TapItem(rows, Rows(rows).Cast<SettingItem>().Single(i => i.Title == row)); return 0; });
+            return await Pushed<MediaInstResultsView>();
         }
 
         // Paid stories in the folder, as the stand-in's catalogue would hold them: one paid file recorded many times.
