@@ -108,7 +108,7 @@ namespace BraroNo.Tests
         }
 
         // J24: newsupdate shows the newest unseen news once; pushtext and pushurl show a notification; pushaction
-        // storyfmupdate plays the recent channel.
+        // storyfmupdate loads and plays the recent channel.
         [Fact]
         public async Task J24_ServerPushes()
         {
@@ -122,7 +122,8 @@ namespace BraroNo.Tests
             app.Servers.Push("pushurl", "ad", "优惠", "广告", "http://127.0.0.1/ad.html");
             app.Servers.Push("pushaction", "storyfmupdate", "{}");
             await RunningApp.Until(() => output.Count("[notification] 新频道上线 | 最近更新") > 0 && output.Count("[notification] 节日快乐 | 问候") > 0
-                && output.Count("[notification] 优惠 | 广告 | http://127.0.0.1/ad.html") > 0 && app.Fd.StoryPlayer.CurrentChannelId == -2);
+                && output.Count("[notification] 优惠 | 广告 | http://127.0.0.1/ad.html") > 0
+                && app.Called("play_queue_of_what_is_new") && app.Fd.StoryPlayer.CurrentChannelId == -2);
             var pulls = app.Calls.Count(c => c.Method == "pull_news");
             app.Servers.Push("newsupdate");
             await RunningApp.Until(() => app.Calls.Count(c => c.Method == "pull_news") > pulls);
