@@ -13,7 +13,7 @@ using Xunit;
 namespace BraroNo.Tests
 {
     // J19-J25: the settings screens, update, about, server pushes and feedback, driven as a user's taps reach them.
-    public partial class SettingsJobsTests
+    public class SettingsJobsTests
     {
         // What the app writes to standard output (its notifications) while a test runs.
         sealed class Output : TextWriter

@@ -600,8 +600,8 @@ namespace BraroNo.Models
                     }
                     catch ( OperationCanceledException )
                     {
-                        // A stopped player throws OperationCanceledException (TaskCanceledException
-                        // is one). Reports the unplayed fraction; 30 s into a 120 s track gives 1.0 - 0.25
+                        // A stopped player throws OperationCanceledException (TaskCanceledException is one).
+                        // Reports the unplayed fraction; 30 s into a 120 s track gives 1.0 - 0.25
                         // = 0.75.
                         task = App.RpcClient.PqMarkSkip( srcType, currentChannelId, currentInfo.MediaId,
                            1.0 - CurrentPercent, initiative );

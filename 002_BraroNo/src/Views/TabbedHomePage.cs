@@ -76,7 +76,7 @@ namespace BraroNo.Views
 						// Checked again on the main thread because another push may have run
 						// between queueing and running (also App's start-up overlay, which
 						// must stay on top to be popped).
-						if (!(Navigation.ModalStack.LastOrDefault() is AppLoadingView))
+						if (!Navigation.ModalStack.Contains(_loadingView) && !(Navigation.ModalStack.LastOrDefault() is AppLoadingView))
 						{
 							await Navigation.PushModalAsync(_loadingView, false);
 						}
