@@ -107,31 +107,6 @@ namespace BraroNo.Tests
             await app.Close();
         }
 
-        // J24: newsupdate shows the newest unseen news once; pushtext and pushurl show a notification; pushaction
-        // storyfmupdate loads and plays the recent channel.
-        [Fact]
-        public async Task J24_ServerPushes()
-        {
-            using var output = new Output();
-            using var app = await Start(new RunningApp());
-            await RunningApp.Until(() => app.Called("pq_mark_start"));
-            lock (app.Servers.State)
-                app.Servers.State.C.News.Add(new Backend.News { Id = 3, Title = "新频道上线", Desc = "最近更新", Url = "news1.html", Priority = 2 });
-            app.Servers.Push("newsupdate");
-            app.Servers.Push("pushtext", "greeting", "节日快乐", "问候");
-            app.Servers.Push("pushurl", "ad", "优惠", "广告", "http://127.0.0.1/ad.html");
-            app.Servers.Push("pushaction", "storyfmupdate", "{}");
-            await RunningApp.Until(() => output.Count("[notification] 新频道上线 | 最近更新") > 0 && output.Count("[notification] 节日快乐 | 问候") > 0
-                && output.Count("[notification] 优惠 | 广告 | http://127.0.0.1/ad.html") > 0
-                && app.Called("play_queue_of_what_is_new") && app.Fd.StoryPlayer.CurrentChannelId == -2);
-            var pulls = app.Calls.Count(c => c.Method == "pull_news");
-            app.Servers.Push("newsupdate");
-            await RunningApp.Until(() => app.Calls.Count(c => c.Method == "pull_news") > pulls);
-            await Task.Delay(500);
-            Assert.Equal(1, output.Count("新频道上线"));
-            await app.Close();
-        }
-
         // J21: the row shows used/total MB; a new total goes to the cache manager and the settings; clearing empties the
         // cache folder but for the story that plays, and the row shows the new sizes.
         [Fact]
@@ -211,6 +186,31 @@ namespace BraroNo.Tests
             var texts = All(Top).OfType<Label>().Select(l => l.Text).ToList();
             Assert.Contains("哄睡伴读，启智神器", texts);
             Assert.Contains("当前版本号：" + typeof(Host.Program).Assembly.GetName().Version.ToString(3), texts);
+            await app.Close();
+        }
+
+        // J24: newsupdate shows the newest unseen news once; pushtext and pushurl show a notification; pushaction
+        // storyfmupdate loads and plays the recent channel.
+        [Fact]
+        public async Task J24_ServerPushes()
+        {
+            using var output = new Output();
+            using var app = await Start(new RunningApp());
+            await RunningApp.Until(() => app.Called("pq_mark_start"));
+            lock (app.Servers.State)
+                app.Servers.State.C.News.Add(new Backend.News { Id = 3, Title = "新频道上线", Desc = "最近更新", Url = "news1.html", Priority = 2 });
+            app.Servers.Push("newsupdate");
+            app.Servers.Push("pushtext", "greeting", "节日快乐", "问候");
+            app.Servers.Push("pushurl", "ad", "优惠", "广告", "http://127.0.0.1/ad.html");
+            app.Servers.Push("pushaction", "storyfmupdate", "{}");
+            await RunningApp.Until(() => output.Count("[notification] 新频道上线 | 最近更新") > 0 && output.Count("[notification] 节日快乐 | 问候") > 0
+                && output.Count("[notification] 优惠 | 广告 | http://127.0.0.1/ad.html") > 0
+                && app.Called("play_queue_of_what_is_new") && app.Fd.StoryPlayer.CurrentChannelId == -2);
+            var pulls = app.Calls.Count(c => c.Method == "pull_news");
+            app.Servers.Push("newsupdate");
+            await RunningApp.Until(() => app.Calls.Count(c => c.Method == "pull_news") > pulls);
+            await Task.Delay(500);
+            Assert.Equal(1, output.Count("新频道上线"));
             await app.Close();
         }
 
