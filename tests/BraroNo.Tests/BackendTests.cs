@@ -27,12 +27,7 @@ namespace BraroNo.Tests
             {
                 FormsPlatform.Init();
                 (UriManager.RpcHost, UriManager.RpcPort) = (servers.Host, servers.Start().Rpc);
-                var fd = new Foundation();
-                fd.Session = new Session(fd);
-                fd.Session.RpcConnected.IsPaused = fd.Session.UserLogined.IsPaused = false;
-                var app = (App)System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(typeof(App));
-                app.Foundation = fd;
-                Application.Current = app;
+                var fd = RunningApp.BareFoundation();
                 rpc = fd.RpcClient;
             }
             await rpc.Disconnect();

@@ -142,13 +142,7 @@ namespace BraroNo.Tests
                     await stream.WriteAsync(MessagePackSerializer.Serialize(new object[] { 1, request[1], null, reply }));
                 }
             });
-            var fd = new Foundation();
-            fd.Session = new Session(fd);
-            fd.Session.RpcConnected.IsPaused = fd.Session.UserLogined.IsPaused = false;
-            // App's constructor builds the whole UI; this test needs only App.RpcClient's Foundation.
-            var app = (App)System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(typeof(App));
-            app.Foundation = fd;
-            Application.Current = app;
+            var fd = RunningApp.BareFoundation();
             await fd.RpcClient.ConnectAsync();
             _ = fd.RpcClient.Loop();
 

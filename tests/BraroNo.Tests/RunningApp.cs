@@ -1,5 +1,6 @@
 using System.Reflection;
 using Backend;
+using BraroNo.Models;
 using BraroNo.Host;
 using Stubs.Forms;
 using Xamarin.Forms;
@@ -51,6 +52,19 @@ namespace BraroNo.Tests
             _main.Start();
             Fd = await Device.InvokeOnMainThreadAsync(() => Host.Program.Start());
             return this;
+        }
+
+        // A Foundation with its session's gates open behind an App without its constructor (which builds the whole UI),
+        // for tests that need only App.RpcClient.
+        public static Foundation BareFoundation()
+        {
+            var fd = new Foundation();
+            fd.Session = new Session(fd);
+            fd.Session.RpcConnected.IsPaused = fd.Session.UserLogined.IsPaused = false;
+            var app = (App)System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(typeof(App));
+            app.Foundation = fd;
+            Application.Current = app;
+            return fd;
         }
 
         public bool Called(string method) { lock (Calls) return Calls.Any(c => c.Method == method); }
