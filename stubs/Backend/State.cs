@@ -87,7 +87,8 @@ namespace Backend
                     foreach (var i in f.Insts)
                     {
                         var audio = File.ReadAllBytes(Path.Combine(dataDir, i.Audio));
-                        (i.Ident, i.ByteLen, i.File, i.Product) = (SHA256.HashData(audio), audio.Length, f, p);
+                        // Each inst is its own media file with its own ident, also where the seed reuses an audio file.
+                        (i.Ident, i.ByteLen, i.File, i.Product) = (SHA256.HashData([.. BitConverter.GetBytes(i.InstId), .. audio]), audio.Length, f, p);
                         Insts[i.InstId] = i;
                     }
             Dict = System.Text.Encoding.UTF8.GetBytes(C.Dictionary);

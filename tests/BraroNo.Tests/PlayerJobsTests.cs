@@ -117,7 +117,8 @@ namespace BraroNo.Tests
         }
 
         // J4: "Speaker" shows the playing story's narrator and their stories, more at the end of the list; tapping one
-        // plays it; a narrator of the catalogue's grid with no stories shows "还没有故事哦~".
+        // plays it, also one that shares the playing story's audio (1005 and 1001); a narrator of the catalogue's grid with
+        // no stories shows "还没有故事哦~".
         [Fact]
         public async Task Narrator()
         {
@@ -127,7 +128,7 @@ namespace BraroNo.Tests
             {
                 var fox = s.Insts[1004];
                 for (var id = 3000; id < 3008; id++)
-                    s.Insts[id] = new Backend.Inst { InstId = id, Narrator = 9001, Audio = fox.Audio, Ident = fox.Ident, File = fox.File, Product = fox.Product, TimeLen = fox.TimeLen };
+                    s.Insts[id] = new Backend.Inst { InstId = id, Narrator = 9001, Audio = fox.Audio, Ident = new byte[] { 98, (byte)id }, File = fox.File, Product = fox.Product, TimeLen = fox.TimeLen };
                 s.C.Narrators.Add(new Backend.Narrator { UserId = 9004, DisplayName = "新来的" });
             }
             await Click(Speaker);
@@ -135,6 +136,9 @@ namespace BraroNo.Tests
             var list = Lists(Top).Single();
             var header = await Device.InvokeOnMainThreadAsync(() => Tree(((IListViewController)list).HeaderElement).OfType<Label>().Select(l => l.Text).ToList());
             Assert.Contains("兔子姐姐", header);
+            Assert.Equal(1001, app.Fd.StoryPlayer.CurrentStoryInfo.MediaId);
+            await TapItem<PlayQueueInfo>(list, i => i.MediaId == 1005);
+            await RunningApp.Until(() => Marked(app, "pq_mark_start", 1005));
             await OnMain(() => list.SendCellAppearing(new ViewCell { BindingContext = Items(list).Last() }));
             await RunningApp.Until(() => Items(list).Count() == 11);
             await TapItem<PlayQueueInfo>(list, i => i.MediaId == 3007);
