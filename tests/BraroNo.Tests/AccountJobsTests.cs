@@ -3,6 +3,7 @@ using BraroNo.Views;
 using Stubs.Forms;
 using Xamarin.Forms;
 using Xunit;
+using static BraroNo.Tests.RunningApp;
 
 namespace BraroNo.Tests
 {
@@ -13,11 +14,8 @@ namespace BraroNo.Tests
 
         static Task Ui(Action a) => Device.InvokeOnMainThreadAsync(a);
 
-        static IEnumerable<Element> All(Element e) =>
-            new[] { e }.Concat(((IElementController)e).LogicalChildren.SelectMany(All));
-
         static T Find<T>(Element root, Func<T, bool> match = null) where T : Element =>
-            All(root).OfType<T>().FirstOrDefault(x => match == null || match(x));
+            Tree(root).OfType<T>().FirstOrDefault(x => match == null || match(x));
 
         static Button Button(Page page, string text) => Find<Button>(page, b => b.Text == text && b.IsVisible && ((Element)b.Parent as VisualElement)?.IsVisible != false);
 
@@ -52,9 +50,9 @@ namespace BraroNo.Tests
             lock (app.Servers.State) return app.Fd.Session.User.Account is { } a ? app.Servers.State.Sessions[Convert.ToHexString(a.Sid)] : null;
         }
 
-        static IEnumerable<Component.ImageButton> Icons(BabySelector selector) => All(selector).OfType<Component.ImageButton>().Where(b => b.IsVisible);
+        static IEnumerable<Component.ImageButton> Icons(BabySelector selector) => Tree(selector).OfType<Component.ImageButton>().Where(b => b.IsVisible);
 
-        static string ShownText(Element page) => string.Join("|", All(page).OfType<Label>().Where(l => l.IsVisible).Select(l => l.Text));
+        static string ShownText(Element page) => string.Join("|", Tree(page).OfType<Label>().Where(l => l.IsVisible).Select(l => l.Text));
 
         // J13: leaving the name field checks it; "注册" completes the anonymous account, which is no longer temporary.
         [Fact]
@@ -68,7 +66,7 @@ namespace BraroNo.Tests
             Entry[] entries = null;
             await Ui(() =>
             {
-                entries = All(page).OfType<Entry>().ToArray();
+                entries = Tree(page).OfType<Entry>().ToArray();
                 entries[0].Text = "taken";
                 Leave(entries[0]);
             });
@@ -94,7 +92,7 @@ namespace BraroNo.Tests
             var page = await Top("RegisterAndLoginView");
             await Ui(() => Button(page, "登录").SendClicked());
             await RunningApp.Until(() => ShownText(page).Contains("用户名不能为空"));
-            var entries = All(page).OfType<Entry>().ToArray();
+            var entries = Tree(page).OfType<Entry>().ToArray();
             await Ui(() => entries[0].Text = "gra");
             Assert.Contains("用户名至少需要4位", ShownText(page));
             await Ui(() => { entries[0].Text = "grandpa"; entries[1].Text = "any password"; Button(page, "登录").SendClicked(); });

@@ -7,6 +7,7 @@ using StoryPlayer.Core;
 using Stubs.Forms;
 using Xamarin.Forms;
 using Xunit;
+using static BraroNo.Tests.RunningApp;
 
 namespace BraroNo.Tests
 {
@@ -20,10 +21,7 @@ namespace BraroNo.Tests
         // What f reads, read on the main thread that changes it (the test may already run there).
         static T Read<T>(Func<T> f) => Device.IsInvokeRequired ? OnMain(f).Result : f();
 
-        static IEnumerable<Element> Walk(Element e) =>
-            new[] { e }.Concat(((IElementController)e).LogicalChildren.SelectMany(Walk));
-
-        static T Find<T>(Element root) => Walk(root).OfType<T>().First();
+        static T Find<T>(Element root) => Tree(root).OfType<T>().First();
 
         static List<object> Rows(ListView list) => Read(() => list.ItemsSource?.Cast<object>().ToList() ?? new List<object>());
 
@@ -90,12 +88,12 @@ namespace BraroNo.Tests
         {
             using var app = await new RunningApp().Start();
             var fm = await ShowTab<OptionalFmView>(app);
-            var grids = Read(() => Walk(fm).OfType<GridListView>().ToList());
+            var grids = Read(() => Tree(fm).OfType<GridListView>().ToList());
             await RunningApp.Until(() => Read(() => grids.All(g => g.Children.Count == 3)));
             Assert.Equal(new[] { "童话", "睡前", "英语", "兔子姐姐", "月亮叔叔", "Miss Fox", "普通话", "粤语", "英语" },
                 Read(() => grids.SelectMany(g => g.Children).Select(v => Find<Label>(v).Text)));
 
-            await OnMain(() => { Walk(fm).OfType<CustomButton>().First().SendClicked(); return 0; });
+            await OnMain(() => { Tree(fm).OfType<CustomButton>().First().SendClicked(); return 0; });
             var more = Find<ListView>(await Pushed<OptionalFmMoreView>());
             Assert.Equal(new[] { "童话", "睡前", "英语" }, Read(() => Rows(more).Select(item => Cell<TextCell>(more, item).Text)));
             await OnMain(() => { FormsPlatform.TapItem(more, Rows(more)[0]); return 0; });
@@ -119,7 +117,7 @@ namespace BraroNo.Tests
             AddPaidStories(app.Servers.State, "睡前", 11);
             await app.Start();
             var fm = await ShowTab<OptionalFmView>(app);
-            var themes = Read(() => Walk(fm).OfType<GridListView>().First());
+            var themes = Read(() => Tree(fm).OfType<GridListView>().First());
             await RunningApp.Until(() => Read(() => themes.Children.Count == 3));
             await Tap(Read(() => themes.Children[1]));
             var list = Find<ExtendedListView>(await Pushed<MediaInstResultsView>());
@@ -139,7 +137,7 @@ namespace BraroNo.Tests
 
             await OnMain(() => { FormsPlatform.TapItem(list, Rows(list)[0]); return 0; });
             await RunningApp.Until(() => Read(() => Nav.Navigation.ModalStack.LastOrDefault() is MediaInstSlideView slide
-                && Walk(slide).OfType<Label>().Any(l => l.Text == "        月亮船摇啊摇。")));
+                && Tree(slide).OfType<Label>().Any(l => l.Text == "        月亮船摇啊摇。")));
         }
 
         // J10: from the bottom bar's search, a hot-search suggestion runs its search (no match: the empty text shows);
@@ -153,7 +151,7 @@ namespace BraroNo.Tests
             var page = await Pushed<MediaInstResultsView>();
             var (suggestions, list) = Read(() => (Find<ListView>(page), Find<ExtendedListView>(page)));
             await OnMain(() => { FormsPlatform.TapItem(suggestions, "魔法画册"); return 0; });
-            await RunningApp.Until(() => Read(() => Walk(page).OfType<Label>().Any(l => l.IsVisible && l.Text == "没有找到故事哟~")));
+            await RunningApp.Until(() => Read(() => Tree(page).OfType<Label>().Any(l => l.IsVisible && l.Text == "没有找到故事哟~")));
             lock (app.Calls) Assert.Contains(app.Calls, c => c.Method == "search_media_simple" && (string)c.Args[2] == "魔法画册");
 
             await OnMain(() => { Find<CustomEntry>(page).Text = "小兔子"; Find<ImageButton>(page).SendClicked(); return 0; });
@@ -171,7 +169,7 @@ namespace BraroNo.Tests
             await RunningApp.Until(() => app.Fd.StoryPlayer.CurrentStoryInfo?.MediaId == 1001);
             await OnMain(() =>
             {
-                var bar = Walk(player).OfType<StackLayout>().First(l => l.Children.Count == 3 && l.Children.All(c => c is ImageButton || c is StackLayout));
+                var bar = Tree(player).OfType<StackLayout>().First(l => l.Children.Count == 3 && l.Children.All(c => c is ImageButton || c is StackLayout));
                 ((ImageButton)bar.Children[2]).SendClicked();
                 return 0;
             });

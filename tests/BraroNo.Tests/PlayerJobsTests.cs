@@ -7,6 +7,7 @@ using Plugin.Connectivity.Abstractions;
 using Stubs.Forms;
 using Xamarin.Forms;
 using Xunit;
+using static BraroNo.Tests.RunningApp;
 using ImageButton = BraroNo.Component.ImageButton;
 using PlayState = StoryPlayer.Core.PlayState;
 
@@ -18,7 +19,6 @@ namespace BraroNo.Tests
         // The player's buttons as PlayerButtons gives them.
         const int Story = 0, Speaker = 1, Expand = 2, Timer = 3, Dislike = 4, Play = 6, Next = 7, Like = 8;
 
-        static IEnumerable<Element> Tree(Element e) => new[] { e }.Concat(((IElementController)e).LogicalChildren.SelectMany(Tree));
         static TabbedPage Home => (TabbedPage)((NavigationPage)Application.Current.MainPage).RootPage;
         static Page Top => ((NavigationPage)Application.Current.MainPage).CurrentPage;
         static ImageButton[] PlayerButtons() => Tree(Home.Children[0]).OfType<ImageButton>().TakeLast(9).ToArray();

@@ -67,6 +67,9 @@ namespace BraroNo.Tests
             return fd;
         }
 
+        // An element and all its logical descendants, as the pages' own lookups walk them.
+        public static IEnumerable<Element> Tree(Element e) => new[] { e }.Concat(((IElementController)e).LogicalChildren.SelectMany(Tree));
+
         public bool Called(string method) { lock (Calls) return Calls.Any(c => c.Method == method); }
 
         public static async Task Until(Func<bool> condition, int seconds = 60)

@@ -9,6 +9,7 @@ using Refractored.Xam.Settings;
 using Stubs.Forms;
 using Xamarin.Forms;
 using Xunit;
+using static BraroNo.Tests.RunningApp;
 
 namespace BraroNo.Tests
 {
@@ -43,15 +44,13 @@ namespace BraroNo.Tests
         static Page Top => Application.Current.MainPage.Navigation.ModalStack.LastOrDefault()
             ?? Application.Current.MainPage.Navigation.NavigationStack.Last();
 
-        static IEnumerable<Element> All(Element e) => ((IElementController)e).LogicalChildren.SelectMany(All).Prepend(e);
-
         static SettingItem Row(Page page, string title) =>
-            All(page).OfType<ListView>().SelectMany(l => l.ItemsSource.OfType<SettingItem>()).First(i => i.Title == title);
+            Tree(page).OfType<ListView>().SelectMany(l => l.ItemsSource.OfType<SettingItem>()).First(i => i.Title == title);
 
         static void Tap(Page page, string title)
         {
             var item = Row(page, title);
-            FormsPlatform.TapItem(All(page).OfType<ListView>().First(l => l.ItemsSource.OfType<SettingItem>().Contains(item)), item);
+            FormsPlatform.TapItem(Tree(page).OfType<ListView>().First(l => l.ItemsSource.OfType<SettingItem>().Contains(item)), item);
         }
 
         static void Tap(View view) => view.GestureRecognizers.OfType<TapGestureRecognizer>().First().SendTapped(view);
@@ -96,7 +95,7 @@ namespace BraroNo.Tests
             await RunningApp.Until(() => Top.BindingContext is NotifyFilterViewModel);
             await OnMain(() =>
             {
-                var list = All(Top).OfType<ListView>().First();
+                var list = Tree(Top).OfType<ListView>().First();
                 FormsPlatform.TapItem(list, list.ItemsSource.OfType<NotifyFilterItem>().First(i => i.Text == "节日问候"));
             });
             Assert.Equal("11110", BraroNo.Helpers.Settings.NotifyFilter);
@@ -123,14 +122,14 @@ namespace BraroNo.Tests
             var view = Top;
             await OnMain(() =>
             {
-                All(view).OfType<Entry>().Single().Text = "30";
-                All(view).OfType<Button>().Single(b => b.Text == "修改总缓存大小").SendClicked();
+                Tree(view).OfType<Entry>().Single().Text = "30";
+                Tree(view).OfType<Button>().Single(b => b.Text == "修改总缓存大小").SendClicked();
             });
             Assert.Equal((30L << 20, 30L << 20), (app.Fd.DataCacheManager.TotalCacheSize, app.Fd.Settings.CacheSize));
             await OnMain(() => Tap(view, "清空缓存"));
             await RunningApp.Until(() => Shown(app, "alert: 清空缓存 | 缓存已清空") > 0);
             Assert.Single(Directory.GetFiles(app.Fd.CacheDir).Intersect(cached));
-            await OnMain(() => All(view).OfType<Button>().Single(b => b.Text == "返回").SendClicked());
+            await OnMain(() => Tree(view).OfType<Button>().Single(b => b.Text == "返回").SendClicked());
             await RunningApp.Until(() => Top is SettingView);
             Assert.Equal("1/30", Row(settings, "媒体文件缓存").Text);
             await app.Close();
@@ -148,10 +147,10 @@ namespace BraroNo.Tests
             async Task Download()
             {
                 await RunningApp.Until(() => Top is NewVersionInfoView);
-                var texts = All(Top).OfType<Label>().Select(l => l.Text).ToList();
+                var texts = Tree(Top).OfType<Label>().Select(l => l.Text).ToList();
                 Assert.Contains("新版本 1.2.0-develop 已发布！", texts);
                 Assert.Contains("\n1.2.0\n1、睡前定时更准确\n2、频道列表加载更快\n", texts);
-                await OnMain(() => Tap(All(Top).OfType<LabelButton>().Single(b => b.Text == "下载")));
+                await OnMain(() => Tap(Tree(Top).OfType<LabelButton>().Single(b => b.Text == "下载")));
             }
 
             await RunningApp.Until(() => app.Called("pq_mark_start"));
@@ -183,7 +182,7 @@ namespace BraroNo.Tests
             var settings = await OpenSettings(app);
             await OnMain(() => Tap(settings, "关于"));
             await RunningApp.Until(() => Top is AboutView);
-            var texts = All(Top).OfType<Label>().Select(l => l.Text).ToList();
+            var texts = Tree(Top).OfType<Label>().Select(l => l.Text).ToList();
             Assert.Contains("哄睡伴读，启智神器", texts);
             Assert.Contains("当前版本号：" + typeof(Host.Program).Assembly.GetName().Version.ToString(3), texts);
             await app.Close();
@@ -232,8 +231,8 @@ namespace BraroNo.Tests
                 var answers = Shown(on, answer);
                 await OnMain(() =>
                 {
-                    All(page).OfType<Editor>().Single(e => e.Placeholder.StartsWith("亲")).Text = text;
-                    All(page).OfType<Button>().Single(b => b.Text == "提交").SendClicked();
+                    Tree(page).OfType<Editor>().Single(e => e.Placeholder.StartsWith("亲")).Text = text;
+                    Tree(page).OfType<Button>().Single(b => b.Text == "提交").SendClicked();
                 });
                 await RunningApp.Until(() => Shown(on, answer) > answers);
             }
