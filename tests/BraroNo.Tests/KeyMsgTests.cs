@@ -1,4 +1,7 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography;
+using Backend;
 using StoryPlayer.Core;
 using Xunit;
 
@@ -26,6 +29,39 @@ namespace BraroNo.Tests
             Assert.Equal((100u, 200u, 4000u), (info.DataOffset, info.DataLength, info.NextKeyInfoAvailable));
             var pad = MD5.HashData(new byte[] { 1, 2, 0, 0, 0, 1 }.Concat(sessionKey).ToArray());
             Assert.Equal(key.Select((b, i) => (byte)(b ^ pad[i])), info.Key);
+        }
+
+        // Tells when a connect was refused, from the line the Insights stand-in writes for it.
+        class Refusals : StringWriter
+        {
+            public readonly TaskCompletionSource Seen = new TaskCompletionSource();
+            public override void WriteLine(string value) { if (value.Contains("tcp connect fail")) Seen.TrySetResult(); }
+        }
+
+        [Fact]
+        public async Task ARefusedRestoreAfterReconnectingLeavesItToTheNextRequest()
+        {
+            using var server = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            server.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+            var (refusals, stderr) = (new Refusals(), Console.Error);
+            Console.SetError(refusals);
+            var client = new KeyMsgClient();
+            client.SetSessionId(new byte[] { 1, 2, 3 });
+            // Nothing listens yet, so the client is refused and reconnects until it gets through.
+            client.Init("127.0.0.1", ((IPEndPoint)server.LocalEndPoint).Port, true);
+            await refusals.Seen.Task.WaitAsync(TimeSpan.FromSeconds(10));
+            Console.SetError(stderr);
+            server.Listen();
+            using var peer = new TcpClient { Client = await server.AcceptAsync() };
+            var head = new byte[6];
+            await peer.GetStream().ReadExactlyAsync(head);
+            await peer.GetStream().ReadExactlyAsync(new byte[(head[4] << 8) | head[5]]);
+
+            Assert.Equal(3, head[1]);
+            await peer.GetStream().WriteAsync(new byte[] { 1, 201, head[2], head[3], 0, 2, 0, 100 });
+            await RunningApp.Until(() => client.TimeoutOfS == KeyMsgClient.ReconnectTimeoutOfS, 10);
+            _ = KeyServer.Serve(peer);
+            await client.SetCurrentBaby(7).WaitAsync(TimeSpan.FromSeconds(10));
         }
     }
 }

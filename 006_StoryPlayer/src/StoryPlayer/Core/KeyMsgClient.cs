@@ -38,7 +38,14 @@ namespace StoryPlayer.Core
 
              if (isConnecting == true && _sessionId != null)
              {
-                await RestoreSession();
+                try
+                {
+                   await RestoreSession();
+                }
+                catch (Exception)
+                {
+                   // RestoreSession has marked the session invalid, so the next request restores it.
+                }
 
                 await Close();
 
