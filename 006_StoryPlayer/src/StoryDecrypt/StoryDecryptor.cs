@@ -36,9 +36,8 @@ namespace StoryDecrypt
 
                 // WaitAll will throw AggregateException.
                 await Task.WhenAll(readTask, getKeyInfoTask);
-                // End of input or no key ends the stream; any carried-over bytes are dropped
-                // without being written.
-                if (readTask.Result == 0 || getKeyInfoTask.Result == null)
+                // End of input with no carried-over bytes left, or no key, ends the stream.
+                if ((readTask.Result == 0 && remainblock.Length == 0) || getKeyInfoTask.Result == null)
                 {
                     (decrypted as StoryPlayer.Core.BlockingStream)?.CompleteWriting();
                     return;
@@ -80,7 +79,8 @@ namespace StoryDecrypt
         static Task<byte[]> BlockSimpleDecrypt(byte[] block, uint currpos, IKeyInfo keyInfo, CancellationToken cancellationToken)
         {
             var tcs = new TaskCompletionSource<byte[]>();
-            cancellationToken.Register(() => tcs.TrySetCanceled());
+            var registration = cancellationToken.Register(() => tcs.TrySetCanceled());
+            tcs.Task.ContinueWith(t => registration.Dispose(), TaskContinuationOptions.ExecuteSynchronously);
             Task.Run(() =>
             {
                 var keyStart = currpos - keyInfo.DataOffset;
