@@ -39,12 +39,17 @@ namespace BraroNo.Tests
         }
 
         // HEAD gives type and length; a GET with Range gets 206 and the bytes asked for.
-        static HttpListener Serve(byte[] file, string type, out string url)
+        static string FreeUrl()
         {
             var free = new TcpListener(IPAddress.Loopback, 0);
             free.Start();
-            url = $"http://127.0.0.1:{((IPEndPoint)free.LocalEndpoint).Port}/story";
+            var url = $"http://127.0.0.1:{((IPEndPoint)free.LocalEndpoint).Port}/story";
             free.Stop();
+            return url;
+        }
+
+        static HttpListener Serve(byte[] file, string type, string url)
+        {
             var listener = new HttpListener();
             listener.Prefixes.Add(url + "/");
             listener.Start();
@@ -79,7 +84,8 @@ namespace BraroNo.Tests
             var states = new List<PlayState>();
             IMp3Player player = new Mp3Player();
             player.PropertyChanged += (s, e) => { if (e.PropertyName == "PlayState") states.Add(player.PlayState); };
-            using (Serve(file, type, out var url))
+            var url = FreeUrl();
+            using (Serve(file, type, url))
             using (var stream = new NetDataStream(url, "story3"))
             {
                 if (await stream.GetMediaType() == "audio/mpeg")
@@ -112,6 +118,26 @@ namespace BraroNo.Tests
             var (pcm, _) = await Play(encrypted, "application/octet-stream");
 
             Assert.Equal((await Plain.Value).Pcm, pcm);
+        }
+
+        // The server is not up yet when the stream is made; the read that follows gets the whole file once it is.
+        [Fact]
+        public async Task AStreamWhoseFirstMetadataRequestFailedIsCopiedWholeOnceTheServerAnswers()
+        {
+            var dir = Directory.CreateTempSubdirectory().FullName;
+            NetDataStream.Init(new DataCacheManager(dir, dir, 30L << 20));
+            var url = FreeUrl();
+            using var stream = new NetDataStream(url, "late");
+
+            Assert.Equal(0, stream.Length);
+            await Assert.ThrowsAsync<HttpRequestException>(stream.GetMediaType);
+            using (Serve(Mp3, "audio/mpeg", url))
+            {
+                var copy = new MemoryStream();
+                await stream.CopyToAsync(copy).WaitAsync(TimeSpan.FromSeconds(30));
+                Assert.Equal(Mp3, copy.ToArray());
+                Assert.Equal(Mp3.Length, stream.Length);
+            }
         }
     }
 }

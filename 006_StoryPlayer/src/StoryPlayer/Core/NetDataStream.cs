@@ -20,7 +20,7 @@ namespace StoryPlayer.Core
         private static storyplayer.IDataCacheManager _cacheManager;
         private readonly HttpClient _httpClient;
         private bool _cacheInited;
-        private readonly Task _cacheInitTask;
+        private Task _cacheInitTask;
         private Tuple<uint, Task<byte[]>, CancellationTokenSource> _lastTask;
 
         public string FileIdent { get; private set; }
@@ -38,9 +38,13 @@ namespace StoryPlayer.Core
             return _cache.MediaType;
         }
 
+        /// <summary>
+        /// 0 while the size is unknown: until the background init has created the cache entry, or
+        /// when the server sent no Content-Length.
+        /// </summary>
         public override long Length
         {
-            get { return _cache.FileSize; }
+            get { return _cache?.FileSize ?? 0; }
         }
 
         public override long Position { get; set; }
@@ -62,7 +66,7 @@ namespace StoryPlayer.Core
         {
             get
             {
-                throw new NotSupportedException();
+                return false;
             }
         }
 
@@ -133,14 +137,14 @@ namespace StoryPlayer.Core
                 throw new ArgumentOutOfRangeException("offset");
             if (count < 0 || offset + count > buffer.Length)
                 throw new ArgumentOutOfRangeException("count");
-            if (!_cacheInited)
-            {
-                await _cacheInitTask;
-            }
             while (true)
             {
                 try
                 {
+                    if (!_cacheInited)
+                    {
+                        await _cacheInitTask;
+                    }
                     // Position is cast to uint, so offsets only fit below 4 GiB.
                     var block = await GetData((uint)Position, (uint)count, cancellationToken);
                     block.CopyTo(buffer, offset);
@@ -157,6 +161,9 @@ namespace StoryPlayer.Core
                         throw;
                     }
                 }
+                // A failed metadata request is made again, like a failed block request.
+                if (_cacheInitTask?.IsFaulted == true)
+                    _cacheInitTask = InitCache(CancellationToken.None);
                 await Task.Delay(500, cancellationToken);
             }
         }
