@@ -83,6 +83,18 @@ namespace BraroNo.Tests
             Assert.Equal(3, AppNews.GetHighestPriorityNews(db).Id);
         }
 
+        [Fact]
+        public void ACachedReplyIsFoundAgainByEqualArguments()
+        {
+            var cache = StoryPlayer.SimpleObjectCache.Instance;
+            object[] Args() => new object[] { 7u, new byte[] { 1, 2 } };
+
+            cache.Insert("channel_info", Args(), "info", 60);
+
+            Assert.Equal("info", cache.Get("channel_info", Args()));
+            Assert.True(cache.Remove("channel_info", Args()));
+        }
+
         class Notifications : INotificationController
         {
             public static readonly List<string> Posted = new List<string>();

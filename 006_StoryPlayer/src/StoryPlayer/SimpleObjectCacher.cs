@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -11,8 +12,7 @@ namespace StoryPlayer
     public class SimpleObjectCache
     {
         /// <summary>
-        /// Tuple equality compares the object[] by reference, so only the very same argument array
-        /// finds an earlier entry.
+        /// Keys compare structurally, so an argument array equal in content finds an earlier entry.
         /// </summary>
         readonly Dictionary<Tuple<string, object[]>, CacheEntry> _cache;
 
@@ -27,7 +27,7 @@ namespace StoryPlayer
         private SimpleObjectCache(int totalItems = 100)
         {
             this._limit = totalItems;
-            this._cache = new Dictionary<Tuple<string, object[]>, CacheEntry>();
+            this._cache = new Dictionary<Tuple<string, object[]>, CacheEntry>(new KeyComparer());
         }
 
         public object Get(string method, object[] param)
@@ -74,6 +74,13 @@ namespace StoryPlayer
         {
             _cache.Clear();
         }
+    }
+
+    class KeyComparer : IEqualityComparer<Tuple<string, object[]>>
+    {
+        public bool Equals(Tuple<string, object[]> x, Tuple<string, object[]> y) => StructuralComparisons.StructuralEqualityComparer.Equals(x, y);
+
+        public int GetHashCode(Tuple<string, object[]> key) => StructuralComparisons.StructuralEqualityComparer.GetHashCode(key);
     }
 
     class CacheEntry
