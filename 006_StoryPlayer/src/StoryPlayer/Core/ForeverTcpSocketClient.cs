@@ -55,10 +55,11 @@ namespace StoryPlayer.Core
         {
             connectionInfo.CancellationToken.ThrowIfCancellationRequested();
             // If not cancelled then attempt to connect
+            TcpClient socket = null;
             try
             {
                 // An IPv6 socket in dual mode can also reach IPv4 hosts.
-                var socket = new TcpClient(AddressFamily.InterNetworkV6);
+                socket = new TcpClient(AddressFamily.InterNetworkV6);
                 
                 if (!socket.Client.DualMode)
                 {
@@ -73,6 +74,7 @@ namespace StoryPlayer.Core
             }
             catch (Exception e)
             {
+                socket?.Dispose();
                 Xamarin.Insights.Report(e, "Notice", "tcp connect fail");
                 throw;
             }

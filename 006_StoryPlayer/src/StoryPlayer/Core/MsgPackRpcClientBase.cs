@@ -119,7 +119,8 @@ namespace StoryPlayer.Core
 
             // The timer starts only after the send completes, so send time does not count against
             // ReceiveTimeout. If the response already won, TrySetException has no effect.
-            var cts = new CancellationTokenSource(TimeSpan.FromSeconds(ReceiveTimeout) );
+            // Disposed when the call ends, so its timer does not outlive the call.
+            using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(ReceiveTimeout) );
             cts.Token.Register(() => {
                 tcs.TrySetException(new TimeoutRpcException(method + " timeout"));
                 _rpcTaskSources2.TryRemove(id, out tcs);
