@@ -157,6 +157,12 @@ namespace BraroNo.Tests
             await OnMain(() => { Find<CustomEntry>(page).Text = "小兔子"; Find<ImageButton>(page).SendClicked(); return 0; });
             await RunningApp.Until(() => Rows(list).Count > 0 && !Read(() => ((SearchViewModel)page.BindingContext).IsBusy));
             Assert.Equal(new[] { "小兔子（粤语）", "小兔子乖乖（上）", "小兔子乖乖（下）" }, Titles(list));
+
+            // Closed, the page's view model is not kept alive by the player.
+            var vm = new WeakReference(Read(() => page.BindingContext));
+            await OnMain(() => Nav.PopAsync());
+            (page, suggestions, list) = (null, null, null);
+            await RunningApp.Until(() => { GC.Collect(); GC.WaitForPendingFinalizers(); return !vm.IsAlive; }, 10);
         }
 
         // J11: "我的收藏" lists the current baby's bookmarks in bookmark order, with the story just liked on the player last.

@@ -164,7 +164,7 @@ namespace BraroNo.ViewModels
                 {
                     if (mergeFirst)
                     {
-                        await _user.EditCurrentBaby(Baby.Name, Baby.Birthday, Baby.Gender, RpcHelper.ConvertLanguagesStrToArray(Baby.Languages));
+                        IsSucc = await _user.EditCurrentBaby(Baby.Name, Baby.Birthday, Baby.Gender, RpcHelper.ConvertLanguagesStrToArray(Baby.Languages));
                     }
                     else
                     {
@@ -172,10 +172,8 @@ namespace BraroNo.ViewModels
                         // restarts the player with the new profile.
                         await _fd.StoryPlayer.Stop();
                         await _user.AddBabyAndSetCurrent(Baby.Name, Baby.Birthday, Baby.Gender, RpcHelper.ConvertLanguagesStrToArray(Baby.Languages));
+                        IsSucc = true;
                     }
-
-                    // In add mode success is set true whatever EditCurrentBaby returned.
-                    IsSucc = true;
                 }
             }
             catch (RpcException e)

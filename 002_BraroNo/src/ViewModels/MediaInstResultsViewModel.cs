@@ -76,14 +76,15 @@ namespace BraroNo.ViewModels
 
         /// <summary>
         /// Returns the selected file's abstract, or the product abstract when the file's is null or
-        /// empty. Returns an empty string when no details are loaded or the selected FileId is not
-        /// among Files. The eight leading spaces indent the first line of the text.
+        /// empty. Returns an empty string when no details are loaded, nothing is selected or the
+        /// selected FileId is not among Files. The eight leading spaces indent the first line of
+        /// the text.
         /// </summary>
         public string CurrentStoryInfo
         {
             get
             {
-                if (MediaProductInfo == null)
+                if (MediaProductInfo == null || SelectedItem == null)
                     return string.Empty;
                 var file = MediaProductInfo.Files.FirstOrDefault(f => f.Id == SelectedItem.FileId);
                 if (file == null)
@@ -337,15 +338,20 @@ namespace BraroNo.ViewModels
         protected MediaInstResultsViewModel(Foundation fd) : base(fd)
         {
             ShowingItems = new ObservableRangeCollection<PlayQueueInfo>();
-            // The shared player notifies this list of story changes. The finalizer removes the
+            // The shared player notifies this list of story changes. It holds the list only
+            // weakly, so a closed page's view model is collected and the finalizer removes the
             // subscription.
-            Fd.StoryPlayer.PropertyChanged += OnCurrentStoryChanged;
+            var self = new WeakReference<MediaInstResultsViewModel>(this);
+            _onCurrentStoryChanged = (s, e) => { MediaInstResultsViewModel vm; if (self.TryGetTarget(out vm)) vm.OnCurrentStoryChanged(s, e); };
+            Fd.StoryPlayer.PropertyChanged += _onCurrentStoryChanged;
             IsShowContent = false;
         }
 
+        readonly PropertyChangedEventHandler _onCurrentStoryChanged;
+
         ~MediaInstResultsViewModel()
         {
-            Fd.StoryPlayer.PropertyChanged -= OnCurrentStoryChanged;
+            Fd.StoryPlayer.PropertyChanged -= _onCurrentStoryChanged;
         }
 
         /// <summary>
