@@ -60,7 +60,7 @@ namespace BraroNo.Models
             var mainResource = new ResourceDictionary();
 
 
-            // Label styles below name this key through BaseResourceKey, so the strings must stay
+            // Label styles below are based on this one through its key, so the strings must stay
             // in sync.
             mainResource.Add("BaseFontFamily", new Style(typeof(Label))
             {
@@ -72,7 +72,7 @@ namespace BraroNo.Models
 
             mainResource.Add("MainColorText", new Style(typeof(Label))
             {
-                BaseResourceKey = "BaseFontFamily",
+                BasedOn = (Style)mainResource["BaseFontFamily"],
                 Setters =
                 {
                     new Setter { Property = Label.TextColorProperty, Value = mainColorText},
@@ -81,7 +81,7 @@ namespace BraroNo.Models
 
             mainResource.Add("MinorColorText", new Style(typeof(Label))
             {
-                BaseResourceKey = "BaseFontFamily",
+                BasedOn = (Style)mainResource["BaseFontFamily"],
                 Setters =
                 {
                    new Setter { Property = Label.TextColorProperty, Value = minorColorText},
@@ -90,7 +90,7 @@ namespace BraroNo.Models
 
             mainResource.Add("GrayText", new Style(typeof(Label))
             {
-                BaseResourceKey = "BaseFontFamily",
+                BasedOn = (Style)mainResource["BaseFontFamily"],
                 Setters =
                 {
                    new Setter { Property = Label.TextColorProperty, Value = Color.FromHex("#666")},

@@ -417,6 +417,12 @@ namespace BraroNo.Models
                 Bookmarked = waitB.Value;
                 Foundation.Logging.WriteLog("Bookmark operate TIMEOUT");
             }
+            catch (Exception)
+            {
+                // Any other failure restores it too before it reaches the caller.
+                Bookmarked = waitB.Value;
+                throw;
+            }
         }
 
         #endregion

@@ -152,6 +152,8 @@ namespace BraroNo.Models
                     create = true;
                     Foundation.WriteLog("Settings NOT Found\n");
                 }
+                else
+                    throw;
             }
             catch (System.InvalidOperationException)  //no such data
             {
@@ -172,7 +174,7 @@ namespace BraroNo.Models
                 ss.Save(db);
                 return ss;
             }
-            // Reached only after an SQLiteException whose result was not NotFound.
+            // Not reached: any other SQLiteException goes on to the caller above.
             return null;
         }
 

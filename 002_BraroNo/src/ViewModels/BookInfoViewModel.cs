@@ -284,14 +284,15 @@ namespace BraroNo.ViewModels
 
 			var siblingInsts = mpInfo.GetChildrenInsts();
 
-			// -1 when the current media is not among the children.
-			var currIndex = siblingInsts.FindIndex(i => i.MediaId == PlayQueueInfo.MediaId);
-
 			bool isReviewing = await Fd.IsAppleReviewing();
 			if (isReviewing)
 			{
 				siblingInsts = siblingInsts.Where(p => p.Requestable).ToList();
 			}
+
+			// Taken in the list as shown, after any filter. -1 when the current media is not among
+			// the children.
+			var currIndex = siblingInsts.FindIndex(i => i.MediaId == PlayQueueInfo.MediaId);
 
 			foreach (var i in siblingInsts)
 			{

@@ -115,9 +115,9 @@ namespace BraroNo.ViewModels
                     return;
                 }
 
-                // uint arithmetic: values of 4096 MB or more overflow and wrap, since 4096 ×
-                // 1,048,576 = 2^32.
-                var bootstrap = value * 1024u * 1024u;
+                // long arithmetic, as the limit is stored, so 4096 MB (2^32 bytes) or more does not
+                // wrap.
+                var bootstrap = value * 1024L * 1024L;
                 _fd.DataCacheManager.TotalCacheSize = bootstrap;
                 // The new limit goes to the live manager and to settings, and settings are saved
                 // to the default database so it survives a restart.

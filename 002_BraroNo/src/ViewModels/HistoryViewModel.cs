@@ -89,17 +89,18 @@ namespace BraroNo.ViewModels
                     _offset += Limit;
                 }
 
+                // _pqSum is the same list object on every call, so the deferred delegate takes a
+                // copy of this load's records, which a later load cannot clear or refill.
+                var records = _pqSum.ToList();
                 Device.BeginInvokeOnMainThread(() =>
                 {
-                    // _pqSum is the same list object on every call, so this deferred delegate
-                    // reads it as it is when the delegate runs.
-                    ShowingItems.AddRange(_pqSum);
+                    ShowingItems.AddRange(records);
                     if (ShowingItems.Count == 0)
                     {
                         IsEmpty = true;
                     }
 
-                    UpdateItemPlayState(_pqSum);
+                    UpdateItemPlayState(records);
                 });
             }
             catch (RpcException)

@@ -142,9 +142,10 @@ namespace BraroNo.ViewModels
 					if (PreItemChangeHandler != null)
 						notifier.PropertyChanged -= PreItemChangeHandler;
 
-					// Waits for the player to switch its CurrentStoryItem, then keeps
+					// Waits once for the player to switch its CurrentStoryItem, then keeps
 					// pqi.IsPlaying in step with that item's PlayState.
-					PropertyChangedEventHandler handler = delegate(object o, PropertyChangedEventArgs args) {
+					PropertyChangedEventHandler handler = null;
+					handler = delegate(object o, PropertyChangedEventArgs args) {
 						if (args.PropertyName != "CurrentStoryItem")
 							return;
 
@@ -155,6 +156,7 @@ namespace BraroNo.ViewModels
 						var item = sp2.CurrentStoryItem as INotifyPropertyChanged;
 						if (item == null)
 							return;
+						sp2.PropertyChanged -= handler;
 						
 						item.PropertyChanged += delegate(object s, PropertyChangedEventArgs ea) {
 							if (!ea.PropertyName.Equals ("PlayState"))

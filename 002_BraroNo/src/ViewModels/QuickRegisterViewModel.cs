@@ -237,6 +237,7 @@ namespace BraroNo.ViewModels
             {
                 return;
             }
+            var name = UserName;
             // Cleared before the call so a stale "available" cannot allow registering while the
             // request runs.
             IsNameChecked = false;
@@ -286,8 +287,9 @@ namespace BraroNo.ViewModels
                 SendRpcErrorSig(this, "网络异常");
             }
             // Marked checked on every path except uncaught exceptions, so the result or error
-            // message is shown.
-            IsNameChecked = true;
+            // message is shown; but only while the name is still the one sent, so a result for an
+            // earlier name never passes for an edited one.
+            IsNameChecked = name == UserName;
         }
         public QuickRegisterViewModel(Foundation fd)
         {

@@ -69,7 +69,8 @@ namespace BraroNo.ViewModels
         public override Task InitMedia()
         {
             ShowingItems.Clear();
-			// Count is not reset here, so the total from the first load is kept.
+			// Count is reset with the offset, so the reload's first response sets the total again.
+			Count = 0;
 			Offset = 0;
             return LoadMedia();
         }

@@ -159,11 +159,11 @@ namespace BraroNo.Views
                     if (sp == null) return;
 
                     var currentStory = sp.CurrentStoryInfo;
-                    if (currentStory == null) return;
 
-                    // Identifiers are compared by content. A different story is handed to the view
-                    // model; the story already loaded toggles play and pause instead.
-                    if (!selected.FileIdent.SequenceEqual(currentStory.FileIdent))
+                    // Identifiers are compared by content. A different story, or any story while
+                    // none is loaded, is handed to the view model; the story already loaded toggles
+                    // play and pause instead.
+                    if (currentStory == null || !selected.FileIdent.SequenceEqual(currentStory.FileIdent))
                     {
                         // The string tells the view model which list the choice came from.
                         await ViewModel.SelectMedia(selected, "sibling");
@@ -223,11 +223,10 @@ namespace BraroNo.Views
                     if (sp == null) return;
 
                     var currentStory = sp.CurrentStoryInfo;
-                    if (currentStory == null) return;
 
-                    // Same story toggles playback; any other story is selected through the view
-                    // model.
-                    if (!selected.FileIdent.SequenceEqual(currentStory.FileIdent))
+                    // Same story toggles playback; any other story, or any while none is loaded, is
+                    // selected through the view model.
+                    if (currentStory == null || !selected.FileIdent.SequenceEqual(currentStory.FileIdent))
                     {
                         await ViewModel.SelectMedia(selected, "suggest");
                         return;

@@ -212,9 +212,9 @@ namespace BraroNo.Views
 				HorizontalOptions = LayoutOptions.StartAndExpand,
 				VerticalOptions = LayoutOptions.CenterAndExpand
 			};
-			// The "m\:ss" format needs a TimeSpan from the converter. For example, 125 seconds
-			// shows as 2:05. Minutes above 59 are not rolled into hours by this format.
-			currentTime.SetBinding(Label.TextProperty, new Binding("StoryPlayer.CurrentStoryItem.CurrentPosition", converter: timespanConvert, stringFormat: "{0:m\\:ss}"));
+			// The converter gives m:ss. For example, 125 seconds shows as 2:05 and 65 minutes as
+			// 65:00: minutes above 59 are not rolled into hours.
+			currentTime.SetBinding(Label.TextProperty, new Binding("StoryPlayer.CurrentStoryItem.CurrentPosition", converter: timespanConvert));
 
 			var duration = new Label
 			{
@@ -222,7 +222,7 @@ namespace BraroNo.Views
 				HorizontalOptions = LayoutOptions.End,
 				VerticalOptions = LayoutOptions.CenterAndExpand
 			};
-			duration.SetBinding(Label.TextProperty, new Binding("StoryPlayer.CurrentStoryInfo.SecLen", converter: timespanConvert, stringFormat: "{0:m\\:ss}"));
+			duration.SetBinding(Label.TextProperty, new Binding("StoryPlayer.CurrentStoryInfo.SecLen", converter: timespanConvert));
 
 			var time = new StackLayout
 			{

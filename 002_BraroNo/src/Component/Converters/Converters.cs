@@ -29,18 +29,20 @@ namespace BraroNo.Component
 	}
 
 	/// <summary>
-	/// Seconds to a TimeSpan.
+	/// Seconds to the text m:ss, whole minutes not rolled into hours as the story lists show a
+	/// length: 125 seconds give 2:05, 3900 give 65:00.
 	/// </summary>
 	public class TimeSpanConverter : IValueConverter
 	{
 		public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
 		{
-			return TimeSpan.FromSeconds(value == null ? 0 : System.Convert.ToDouble(value));
+			var time = TimeSpan.FromSeconds(value == null ? 0 : System.Convert.ToDouble(value));
+			return string.Format("{0}:{1:00}", (int)time.TotalMinutes, time.Seconds);
 		}
 
 		public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
 		{
-			return ((TimeSpan)value).TotalSeconds;
+			throw new NotSupportedException();
 		}
 	}
 
