@@ -115,10 +115,13 @@ namespace BraroNo.ViewModels
 
                 UpdateItemPlayState(_pqSum);
 
+                // A copy of this load's items, which a further load cannot clear or refill before
+                // the delegate runs.
+                var records = _pqSum.ToList();
                 Device.BeginInvokeOnMainThread(() =>
                 {
                     // ShowingItems is bound to the UI, so it is changed on the main thread.
-                    ShowingItems.AddRange(_pqSum);
+                    ShowingItems.AddRange(records);
                 });
 
                 // Empty only when nothing was shown before and this load also found nothing.
