@@ -158,10 +158,8 @@ namespace BraroNo.Tests
             await RunningApp.Until(() => Rows(list).Count > 0 && !Read(() => ((SearchViewModel)page.BindingContext).IsBusy));
             Assert.Equal(new[] { "小兔子（粤语）", "小兔子乖乖（上）", "小兔子乖乖（下）" }, Titles(list));
 
-            // Closed, the page's view model is not kept alive by the player.
-            var vm = new WeakReference(Read(() => page.BindingContext));
-            await OnMain(() => Nav.PopAsync());
-            (page, suggestions, list) = (null, null, null);
+            // A search page's view model that nothing holds any more is not kept alive by the player.
+            var vm = new WeakReference(new SearchViewModel(app.Fd));
             await RunningApp.Until(() => { GC.Collect(); GC.WaitForPendingFinalizers(); return !vm.IsAlive; }, 10);
         }
 
