@@ -173,24 +173,29 @@ namespace BraroNo.Component
 				Command = new Command(async () =>
 					{
 						// The flag is static, so a tap is dropped while any selector is still
-						// switching; it is released after the awaited work.
+						// switching; it is released after the awaited work, also when that throws.
 						if (Interlocked.CompareExchange(ref _hadExcete, 1, 0) == 1)
 						{ return;}     
 
-						var index = UserBabies.IndexOf(CurrentBaby);
-						// Leaving add mode returns to the current baby's display without changing
-						// the baby.
-						if (index != -1 && ShowAddBtn)
+						try
 						{
-							ShowAddBtn = false;
+							var index = UserBabies.IndexOf(CurrentBaby);
+							// Leaving add mode returns to the current baby's display without changing
+							// the baby.
+							if (index != -1 && ShowAddBtn)
+							{
+								ShowAddBtn = false;
+							}
+							else if (index > 0)
+							{
+								await SetCurrentBabyWithIndex(index-1);
+								await _fd.StoryPlayer.ReloadAndPlay();
+							}
 						}
-						else if (index > 0)
+						finally
 						{
-							await SetCurrentBabyWithIndex(index-1);
-							await _fd.StoryPlayer.ReloadAndPlay();
+							_hadExcete = 0;
 						}
-
-						_hadExcete = 0;
 					}
 					,() => IsClickable),
 				IsEnabled = true
@@ -211,26 +216,31 @@ namespace BraroNo.Component
 						if (Interlocked.CompareExchange(ref _hadExcete, 1, 0) == 1)
 						{ return;}     
 
-						var index = UserBabies.IndexOf(CurrentBaby);
-						// With babies present and no current match (index -1), this moves to the
-						// first baby.
-						if (index < UserBabies.Count - 1)
+						try
 						{
-							//下一个宝宝
-							await SetCurrentBabyWithIndex(index + 1);
-						}
+							var index = UserBabies.IndexOf(CurrentBaby);
+							// With babies present and no current match (index -1), this moves to the
+							// first baby.
+							if (index < UserBabies.Count - 1)
+							{
+								//下一个宝宝
+								await SetCurrentBabyWithIndex(index + 1);
+							}
 
-						// With an empty list, index -1 equals Count - 1, so a tap opens add mode.
-						if (index == (UserBabies.Count - 1))
-						{
-							ShowAddBtn = true;
+							// With an empty list, index -1 equals Count - 1, so a tap opens add mode.
+							if (index == (UserBabies.Count - 1))
+							{
+								ShowAddBtn = true;
+							}
+							else
+							{
+								await _fd.StoryPlayer.ReloadAndPlay();
+							}
 						}
-						else
+						finally
 						{
-							await _fd.StoryPlayer.ReloadAndPlay();
+							_hadExcete = 0;
 						}
-
-						_hadExcete = 0;
 					}
 					,() => IsClickable),
 				IsEnabled = true

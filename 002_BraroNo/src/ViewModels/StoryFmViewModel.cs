@@ -100,8 +100,9 @@ namespace BraroNo.ViewModels
 
 		void EnsureCurrentChannel(Models.StoryPlayer player)
 		{
-			// Does nothing until channels are loaded and the player has a current channel.
-			if (ChannelInfos.Count == 0 || player.CurrentChannelInfo == null)
+			// Does nothing until channels are loaded and the player exists and has a current
+			// channel; the player's own change marks the channel once it comes.
+			if (ChannelInfos.Count == 0 || player?.CurrentChannelInfo == null)
 				return;
 			foreach (var channel in ChannelInfos)
 			{

@@ -150,7 +150,7 @@ namespace BraroNo.Views
         protected override void OnDisappearing()
         {
             base.OnDisappearing();
-            MessagingCenter.Unsubscribe<BaseViewModel>(this, "RpcError");
+            MessagingCenter.Unsubscribe<BaseViewModel, string>(this, "RpcError");
             MessagingCenter.Unsubscribe<object, bool>(this, "AppLoading");
             MessagingCenter.Unsubscribe<object>(this, "AppVersionError");
         }

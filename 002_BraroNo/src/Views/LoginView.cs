@@ -96,13 +96,14 @@ namespace BraroNo.Views
 						if (_nextPage != null)
 						{
 							await SafePushAsync(_nextPage);
+							// Removed after navigating so that Back never returns to the login
+							// screen (the pop below takes it off by itself).
+							Navigation.RemovePage(this);
 						}
 						else
 						{
 							await Navigation.PopAsync();
 						}
-						// Removed after navigating so that Back never returns to the login screen.
-						Navigation.RemovePage(this);
 					}
 				});
 		}

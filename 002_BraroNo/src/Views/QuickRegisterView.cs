@@ -84,6 +84,10 @@ namespace BraroNo.Views
 						if (_nextPage != null)
 						{
 							await SafePushAsync(_nextPage);
+							//
+							// 取消本页 (the pop to the root below takes it off by itself)
+							//
+							Navigation.RemovePage(this);
 						}
 						else
 						{
@@ -91,10 +95,6 @@ namespace BraroNo.Views
 							// than one level, so any login page beneath is also left.
 							await Navigation.PopToRootAsync();
 						}
-						//
-						// 取消本页
-						//
-						Navigation.RemovePage(this);
 					}
 					else
 					{
