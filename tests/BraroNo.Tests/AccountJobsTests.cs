@@ -73,6 +73,15 @@ namespace BraroNo.Tests
             await RunningApp.Until(() => ShownText(page).Contains("用户名已被占用"));
             await Ui(() => { entries[0].Text = "newmum"; Leave(entries[0]); });
             await RunningApp.Until(() => ShownText(page).Contains("用户名可以使用"));
+            // A matching password shorter than six is refused: the tap sends nothing.
+            var registering = await Device.InvokeOnMainThreadAsync(() =>
+            {
+                entries[1].Text = entries[2].Text = "abc";
+                Button(page, "注册").SendClicked();
+                return ((ViewModels.QuickRegisterViewModel)page.BindingContext).IsBusy;
+            });
+            Assert.False(registering);
+            Assert.Contains("密码长度至少需要6位", ShownText(page));
             FormsPlatform.EnqueueAlertAnswer("确认");
             await Ui(() => { entries[1].Text = entries[2].Text = "secret1"; Button(page, "注册").SendClicked(); });
             await RunningApp.Until(() => app.Shown.Any(s => s.Contains("注册成功")));

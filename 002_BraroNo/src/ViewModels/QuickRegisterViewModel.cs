@@ -179,9 +179,9 @@ namespace BraroNo.ViewModels
                 // Reading CanRegister switches on the empty-field tips, so the first register
                 // attempt reveals the blank-field messages.
                 IsShowNullTips = true;
-                // Requires a checked, available name and a non-empty matching password; password
-                // length is not part of this test.
-                return IsNameChecked && IsNameAvailable && !string.IsNullOrEmpty(Pwd) && Pwd == ConfirmPwd;
+                // Requires a checked, available name and a matching password of at least PwdMinLen,
+                // as PwdErr reports.
+                return IsNameChecked && IsNameAvailable && !string.IsNullOrEmpty(Pwd) && Pwd.Length >= PwdMinLen && Pwd == ConfirmPwd;
             }
         }
 
