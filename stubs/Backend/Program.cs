@@ -40,7 +40,7 @@ namespace Backend
 
         public Servers(string host = "127.0.0.1") { Host = host; }
 
-        /// <summary>Raised for each RPC request with its method and params.</summary>
+        /// <summary>Raised for each RPC request with its method and params; an AppError a handler throws is the call's answer.</summary>
         public event Action<string, object[]> Called { add => rpc.Called += value; remove => rpc.Called -= value; }
 
         /// <summary>Starts the servers (port 0 = a free port) and gives the bound ports.</summary>

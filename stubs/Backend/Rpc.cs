@@ -52,11 +52,11 @@ namespace Backend
 
         void Handle(Conn c, object id, string method, object[] p)
         {
-            Called?.Invoke(method, p);
             var compress = c.Dict;
             object error = null, result;
             try
             {
+                Called?.Invoke(method, p);
                 lock (s) result = new[] { null, Call(c, method, p) };
             }
             catch (AppError e) { result = new object[] { e.Code, null }; }

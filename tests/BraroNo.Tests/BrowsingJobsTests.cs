@@ -127,8 +127,11 @@ namespace BraroNo.Tests
                 Read(() => (free.TitleLabel.Text, free.NarratorLabel.Text, free.PlayTimeLabel.Text, free.VipImg.IsVisible, paid.VipImg.IsVisible)));
 
             var sp = app.Fd.StoryPlayer;
+            var following = PlayerHandlers(sp);
             await OnMain(() => { free.PlayButton.SendClicked(); return 0; });
             await RunningApp.Until(() => sp.CurrentStoryInfo?.MediaId == 1003 && sp.CurrentStoryItem?.PlayState == PlayState.Playing);
+            // The row's wait for the story's item ends with that item: it stays on the player no longer.
+            Assert.Equal(following, PlayerHandlers(sp));
             await OnMain(() => { free.PlayButton.SendClicked(); return 0; });
             await RunningApp.Until(() => sp.CurrentStoryItem?.PlayState == PlayState.Paused);
 
@@ -138,6 +141,55 @@ namespace BraroNo.Tests
             await OnMain(() => { FormsPlatform.TapItem(list, Rows(list)[0]); return 0; });
             await RunningApp.Until(() => Read(() => Nav.Navigation.ModalStack.LastOrDefault() is MediaInstSlideView slide
                 && Tree(slide).OfType<Label>().Any(l => l.Text == "        月亮船摇啊摇。")));
+
+            // A push that failed (the slide is a modal page, with no navigation stack) leaves later pushes working: the
+            // slide's expand button opens the story's extended content.
+            var slide = Read(() => (MediaInstSlideView)Nav.Navigation.ModalStack.Last());
+            await Assert.ThrowsAsync<InvalidOperationException>(() => Device.InvokeOnMainThreadAsync(() => slide.SafePushAsync(new ContentPage())));
+            await OnMain(() => { Tree(slide).OfType<ImageButton>().Last().SendClicked(); return 0; });
+            await Pushed<ExpandView>();
+        }
+
+        // J8, J10: what failed to load comes on the next try: the catalogue, whose dialects failed, shows each category
+        // once; a dialect's and a search's next page come when the last row appears again.
+        [Fact]
+        public async Task J8_J10_WhatFailedToLoadComesOnTheNextTry()
+        {
+            using var app = new RunningApp();
+            AddPaidStories(app.Servers.State, "睡前", 11);
+            app.Servers.State.C.Products.Last().Title = "会员";
+            app.FailOnce("media_count_by_dialect", p => true);
+            app.FailOnce("media_inst_by_dialect", p => Convert.ToInt32(p[1]) == 10);
+            app.FailOnce("search_media_simple", p => Convert.ToInt32(p[1]) == 10);
+            await app.Start();
+            var fm = await ShowTab<OptionalFmView>(app);
+            var (catalogue, grids) = Read(() => ((OptionalFmViewModel)fm.BindingContext, Tree(fm).OfType<GridListView>().ToList()));
+            await RunningApp.Until(() => Read(() => catalogue.LoadingTask?.IsCompleted == true));
+            await OnMain(() => { Find<NetworkFailLayout>(fm).RetryCommand.Execute(null); return 0; });
+            await RunningApp.Until(() => Read(() => grids[2].Children.Count == 3 && !catalogue.IsBusy));
+            Assert.Equal(3, Read(() => grids[0].Children.Count));
+
+            await Tap(Read(() => grids[2].Children[0]));
+            await NextPageAfterAFailure(await Pushed<MediaInstResultsView>(), 14);
+
+            await OnMain(() => Nav.PopToRootAsync());
+            var player = await ShowTab<PlayerView>(app);
+            await Tap(Read(() => player.ToolBarList.SearchButton));
+            var search = await Pushed<MediaInstResultsView>();
+            await OnMain(() => { Find<CustomEntry>(search).Text = "故事"; Find<ImageButton>(search).SendClicked(); return 0; });
+            await NextPageAfterAFailure(search, 11);
+        }
+
+        // The list's first page shown, its last row appearing asks for the next page, which fails, and then asks again.
+        static async Task NextPageAfterAFailure(MediaInstResultsView page, int all)
+        {
+            var (list, vm) = Read(() => (Find<ExtendedListView>(page), (MediaInstResultsViewModel)page.BindingContext));
+            Task LastRowAppears() => OnMain(() => { list.SendCellAppearing(Cell<InstItemCell>(list, Rows(list)[9])); return 0; });
+            await RunningApp.Until(() => Rows(list).Count == 10 && !Read(() => vm.IsBusy));
+            await LastRowAppears();
+            await RunningApp.Until(() => Read(() => vm.IsLoadFail && !vm.IsBusy));
+            await LastRowAppears();
+            await RunningApp.Until(() => Rows(list).Count == all);
         }
 
         // J10: from the bottom bar's search, a hot-search suggestion runs its search (no match: the empty text shows);

@@ -113,7 +113,20 @@ namespace BraroNo.Tests
             await TapItem<PlayQueueInfo>(lists[1], i => i.MediaId == 1003);
             await RunningApp.Until(() => Marked(app, "pq_mark_start", 1003));
             Assert.False(Marked(app, "pq_mark_start", 1002));
+
+            // Closed, the page's view model no longer follows the player, however often the page is opened.
+            var following = await Closed(app);
+            await Click(Story);
+            await RunningApp.Until(() => Top is BookInfoView v && v.ViewModel.NeedShowSuggest && !v.ViewModel.IsBusy);
+            Assert.Equal(following, await Closed(app));
             await app.Close();
+        }
+
+        // The top page closed (popped), how many handlers the player holds.
+        static async Task<int> Closed(RunningApp app)
+        {
+            await OnMain(() => Top.Navigation.PopAsync());
+            return await Device.InvokeOnMainThreadAsync(() => PlayerHandlers(app.Fd.StoryPlayer));
         }
 
         // J4: "Speaker" shows the playing story's narrator and their stories, more at the end of the list; tapping one
@@ -148,9 +161,16 @@ namespace BraroNo.Tests
             await OnMain(() => Tree(Home.Children[0]).OfType<ImageButton>().ElementAt(2).SendClicked());
             GridListView[] grids = null;
             await RunningApp.Until(() => Home.CurrentPage is OptionalFmView v && (grids = Tree(v).OfType<GridListView>().ToArray()).All(g => g.Children.Count > 0));
-            await OnMain(() => TapView(grids.SelectMany(g => g.Children).Single(c => (c.BindingContext as UserWithTypeItem)?.UserId == 9004)));
+            var newcomer = grids.SelectMany(g => g.Children).Single(c => (c.BindingContext as UserWithTypeItem)?.UserId == 9004);
+            await OnMain(() => TapView(newcomer));
             await RunningApp.Until(() => Top is NarratorInfoView v && !v.ViewModel.IsBusy && v.ViewModel.CurrentNarratorInfo.NarratorName == "新来的");
             Assert.True(Tree(Top).OfType<Label>().Single(l => l.Text == "还没有故事哦~").IsVisible);
+
+            // Closed, the page's view model no longer follows the player, however often the page is opened.
+            var following = await Closed(app);
+            await OnMain(() => TapView(newcomer));
+            await RunningApp.Until(() => Top is NarratorInfoView v && !v.ViewModel.IsBusy && v.ViewModel.CurrentNarratorInfo.NarratorName == "新来的");
+            Assert.Equal(following, await Closed(app));
             await app.Close();
         }
 

@@ -72,6 +72,17 @@ namespace BraroNo.Tests
 
         public bool Called(string method) { lock (Calls) return Calls.Any(c => c.Method == method); }
 
+        // The server answers the first call of the method whose params match with an error (500), as a failing server does.
+        public void FailOnce(string method, Func<object[], bool> match)
+        {
+            var failed = 0;
+            Servers.Called += (m, p) => { if (m == method && match(p) && Interlocked.Exchange(ref failed, 1) == 0) throw new Backend.AppError(500); };
+        }
+
+        // How many handlers the long-lived player's PropertyChanged holds (each page's view model that follows it adds some).
+        public static int PlayerHandlers(Models.StoryPlayer sp) =>
+            ((Delegate)typeof(Models.StoryPlayer).GetField("PropertyChanged", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(sp))?.GetInvocationList().Length ?? 0;
+
         public static async Task Until(Func<bool> condition, int seconds = 60)
         {
             for (var end = DateTime.Now.AddSeconds(seconds); !condition(); await Task.Delay(100))

@@ -200,7 +200,7 @@ namespace BraroNo.ViewModels
 			}
 		}
 
-		private void OnCurrentStoryChanged(object sender, PropertyChangedEventArgs e)
+		protected override void OnCurrentStoryChanged(object sender, PropertyChangedEventArgs e)
 		{
 			var player = Fd.StoryPlayer;
 

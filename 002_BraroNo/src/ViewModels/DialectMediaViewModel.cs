@@ -41,11 +41,9 @@ namespace BraroNo.ViewModels
 
         protected override Task LoadMore()
         {
-            // The offset moves forward before the bound check, so it passes _totalCount even when
-            // no page is loaded.
-            _offset += Limit;
-            // _totalCount is set only after a load succeeds; it stays 0 until then, so this
-            // returns at once before InitMedia has finished.
+            // _offset is where the next page starts: it moves forward only once a page has loaded,
+            // so a page that failed is asked for again. _totalCount is set only after a load
+            // succeeds; it stays 0 until then, so this returns at once before InitMedia has finished.
             if (_offset >= _totalCount) {
                 return Task.FromResult(false);
             }
@@ -60,10 +58,10 @@ namespace BraroNo.ViewModels
 
         private async Task LoadMedia(bool cleanResult)
         {
+            // Busy while any page loads, so the list's last row does not ask for the same page again.
+            IsBusy = true;
             if (cleanResult)
             {
-                IsBusy = true;
-
                 // A fresh load starts again from the first page; the clear is queued on the main
                 // thread ahead of the additions below.
                 _offset = 0;
@@ -97,6 +95,7 @@ namespace BraroNo.ViewModels
                 UpdateItemPlayState(null);
 
                 _totalCount = mediaByDialect.MediaList.TotalCount;
+                _offset += Limit;
 
                 IsEmpty = _totalCount == 0;
             }

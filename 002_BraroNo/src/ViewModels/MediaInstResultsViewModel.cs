@@ -267,7 +267,7 @@ namespace BraroNo.ViewModels
             }
         }
 
-        void OnCurrentStoryChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+        protected override void OnCurrentStoryChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
             var player = sender as Models.StoryPlayer;
             if (player == null)
@@ -310,7 +310,7 @@ namespace BraroNo.ViewModels
                          var notify = pl.CurrentStoryItem as INotifyPropertyChanged;
                          if (notify == null)
                              return;
-                         notify.PropertyChanged -= itemChangedHandler;
+                         pl.PropertyChanged -= itemChangedHandler;
                          notify.PropertyChanged += (s, ea) =>
                      {
                          if (!ea.PropertyName.Equals(nameof(Models.StoryItem.PlayState)))
@@ -337,8 +337,8 @@ namespace BraroNo.ViewModels
         protected MediaInstResultsViewModel(Foundation fd) : base(fd)
         {
             ShowingItems = new ObservableRangeCollection<PlayQueueInfo>();
-            // The shared player notifies this list of story changes. The finalizer removes the
-            // subscription.
+            // The shared player notifies this list of story changes while its page is shown: the
+            // page's disappearing removes the subscription (FollowPlayer), and so does the finalizer.
             Fd.StoryPlayer.PropertyChanged += OnCurrentStoryChanged;
             IsShowContent = false;
         }

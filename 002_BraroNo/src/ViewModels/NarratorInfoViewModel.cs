@@ -114,7 +114,7 @@ namespace BraroNo.ViewModels
 		/// Acts only when the list has items, the player reports a CurrentStoryInfo change, and
 		/// playback comes from a narrator source. Items are matched by comparing FileIdent bytes.
 		/// </summary>
-		void OnCurrentStoryChanged(object sender, PropertyChangedEventArgs e)
+		protected override void OnCurrentStoryChanged(object sender, PropertyChangedEventArgs e)
 		{
 			var sp = (Models.StoryPlayer)sender;
 			if (NarratorInfos.Count <= 0 || 

@@ -178,7 +178,12 @@ namespace BraroNo.ViewModels
             try
             {
                 var res = await App.RpcClient.GetCategories();
-                Device.BeginInvokeOnMainThread(() => StoryCategory.AddRange(res));
+                // A reload after a failed one replaces the categories it had already shown.
+                Device.BeginInvokeOnMainThread(() =>
+                {
+                    StoryCategory.Clear();
+                    StoryCategory.AddRange(res);
+                });
             }
             catch (RpcException)
             {

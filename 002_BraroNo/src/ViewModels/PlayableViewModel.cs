@@ -20,6 +20,40 @@ namespace BraroNo.ViewModels
 
         protected System.ComponentModel.PropertyChangedEventHandler PreItemChangeHandler;
 
+        /// <summary>
+        /// Marks the shown items as the player's story changes. Each subclass subscribes it to the
+        /// player, which outlives every page and so holds the view model while it is subscribed.
+        /// </summary>
+        protected abstract void OnCurrentStoryChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e);
+
+        /// <summary>
+        /// Whether the page has disappeared, and the player's story then.
+        /// </summary>
+        bool _hidden;
+        PlayQueueInfo _storyWhenHidden;
+
+        /// <summary>
+        /// Called as the page appears (true) and disappears (false; see BaseView): the view model
+        /// follows the player only while its page is shown, so a closed page is let go. A story
+        /// that changed meanwhile is marked as the page shows again, as its change would have been.
+        /// </summary>
+        public void FollowPlayer(bool follow)
+        {
+            var sp = Fd.StoryPlayer;
+            sp.PropertyChanged -= OnCurrentStoryChanged;
+            sp.PropertyChanged -= PreItemChangeHandler;
+            if (!follow)
+            {
+                (_hidden, _storyWhenHidden) = (true, sp.CurrentStoryInfo);
+                return;
+            }
+            sp.PropertyChanged += OnCurrentStoryChanged;
+            sp.PropertyChanged += PreItemChangeHandler;
+            if (_hidden && _storyWhenHidden != sp.CurrentStoryInfo)
+                OnCurrentStoryChanged(sp, new System.ComponentModel.PropertyChangedEventArgs(nameof(sp.CurrentStoryInfo)));
+            _hidden = false;
+        }
+
         protected abstract ContentInitiative Initiative { get; }
         protected abstract Func<Task<List<PlayQueueInfo>>> GetMediaInst();
 

@@ -75,8 +75,8 @@ namespace BraroNo.ViewModels
 
         protected override Task LoadMore()
         {
+            // _offset is where the next page starts; it moves forward only once a page has loaded.
             // With 25 hits, offsets 0, 10 and 20 load; at 30 nothing more is requested.
-            _offset += Limit;
             if (_offset < _seachResustCount)
             {
                 return InnerSearch(_keyword, false);
@@ -96,8 +96,7 @@ namespace BraroNo.ViewModels
 
         private async Task InnerSearch(string keyword, bool cleanResult)
         {
-            // A call during a running search is dropped; for LoadMore the offset has already
-            // advanced.
+            // A call during a running search is dropped.
             if (IsBusy || string.IsNullOrEmpty(keyword))
             {
                 return;
@@ -142,6 +141,7 @@ namespace BraroNo.ViewModels
                         ? product.GetChildrenInsts()
                         : product.GetChildrenInsts().Where(pqi => pqi.Requestable));
                 }
+                _offset += Limit;
             }
             catch (RpcException)
             {

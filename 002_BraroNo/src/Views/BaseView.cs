@@ -116,11 +116,14 @@ namespace BraroNo.Views
         protected override void OnAppearing()
         {
             base.OnAppearing();
+            // A view model that follows the player does so only while its page is shown.
+            (BindingContext as PlayableViewModel)?.FollowPlayer(true);
         }
 
         protected override void OnDisappearing()
         {
             base.OnDisappearing();
+            (BindingContext as PlayableViewModel)?.FollowPlayer(false);
         }
 
 
@@ -130,20 +133,26 @@ namespace BraroNo.Views
             // A static flag lets only one push run at a time across all pages; a second call
             // during a push returns at once.
             if (Interlocked.CompareExchange(ref _pushing, 1, 0) == 1) return;
-            if (Device.RuntimePlatform == Device.Android)
+            try
             {
-                NavigationPage.SetHasNavigationBar(v, false);
-            }
+                if (Device.RuntimePlatform == Device.Android)
+                {
+                    NavigationPage.SetHasNavigationBar(v, false);
+                }
 
 
-            // A page that already has a parent is not pushed again.
-            if (v.Parent == null)
-            {
-                await Navigation.PushAsync(v);
+                // A page that already has a parent is not pushed again.
+                if (v.Parent == null)
+                {
+                    await Navigation.PushAsync(v);
+                }
             }
-            // The flag is cleared only after the push; if PushAsync throws, it stays 1 and later
-            // pushes are skipped.
-            _pushing = 0;
+            finally
+            {
+                // The flag is cleared after the push, also when PushAsync throws, so later pushes
+                // still run.
+                _pushing = 0;
+            }
         }
 
         private void v_Appearing(object sender, EventArgs e)
