@@ -76,15 +76,14 @@ namespace BraroNo.ViewModels
 
         /// <summary>
         /// Returns the selected file's abstract, or the product abstract when the file's is null or
-        /// empty. Returns an empty string when no details are loaded, nothing is selected or the
-        /// selected FileId is not among Files. The eight leading spaces indent the first line of
-        /// the text.
+        /// empty. Returns an empty string when no details are loaded or the selected FileId is not
+        /// among Files. The eight leading spaces indent the first line of the text.
         /// </summary>
         public string CurrentStoryInfo
         {
             get
             {
-                if (MediaProductInfo == null || SelectedItem == null)
+                if (MediaProductInfo == null)
                     return string.Empty;
                 var file = MediaProductInfo.Files.FirstOrDefault(f => f.Id == SelectedItem.FileId);
                 if (file == null)
@@ -268,7 +267,7 @@ namespace BraroNo.ViewModels
             }
         }
 
-        void OnCurrentStoryChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+        protected override void OnCurrentStoryChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
             var player = sender as Models.StoryPlayer;
             if (player == null)
@@ -311,7 +310,7 @@ namespace BraroNo.ViewModels
                          var notify = pl.CurrentStoryItem as INotifyPropertyChanged;
                          if (notify == null)
                              return;
-                         notify.PropertyChanged -= itemChangedHandler;
+                         pl.PropertyChanged -= itemChangedHandler;
                          notify.PropertyChanged += (s, ea) =>
                      {
                          if (!ea.PropertyName.Equals(nameof(Models.StoryItem.PlayState)))
@@ -338,20 +337,15 @@ namespace BraroNo.ViewModels
         protected MediaInstResultsViewModel(Foundation fd) : base(fd)
         {
             ShowingItems = new ObservableRangeCollection<PlayQueueInfo>();
-            // The shared player notifies this list of story changes. It holds the list only
-            // weakly, so a closed page's view model is collected and the finalizer removes the
-            // subscription.
-            var self = new WeakReference<MediaInstResultsViewModel>(this);
-            _onCurrentStoryChanged = (s, e) => { MediaInstResultsViewModel vm; if (self.TryGetTarget(out vm)) vm.OnCurrentStoryChanged(s, e); };
-            Fd.StoryPlayer.PropertyChanged += _onCurrentStoryChanged;
+            // The shared player notifies this list of story changes while its page is shown: the
+            // page's disappearing removes the subscription (FollowPlayer), and so does the finalizer.
+            Fd.StoryPlayer.PropertyChanged += OnCurrentStoryChanged;
             IsShowContent = false;
         }
 
-        readonly PropertyChangedEventHandler _onCurrentStoryChanged;
-
         ~MediaInstResultsViewModel()
         {
-            Fd.StoryPlayer.PropertyChanged -= _onCurrentStoryChanged;
+            Fd.StoryPlayer.PropertyChanged -= OnCurrentStoryChanged;
         }
 
         /// <summary>
