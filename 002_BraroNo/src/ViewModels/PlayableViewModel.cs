@@ -129,13 +129,9 @@ namespace BraroNo.ViewModels
 
                                var cpi = sp.CurrentStoryInfo;
 
-                               // With nothing loaded yet, a tap does nothing, even on a different
-                               // item.
-                               if (cpi == null) return;
-
-                               // Same file: toggle play or pause; a different file: select it and
-                               // rebuild the queue.
-                               if (!cpi.FileIdent.SequenceEqual(item.FileIdent))
+                               // Same file: toggle play or pause; a different file, or any while
+                               // nothing is loaded yet: select it and rebuild the queue.
+                               if (cpi == null || !cpi.FileIdent.SequenceEqual(item.FileIdent))
                                {
                                    //播放不同媒体文件,选择之.
                                    await Select((PlayQueueInfo)pqi, GetMediaInst());
