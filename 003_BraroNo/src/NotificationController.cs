@@ -68,7 +68,7 @@ namespace BraroNo
 
         public void PushUrl(string title, string content, string url = null)
         {
-            PushNotificationWithExtra(title, content, new KeyValuePair<string,string>("openurl", url));
+            PushNotificationWithExtra(title, content, url == null ? new KeyValuePair<string, string>[0] : new[] { new KeyValuePair<string,string>("openurl", url) });
         }
 
 		public static Dictionary<string, string> GetExtraDictOfIntent(Intent intent)

@@ -12,7 +12,7 @@ namespace BraroNo
 
         public byte[] GetRsaPwd(string password)
         {
-            return RsaCrypto.Encrypt(Encoding.ASCII.GetBytes(password));
+            return RsaCrypto.Encrypt(Encoding.UTF8.GetBytes(password));
         }
 
     }

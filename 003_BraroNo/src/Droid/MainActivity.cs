@@ -98,9 +98,9 @@ namespace BraroNo.Droid
 
                 fd.DataCacheManager = new StoryPlayer.Core.DataCacheManager(dataPath, fd.CacheDir, fd.Settings.CacheSize);
                 fd.AppUpdateClient = new StoryPlayer.Core.AppUpdateClient();
-                fd.AppUpdateClient.ProgressChanged += ProgressChanged;
-                _apkAbsouluteName = fd.AppUpdateClient.AppAbsoluteName;
             }
+            fd.AppUpdateClient.ProgressChanged += ProgressChanged;
+            _apkAbsouluteName = fd.AppUpdateClient.AppAbsoluteName;
             LoadApplication(new App(fd));
             InitPlayService(fd);
         }
@@ -306,6 +306,7 @@ namespace BraroNo.Droid
             var foundation = ((App)Xamarin.Forms.Application.Current).Foundation;
             foundation.StoryPlayer.Pause();
             StopPlayService(foundation);
+            foundation.AppUpdateClient.ProgressChanged -= ProgressChanged;
 			ClearDownloadNotification();
 		}
 	}

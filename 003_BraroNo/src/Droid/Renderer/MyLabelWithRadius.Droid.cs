@@ -29,8 +29,8 @@ namespace BraroNo.Droid.Renderer
             // A new drawable is built from the resource state rather than recolouring the loaded
             // one directly.
             var background = bgDrawable.GetConstantState().NewDrawable() as GradientDrawable;
-            // SetCornerRadius takes pixels, so Radius is used unscaled.
-            background.SetCornerRadius(roundCornerLabel.Radius);
+            // SetCornerRadius takes pixels; Radius is in device-independent units, so it is scaled by the density.
+            background.SetCornerRadius(roundCornerLabel.Radius * Android.App.Application.Context.Resources.DisplayMetrics.Density);
             background.SetColor(roundCornerLabel.LabelColor.ToAndroid());
             textView.SetBackgroundDrawable(background);
         }
