@@ -25,5 +25,20 @@ namespace BraroNo.Tests
             Assert.Equal(last, reopened.GetBlock(2));
             Assert.Equal(2u, reopened.CovertPositionToBlockIdx(size - 1));
         }
+
+        // Reads of two blocks on four threads at once: each gives its own block's bytes.
+        [Fact]
+        public void BlocksReadOnSeveralThreadsAtOnceComeFromTheirOwnPlace()
+        {
+            var dir = Directory.CreateTempSubdirectory().FullName;
+            var cache = new DataCacheManager(dir, dir, 30L * 1024 * 1024).Create("f2", 81920 * 2, "audio/mpeg");
+            var blocks = new[] { Enumerable.Repeat((byte)1, 81920).ToArray(), Enumerable.Repeat((byte)2, 81920).ToArray() };
+            cache.StoreBlock(0, blocks[0]);
+            cache.StoreBlock(1, blocks[1]);
+
+            var reads = Enumerable.Range(0, 4).Select(i =>
+                Task.Run(() => Enumerable.Range(0, 10000).All(_ => blocks[i % 2].AsSpan().SequenceEqual(cache.GetBlock((uint)i % 2)))));
+            Assert.All(Task.WhenAll(reads).Result, Assert.True);
+        }
     }
 }

@@ -104,6 +104,36 @@ namespace BraroNo.Tests
             Assert.InRange(pcm.Length / 2 / 22050.0, Mp3.Length * 8 / 32000.0 - 0.1, Mp3.Length * 8 / 32000.0 + 0.1);
         }
 
+        // A second of a story whose download then stalls: disposed while the feed loop writes to the track, or
+        // cancelled through the caller's token once it waits for more sound, playback ends cancelled and the track
+        // is left stopped, not playing.
+        [Theory]
+        [InlineData(true, 300)]
+        [InlineData(false, 1800)]
+        public async Task PlaybackStoppedMidwayEndsCancelledWithItsTrackStopped(bool dispose, int afterMs)
+        {
+            AudioTrack.AudioOut = null;
+            var playing = new TaskCompletionSource();
+            var cts = new CancellationTokenSource();
+            IMp3Player player = new Mp3Player();
+            player.PropertyChanged += (s, e) => { if (player.PlayState == PlayState.Playing) playing.TrySetResult(); };
+            using (var stalled = new BlockingStream(2))
+            {
+                await stalled.WriteAsync(Mp3, 0, 4000);
+                var start = player.Start(stalled, cts.Token);
+                await playing.Task.WaitAsync(TimeSpan.FromSeconds(30));
+                await Task.Delay(afterMs);
+                if (dispose)
+                    player.Dispose();
+                else
+                    cts.Cancel();
+                await Assert.ThrowsAnyAsync<OperationCanceledException>(() => start.WaitAsync(TimeSpan.FromSeconds(30)));
+                Assert.Equal(dispose ? PlayState.Idle : PlayState.Stopped, player.PlayState);
+            }
+            if (!dispose)
+                player.Dispose();
+        }
+
         [Fact]
         public async Task EncryptedStoryPlaysTheSameSound()
         {

@@ -28,6 +28,7 @@ namespace StoryPlayer.Core
 
 		private const string TempAppName = "newVersion.apk";
 		CancellationTokenSource _tokenSource;
+		readonly object _tokenLock = new object ();
 		public event ProgressEventHandler ProgressChanged;
 
 		public string PackageName {
@@ -51,8 +52,9 @@ namespace StoryPlayer.Core
 
 		public void Cancel ()
 		{
-			if(_tokenSource != null)
-				_tokenSource.Cancel ();
+			lock (_tokenLock)
+				if(_tokenSource != null)
+					_tokenSource.Cancel ();
 		}
 
 		public void Delete ()
@@ -72,7 +74,7 @@ namespace StoryPlayer.Core
 				throw new ArgumentNullException ("url");
 
 			Url = url;
-			_tokenSource = new CancellationTokenSource ();
+			var tokenSource = _tokenSource = new CancellationTokenSource ();
 
 			return Task.Run (async () => {
 				HttpWebResponse response = null;
@@ -99,7 +101,7 @@ namespace StoryPlayer.Core
 							totalSize += amount;
 							if(ProgressChanged != null)
 								ProgressChanged(new ProgressEventArgs(totalBytes,totalSize,false));
-							_tokenSource.Token.ThrowIfCancellationRequested ();
+							tokenSource.Token.ThrowIfCancellationRequested ();
 							await Task.Delay (50);
 						}
 						if(totalBytes == -1 && totalSize < 5*1024*1024 || totalBytes != -1 && totalBytes != totalSize){
@@ -127,10 +129,12 @@ namespace StoryPlayer.Core
 				}finally{
 					if(response != null)
 						response.Close ();
-					if(_tokenSource != null){
-						_tokenSource.Dispose();
-						_tokenSource = null;
-					}
+					// Only this download's own token source is released; a newer download keeps its own.
+					lock (_tokenLock)
+						if(_tokenSource == tokenSource){
+							_tokenSource.Dispose();
+							_tokenSource = null;
+						}
 				}
 			});
 

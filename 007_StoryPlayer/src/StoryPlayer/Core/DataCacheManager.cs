@@ -138,7 +138,10 @@ namespace StoryPlayer.Core
         {
             if (_db == null)
             {
-                Interlocked.CompareExchange(ref _db, new SQLiteConnection(DbDir + DbName, false), null);
+                var db = new SQLiteConnection(DbDir + DbName, false);
+                // A connection that lost the race to another thread's is closed.
+                if (Interlocked.CompareExchange(ref _db, db, null) != null)
+                    db.Close();
                 _db.CreateTable<CacheFileEntry>();
             }
         }

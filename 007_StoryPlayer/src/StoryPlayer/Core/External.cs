@@ -158,15 +158,15 @@ namespace StoryPlayer.Core
         [MarshalAs(UnmanagedType.ByValArray, SizeConst = 3)]
         public char[] tag;
         [MarshalAs(UnmanagedType.ByValArray, SizeConst = 30)]
-        public char title;
+        public char[] title;
         [MarshalAs(UnmanagedType.ByValArray, SizeConst = 30)]
-        public char artist;
+        public char[] artist;
         [MarshalAs(UnmanagedType.ByValArray, SizeConst = 30)]
-        public char album;
+        public char[] album;
         [MarshalAs(UnmanagedType.ByValArray, SizeConst = 4)]
-        public char year;
+        public char[] year;
         [MarshalAs(UnmanagedType.ByValArray, SizeConst = 30)]
-        public char comment;
+        public char[] comment;
         public char genre;
     }
   

@@ -230,15 +230,16 @@ namespace StoryPlayer.Core
         public void StoreBlock(uint idx, byte[] block)
         {
             this.ValidBlock(idx, block);
-            this.Seek(idx);
             lock (_lockObj)
             {
                 if(_fileStream == null)
                     throw new InvalidOperationException("do not open");
+                this.Seek(idx);
                 _fileStream.Write(block, 0, block.Length);
                 _fileStream.Flush();
+                if (_cacheEntry.BlockMap[(int)idx] == 0)
+                    _cacheEntry.RealSize += (uint)block.Length;
                 _cacheEntry.BlockMap[(int)idx] = 1;
-                _cacheEntry.RealSize += (uint)block.Length;
                 _db.Update(_cacheEntry);
             }
         }
@@ -296,11 +297,11 @@ namespace StoryPlayer.Core
         public byte[] GetBlock(uint idx)
         {
             
-            this.Seek(idx);
             lock (_lockObj)
             {
                 if(_fileStream == null)
                     throw new InvalidOperationException("do not open");
+                this.Seek(idx);
 
                 if (_cacheEntry.BlockMap.ElementAt((int)idx) == 0)
                     return null;

@@ -76,10 +76,11 @@ namespace StoryPlayer.Core
             _pts.IsPaused = false;
             _cts.Dispose();
 
-            // The exchange makes sure the track is disposed only once.
+            // The exchange makes sure the track is disposed only once; a running feed loop still
+            // stops and releases it, so it is disposed when that loop has ended.
             var atrack = Interlocked.Exchange(ref _audioTrack, null);
             if (atrack != null)
-                atrack.Dispose();
+                (_feedTask ?? Task.CompletedTask).ContinueWith(t => atrack.Dispose(), TaskContinuationOptions.ExecuteSynchronously);
             OnPropertyChanged("PlayState");
         }
 
@@ -227,13 +228,13 @@ namespace StoryPlayer.Core
             }
         }
 
-        private void SetCompleteMarker(long size, TaskCompletionSource<bool> tcs)
+        private void SetCompleteMarker(AudioTrack audioTrack, long size, TaskCompletionSource<bool> tcs)
         {
             // Converts bytes to frames assuming 2 bytes per sample, e.g. 88200 bytes of stereo
             // gives 88200 / 4 = 22050 frames.
             int tsize = (int)(size / (2 * _format.Channels));
-            _audioTrack.SetNotificationMarkerPosition(tsize);
-            _audioTrack.MarkerReached += (object sender, AudioTrack.MarkerReachedEventArgs args) => {
+            audioTrack.SetNotificationMarkerPosition(tsize);
+            audioTrack.MarkerReached += (object sender, AudioTrack.MarkerReachedEventArgs args) => {
                 tcs.SetResult(true);
             };
         }
@@ -246,87 +247,93 @@ namespace StoryPlayer.Core
             long totalSize = 0;
 
             return Task.Factory.StartNew(async () => {
-                var audioTrack = _audioTrack;
-
                 // wait until track is inited.
                 await _audioTrackInitSource.Task;
+                // The loop keeps to the track it was started with, as Dispose clears the field.
+                var audioTrack = _audioTrack;
                
                 Array.Resize(ref pcmData, _trackFeedBufferSize);
 
                 var tcs = new TaskCompletionSource<bool>();
                 bool isCompleteMarkerSet = false;
-                while (true)
+                try
                 {
-                    // The pause wait comes before the cancel check; Stop clears the pause so this
-                    // wakes and sees cancellation.
-                    await pauseToken.WaitWhilePausedAsync().ConfigureAwait(false); 
-                    if (cancellationToken.IsCancellationRequested)
+                    while (true)
                     {
-                        _audioTrack.Stop();
-                        _audioTrack.Flush();
-                        _audioTrack.Release();
-                        tcs.TrySetCanceled();
-                        OnPropertyChanged("PlayState");
-                        cancellationToken.ThrowIfCancellationRequested(); // throw OperationCanceledException
-                    }
-
-                    var length = await inStream.ReadAsync(pcmData, 0, pcmData.Length, cancellationToken);
-
-                    totalSize += length;
-                    if (length == 0)
-                    {
-                        if (!isCompleteMarkerSet)
-                            SetCompleteMarker(totalSize, tcs);
-                        // Ends on the marker or after 500 ms, whichever comes first.
-                        await Task.WhenAny(tcs.Task, Task.Delay(500)); // wait 500ms, force stop at end.
-                        break;
-                    }
-                    else if (inStream.IsCompleted && !isCompleteMarkerSet)
-                    {
-                        // The end marker is set once, from the total bytes written to the pipe, as
-                        // soon as writing completes.
-                        SetCompleteMarker(inStream.TotalBytesWritten, tcs);
-                        isCompleteMarkerSet = true;
-                    }
-
-                    int offset = 0;
-                    // A track write can take only part of the chunk, so this loops until the whole
-                    // chunk is written.
-                    for (int waitingCount = 1; offset < length; waitingCount++)
-                    {
+                        // The pause wait comes before the cancel check; Stop clears the pause so this
+                        // wakes and sees cancellation.
                         await pauseToken.WaitWhilePausedAsync().ConfigureAwait(false); 
-                        cancellationToken.ThrowIfCancellationRequested();
-                        var written = await _audioTrack.WriteAsync(pcmData, offset, length - offset);
+                        cancellationToken.ThrowIfCancellationRequested(); // throw OperationCanceledException
 
-                        // error or zero write
-                        if (written <= 0)
+                        var length = await inStream.ReadAsync(pcmData, 0, pcmData.Length, cancellationToken);
+
+                        totalSize += length;
+                        if (length == 0)
                         {
-                            // wait if paused
-                            if (_audioTrack.PlayState == Android.Media.PlayState.Paused)
-                            {
-                                await pauseToken.WaitWhilePausedAsync().ConfigureAwait(false);
-                            }
-                            // wait little bit time
-                            else
-                            {
-                                // The wait grows by 30 ms per failed attempt, e.g. 30, 60, 90, and
-                                // is capped at 1000 ms.
-                                await Task.Delay(Math.Min(30 * waitingCount, 1000), cancellationToken).ConfigureAwait(false);
-                                // Reported only once per chunk, on the fifth attempt.
-                                if (waitingCount == 5)
-                                {
-                                    Insights.Track("audioTrack can not be written");
-                                }
-                            }
+                            if (!isCompleteMarkerSet)
+                                SetCompleteMarker(audioTrack, totalSize, tcs);
+                            // Ends on the marker or after 500 ms, whichever comes first.
+                            await Task.WhenAny(tcs.Task, Task.Delay(500)); // wait 500ms, force stop at end.
+                            break;
+                        }
+                        else if (inStream.IsCompleted && !isCompleteMarkerSet)
+                        {
+                            // The end marker is set once, from the total bytes written to the pipe, as
+                            // soon as writing completes.
+                            SetCompleteMarker(audioTrack, inStream.TotalBytesWritten, tcs);
+                            isCompleteMarkerSet = true;
                         }
 
-                        if (written > 0)
-                            offset += written;
-                            
-                    }
-                    // loop until completion
+                        int offset = 0;
+                        // A track write can take only part of the chunk, so this loops until the whole
+                        // chunk is written.
+                        for (int waitingCount = 1; offset < length; waitingCount++)
+                        {
+                            await pauseToken.WaitWhilePausedAsync().ConfigureAwait(false); 
+                            cancellationToken.ThrowIfCancellationRequested();
+                            var written = await audioTrack.WriteAsync(pcmData, offset, length - offset);
 
-                }                   
+                            // error or zero write
+                            if (written <= 0)
+                            {
+                                // wait if paused
+                                if (audioTrack.PlayState == Android.Media.PlayState.Paused)
+                                {
+                                    await pauseToken.WaitWhilePausedAsync().ConfigureAwait(false);
+                                }
+                                // wait little bit time
+                                else
+                                {
+                                    // The wait grows by 30 ms per failed attempt, e.g. 30, 60, 90, and
+                                    // is capped at 1000 ms.
+                                    await Task.Delay(Math.Min(30 * waitingCount, 1000), cancellationToken).ConfigureAwait(false);
+                                    // Reported only once per chunk, on the fifth attempt.
+                                    if (waitingCount == 5)
+                                    {
+                                        Insights.Track("audioTrack can not be written");
+                                    }
+                                }
+                            }
+
+                            if (written > 0)
+                                offset += written;
+                            
+                        }
+                        // loop until completion
+
+                    }                   
+                }
+                catch (OperationCanceledException)
+                {
+                    // Whatever the loop was waiting on when cancelled (pause, read, write or delay), the
+                    // track is stopped and released here.
+                    audioTrack.Stop();
+                    audioTrack.Flush();
+                    audioTrack.Release();
+                    tcs.TrySetCanceled();
+                    OnPropertyChanged("PlayState");
+                    throw;
+                }
             }, TaskCreationOptions.LongRunning | TaskCreationOptions.DenyChildAttach).Unwrap();
         }
 
