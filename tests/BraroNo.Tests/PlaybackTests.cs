@@ -48,7 +48,7 @@ namespace BraroNo.Tests
             return url;
         }
 
-        static HttpListener Serve(byte[] file, string type, string url)
+        static HttpListener Serve(byte[] file, string type, string url, Action<string> ranges = null)
         {
             var listener = new HttpListener();
             listener.Prefixes.Add(url + "/");
@@ -63,6 +63,7 @@ namespace BraroNo.Tests
                         ctx.Response.ContentLength64 = file.Length;
                     else
                     {
+                        ranges?.Invoke(ctx.Request.Headers["Range"]);
                         var range = ctx.Request.Headers["Range"].Substring(6).Split('-').Select(long.Parse).ToArray();
                         var to = Math.Min(range[1], file.Length - 1);
                         ctx.Response.StatusCode = 206;
@@ -167,6 +168,22 @@ namespace BraroNo.Tests
                 await stream.CopyToAsync(copy).WaitAsync(TimeSpan.FromSeconds(30));
                 Assert.Equal(Mp3, copy.ToArray());
                 Assert.Equal(Mp3.Length, stream.Length);
+            }
+        }
+
+        // A read of the first block fetches the second before it is read.
+        [Fact]
+        public async Task AReadPrefetchesTheNextBlock()
+        {
+            var dir = Directory.CreateTempSubdirectory().FullName;
+            NetDataStream.Init(new DataCacheManager(dir, dir, 30L << 20));
+            var url = FreeUrl();
+            var ranges = new List<string>();
+            using (Serve(new byte[3 * 81920], "audio/mpeg", url, r => { lock (ranges) ranges.Add(r); }))
+            using (var stream = new NetDataStream(url, "prefetch"))
+            {
+                await stream.ReadAsync(new byte[100], 0, 100);
+                await RunningApp.Until(() => { lock (ranges) return ranges.Contains("bytes=81920-163839"); }, 10);
             }
         }
     }

@@ -240,10 +240,10 @@ namespace StoryPlayer.Core
                 ctx.ThrowIfCancellationRequested();
                 block = null;
             }
-            //replace a pending prefetch of another block by a prefetch of the block [endBlockIdx + 1]
-            if (_lastTask != null && _lastTask.Item1 != endBlockIdx + 1)
+            //start a prefetch of the next block [endBlockIdx + 1], if the file has one, replacing a pending prefetch of another block
+            if ((_lastTask == null || _lastTask.Item1 != endBlockIdx + 1) && (endBlockIdx + 1) * _cache.SizePerBlock < _cache.FileSize)
             {
-                _lastTask.Item3.Cancel();
+                _lastTask?.Item3.Cancel();
                 var cancelSource = new CancellationTokenSource();
                 var task = GetOrDownloadBlock(endBlockIdx + 1, cancelSource.Token);
                 _lastTask = Tuple.Create(endBlockIdx + 1, task, cancelSource);
