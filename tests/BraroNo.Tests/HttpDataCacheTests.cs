@@ -28,7 +28,7 @@ namespace BraroNo.Tests
 
         // Reads of two blocks on four threads at once: each gives its own block's bytes.
         [Fact]
-        public void BlocksReadOnSeveralThreadsAtOnceComeFromTheirOwnPlace()
+        public async Task BlocksReadOnSeveralThreadsAtOnceComeFromTheirOwnPlace()
         {
             var dir = Directory.CreateTempSubdirectory().FullName;
             var cache = new DataCacheManager(dir, dir, 30L * 1024 * 1024).Create("f2", 81920 * 2, "audio/mpeg");
@@ -38,7 +38,7 @@ namespace BraroNo.Tests
 
             var reads = Enumerable.Range(0, 4).Select(i =>
                 Task.Run(() => Enumerable.Range(0, 10000).All(_ => blocks[i % 2].AsSpan().SequenceEqual(cache.GetBlock((uint)i % 2)))));
-            Assert.All(Task.WhenAll(reads).Result, Assert.True);
+            Assert.All(await Task.WhenAll(reads), Assert.True);
         }
     }
 }

@@ -182,7 +182,7 @@ namespace BraroNo.Tests
             using (Serve(new byte[3 * 81920], "audio/mpeg", url, r => { lock (ranges) ranges.Add(r); }))
             using (var stream = new NetDataStream(url, "prefetch"))
             {
-                await stream.ReadAsync(new byte[100], 0, 100);
+                Assert.Equal(100, await stream.ReadAsync(new byte[100], 0, 100));
                 await RunningApp.Until(() => { lock (ranges) return ranges.Contains("bytes=81920-163839"); }, 10);
             }
         }
