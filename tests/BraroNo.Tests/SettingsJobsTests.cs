@@ -126,6 +126,14 @@ namespace BraroNo.Tests
                 Tree(view).OfType<Button>().Single(b => b.Text == "修改总缓存大小").SendClicked();
             });
             Assert.Equal((30L << 20, 30L << 20), (app.Fd.DataCacheManager.TotalCacheSize, app.Fd.Settings.CacheSize));
+            // A total past 4 GiB is refused as out of range, not taken as what is left of it past 2^32 bytes.
+            await OnMain(() =>
+            {
+                Tree(view).OfType<Entry>().Single().Text = "4126";
+                Tree(view).OfType<Button>().Single(b => b.Text == "修改总缓存大小").SendClicked();
+            });
+            await RunningApp.Until(() => Shown(app, "alert: 修改总缓存大小 | 缓存大小应在30到300之间") > 0);
+            Assert.Equal((30L << 20, 30L << 20), (app.Fd.DataCacheManager.TotalCacheSize, app.Fd.Settings.CacheSize));
             await OnMain(() => Tap(view, "清空缓存"));
             await RunningApp.Until(() => Shown(app, "alert: 清空缓存 | 缓存已清空") > 0);
             Assert.Single(Directory.GetFiles(app.Fd.CacheDir).Intersect(cached));
