@@ -1,3 +1,4 @@
+using Xamarin.Forms;
 using Xunit;
 
 namespace BraroNo.Tests
@@ -13,6 +14,10 @@ namespace BraroNo.Tests
             await RunningApp.Until(() => app.Called("pq_mark_start") && new FileInfo(Path.Combine(app.DataDir, "out.pcm")) is { Exists: true, Length: > 0 });
             Assert.True(app.Called("quick_register_user") && app.Called("create_user_baby"));
             var sid = app.Fd.Session.User.Account.Sid;
+            // A styled label takes the app's font family through its style's base.
+            var font = await Device.InvokeOnMainThreadAsync(() => RunningApp.Tree(Application.Current.MainPage).OfType<Label>()
+                .First(l => l.Style != null).FontFamily);
+            Assert.Equal("Droid Sans Fallback", font);
             await app.Close();
 
             var again = await new RunningApp(app.Servers, app.DataDir).Start();
