@@ -150,12 +150,15 @@ namespace BraroNo.Tests
             var header = await Device.InvokeOnMainThreadAsync(() => Tree(((IListViewController)list).HeaderElement).OfType<Label>().Select(l => l.Text).ToList());
             Assert.Contains("兔子姐姐", header);
             Assert.Equal(1001, app.Fd.StoryPlayer.CurrentStoryInfo.MediaId);
+            var handlers = PlayerHandlers(app.Fd.StoryPlayer);
             await TapItem<PlayQueueInfo>(list, i => i.MediaId == 1005);
             await RunningApp.Until(() => Marked(app, "pq_mark_start", 1005));
             await OnMain(() => list.SendCellAppearing(new ViewCell { BindingContext = Items(list).Last() }));
             await RunningApp.Until(() => Items(list).Count() == 11);
             await TapItem<PlayQueueInfo>(list, i => i.MediaId == 3007);
             await RunningApp.Until(() => Marked(app, "pq_mark_start", 3007));
+            // Each story played from the list leaves no handler of its row on the player.
+            await RunningApp.Until(() => PlayerHandlers(app.Fd.StoryPlayer) == handlers, 10);
 
             await OnMain(() => Top.Navigation.PopAsync());
             await OnMain(() => Tree(Home.Children[0]).OfType<ImageButton>().ElementAt(2).SendClicked());
