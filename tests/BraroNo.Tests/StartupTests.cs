@@ -1,3 +1,5 @@
+using System.Reflection;
+using System.Threading.Tasks.Dataflow;
 using Xunit;
 
 namespace BraroNo.Tests
@@ -20,6 +22,34 @@ namespace BraroNo.Tests
             Assert.False(again.Called("quick_register_user"));
             Assert.Equal(sid, again.Fd.Session.User.Account.Sid);
             await again.Close();
+        }
+
+        // The session's gatekeeper stopped and started again while it logs in (MainActivity's back press, then a new
+        // OnCreate): one loop goes on. Its block runs one pass at a time, so a second loop's passes would wait in its queue.
+        [Fact]
+        public async Task GatekeeperRestartedWhileLoggingInRunsOneLoop()
+        {
+            using var app = new RunningApp();
+            var restarted = 0;
+            app.Servers.Called += (method, args) =>
+            {
+                if (method == "ec" && Interlocked.Exchange(ref restarted, 1) == 0)
+                {
+                    SharedObjects.Foundation.Session.StopGateKeeper();
+                    SharedObjects.Foundation.Session.StartGateKeeper();
+                }
+            };
+            await app.Start();
+            await RunningApp.Until(() => restarted == 1);
+            // The stopped pass's call on the dropped connection ends with its timeout (10 s); then the pass ends too.
+            await Task.Delay(TimeSpan.FromSeconds(13));
+            var gatekeeper = (ActionBlock<Tuple<TimeSpan, Task, bool>>)typeof(Models.Session)
+                .GetField("_gatekeeper", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(app.Fd.Session);
+            var waiting = 0;
+            for (var i = 0; i < 10; i++, await Task.Delay(100))
+                if (gatekeeper.InputCount > 0)
+                    waiting++;
+            Assert.InRange(waiting, 0, 2);
         }
     }
 }

@@ -84,15 +84,16 @@ namespace BraroNo.Models
 		}
 
 		/// <summary>
-		/// One pass of a polling loop. Every path posts the next pass about 100 ms later, and the
-		/// ActionBlock runs one pass at a time.
+		/// One pass of a polling loop. Every path posts the next pass about 100 ms later to the
+		/// pass's own ActionBlock, which runs one pass at a time; once stopped, that block declines
+		/// it, so a pass running at the stop neither throws nor feeds a block started after.
 		/// </summary>
-		async Task GateKeeper(Tuple<TimeSpan, Task, bool> tuple)
+		async Task GateKeeper(ActionBlock<Tuple<TimeSpan, Task, bool>> gatekeeper, Tuple<TimeSpan, Task, bool> tuple)
 		{
 			if (tuple.Item1 > TimeSpan.Zero)
 				await Task.Delay(tuple.Item1);
-			// Stopped while this pass waited: it must not connect again.
-			if (_gatekeeper == null)
+			// Stopped (and maybe started again) while this pass waited: it must not connect again.
+			if (_gatekeeper != gatekeeper)
 				return;
 
 			var rpcTask = tuple.Item2;
@@ -145,7 +146,7 @@ namespace BraroNo.Models
 					await _fd.RpcClient.ConnectAsync();
 					await _fd.RpcClient.Loop();
 				});
-				_gatekeeper.Post(Tuple.Create(TimeSpan.FromMilliseconds(100d), rpcTask,rpcConnected));
+				gatekeeper.Post(Tuple.Create(TimeSpan.FromMilliseconds(100d), rpcTask,rpcConnected));
 				return;
 			}
 
@@ -169,7 +170,7 @@ namespace BraroNo.Models
 				catch(Exception e)
 				{
 					Insights.Report(e);
-					_gatekeeper.Post(Tuple.Create(TimeSpan.FromMilliseconds(100d), rpcTask, rpcConnected));
+					gatekeeper.Post(Tuple.Create(TimeSpan.FromMilliseconds(100d), rpcTask, rpcConnected));
 					return;
 				}
 			}
@@ -194,7 +195,7 @@ namespace BraroNo.Models
 				Insights.Report(e, Insights.Severity.Warning);
 			}
 			
-		_gatekeeper.Post(Tuple.Create(TimeSpan.FromMilliseconds(100d), rpcTask, rpcConnected));
+		gatekeeper.Post(Tuple.Create(TimeSpan.FromMilliseconds(100d), rpcTask, rpcConnected));
 		}
 
 		public void StopGateKeeper()
@@ -210,18 +211,19 @@ namespace BraroNo.Models
 			// starts connecting.
 			if(_gatekeeper==null)
 			{
-				_gatekeeper = new ActionBlock<Tuple<TimeSpan, Task,bool>>(async tpl =>
+				ActionBlock<Tuple<TimeSpan, Task,bool>> gatekeeper = null;
+				gatekeeper = _gatekeeper = new ActionBlock<Tuple<TimeSpan, Task,bool>>(async tpl =>
 				{
 					try
 					{
-						await GateKeeper(tpl);
+						await GateKeeper(gatekeeper, tpl);
 					}
 					catch (Exception e)
 					{
 						Insights.Report(e);
 						// Reseeds the loop so it keeps running after an unexpected failure in a
 						// pass.
-						_gatekeeper.Post(Tuple.Create<TimeSpan, Task,bool>(TimeSpan.Zero, null,false));
+						gatekeeper.Post(Tuple.Create<TimeSpan, Task,bool>(TimeSpan.Zero, null,false));
 					}
 				});
 				_gatekeeper.Post(Tuple.Create<TimeSpan, Task, bool>(TimeSpan.Zero, null, false));
