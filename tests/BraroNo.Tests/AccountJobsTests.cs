@@ -54,13 +54,18 @@ namespace BraroNo.Tests
 
         static string ShownText(Element page) => string.Join("|", Tree(page).OfType<Label>().Where(l => l.IsVisible).Select(l => l.Text));
 
-        // J13: leaving the name field checks it; "注册" completes the anonymous account, which is no longer temporary.
+        // J13: leaving the name field checks it; "注册" completes the anonymous account, which is no longer temporary. A
+        // registration page left before (not yet collected) does not take up the result.
         [Fact]
         public async Task Register()
         {
             using var app = await new RunningApp().Start();
             var center = await Center(app);
             lock (app.Servers.State) app.Servers.State.Users.Add(new Backend.User { Id = 99, Name = "taken" });
+            await Ui(() => Button(center, "注册").SendClicked());
+            var left = await Top("RegisterAndLoginView");
+            await Ui(() => left.Navigation.PopAsync());
+            await Top(nameof(CenterView));
             await Ui(() => Button(center, "注册").SendClicked());
             var page = await Top("RegisterAndLoginView");
             Entry[] entries = null;
@@ -78,6 +83,9 @@ namespace BraroNo.Tests
             await RunningApp.Until(() => app.Shown.Any(s => s.Contains("注册成功")));
             Assert.Equal("newmum", ServerUser(app).Name);
             Assert.False(app.Fd.Session.User.Account.TempUser);
+            await Top(nameof(TabbedHomePage));
+            Assert.Single(app.Shown.ToArray(), s => s.Contains("注册成功"));
+            GC.KeepAlive(left);
         }
 
         // J14: an empty or short name is refused on the page; a registered name logs in, its babies load and its channel plays.
@@ -101,7 +109,8 @@ namespace BraroNo.Tests
             Assert.Equal("Lily", app.Fd.Session.User.CurrentBaby.Name);
         }
 
-        // J15: "注销" leaves the named account for a new anonymous one, whose baby channel then plays.
+        // J15: "注销" leaves the named account for a new anonymous one, whose baby channel then plays; a queue whose load
+        // fails once with an RPC error is loaded again.
         [Fact]
         public async Task LogOut()
         {
@@ -114,6 +123,21 @@ namespace BraroNo.Tests
             await RunningApp.Until(() => ServerUser(app) is { } u && u != named && u.Babies.Any(b => b.History.Count > 0));
             Assert.Null(ServerUser(app).Name);
             Assert.NotNull(Button(center, "注册"));
+
+            var sp = app.Fd.StoryPlayer;
+            await sp.Stop();
+            var feeder = sp.PlayQueueFeeder;
+            var failed = false;
+            sp.SelectMedia((Models.ChannelInfo)null, () =>
+            {
+                if (failed)
+                    return feeder();
+                failed = true;
+                throw new StoryPlayer.Core.RemoteRpcException("busy");
+            });
+            await sp.ReloadAndPlay();
+            Assert.NotNull(sp.CurrentStoryInfo);
+            await app.Close();
         }
 
         // J16: babies are added (the first into the anonymous account's unnamed one; an empty name and a fourth baby are

@@ -659,8 +659,8 @@ namespace BraroNo.Models
             List<PlayQueueInfo> result = new List<PlayQueueInfo>();
             int tryCount = 0;
             bool isSuccess;
-            // Retries only RpcException, for at most 3 attempts, and rethrows on the third; other
-            // exceptions propagate at once.
+            // Retries only RpcException, for at most 3 attempts, and rethrows on the third, also
+            // with no loop running (ReloadAndPlay); other exceptions propagate at once.
             do
             {
                 isSuccess = true;
@@ -678,7 +678,7 @@ namespace BraroNo.Models
                     }
                 }
             }
-            while ( !isSuccess && _cts != null && !_cts.IsCancellationRequested );
+            while ( !isSuccess && ( _cts == null || !_cts.IsCancellationRequested ) );
 
             if ( result.Count == 0 )
                 throw new StoryPlayerFinishException();

@@ -14,6 +14,9 @@ namespace BraroNo.Views
     {
         private IndicatorLoadingView _indiLoadingView;
         private readonly Page _nextPage;
+        // The registration form's view model: the one sender whose registration messages this
+        // page handles.
+        private QuickRegisterViewModel _registerViewModel;
         public event LoginEventHandler LoginEvent;
         private IndicatorLoadingView IndiLoadingView
         {
@@ -70,6 +73,10 @@ namespace BraroNo.Views
         {
             MessagingCenter.Subscribe<QuickRegisterViewModel, bool>(this, "QuickRegister", async (sender, arg) =>
             {
+                // Only this page's own registration is handled, not another page's heard while
+                // this one is covered or after it was left.
+                if (sender != _registerViewModel)
+                    return;
                 // The loading indicator is dismissed first so the result alert is not shown
                 // beneath it. iOS closes it through the view itself; other platforms pop the
                 // modal.
@@ -95,16 +102,18 @@ namespace BraroNo.Views
                 {
                     await DisplayAlert("注册失败", "很抱歉，注册失败", "确认");
                 }
-                (BindingContext as QuickRegisterViewModel).IsBusy = false;
+                sender.IsBusy = false;
             });
             MessagingCenter.Subscribe<QuickRegisterViewModel>(this, "RegisterIndicator", async (sender) =>
             {
+                if (sender != _registerViewModel)
+                    return;
                 await SafePushModalAsync(IndiLoadingView, false);
             });
         }
         private void GenRegisterView(Foundation fd)
         {
-            var quickRegisterViewModel = new QuickRegisterViewModel(fd);
+            var quickRegisterViewModel = _registerViewModel = new QuickRegisterViewModel(fd);
             BindingContext = quickRegisterViewModel;
             Title = "快速注册";
             Action action = () => GenLoginView(fd);
