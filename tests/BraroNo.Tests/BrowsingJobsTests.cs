@@ -53,13 +53,17 @@ namespace BraroNo.Tests
 
         static List<string> Titles(ListView list) => Rows(list).Cast<PlayQueueInfo>().Select(p => p.ShowTitle).ToList();
 
+        // A channel list's view model that nothing holds any more.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        static WeakReference DroppedStoryFmViewModel(Foundation fd) => new WeakReference(new StoryFmViewModel(fd));
+
         static bool Asked(RunningApp app, string method, int id)
         {
             lock (app.Calls) return app.Calls.Any(c => c.Method == method && Convert.ToInt32(c.Args[0]) == id);
         }
 
         // J7: the channel list shows my channel, recently and the server's channels and reloads when pulled; a tapped
-        // channel plays its queue and the next start begins with it.
+        // channel plays its queue and the next start begins with it. The player keeps no dropped list's view model alive.
         [Fact]
         public async Task J7_TappedChannelPlaysAndTheNextStartBeginsWithIt()
         {
@@ -74,6 +78,10 @@ namespace BraroNo.Tests
 
             await OnMain(() => { FormsPlatform.TapItem(list, Rows(list)[3]); return 0; });
             await RunningApp.Until(() => Asked(app, "play_queue_of_channel", 2) && app.Fd.StoryPlayer.CurrentChannelId == 2);
+            var dropped = DroppedStoryFmViewModel(app.Fd);
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            Assert.False(dropped.IsAlive);
             await app.Close();
 
             var again = await new RunningApp(app.Servers, app.DataDir).Start();
@@ -109,7 +117,8 @@ namespace BraroNo.Tests
         }
 
         // J9: a story list shows title, narrator, length and the VIP mark; the play button plays the row's story and a
-        // second tap pauses it; the last row appearing loads the next page; a row tap opens the slide with the product info.
+        // second tap pauses it; the last row appearing loads the next page; a row tap opens the slide with the product info,
+        // whose loading ends also when the server fails it.
         [Fact]
         public async Task J9_StoryListPlaysAndPausesLoadsTheNextPageAndOpensTheSlide()
         {
@@ -138,10 +147,15 @@ namespace BraroNo.Tests
             await OnMain(() => { FormsPlatform.TapItem(list, Rows(list)[0]); return 0; });
             await RunningApp.Until(() => Read(() => Nav.Navigation.ModalStack.LastOrDefault() is MediaInstSlideView slide
                 && Tree(slide).OfType<Label>().Any(l => l.Text == "        月亮船摇啊摇。")));
+            var vm = (MediaInstResultsViewModel)Read(() => Nav.Navigation.ModalStack.Last().BindingContext);
+            lock (app.Servers.State) app.Servers.State.C.Products.Single(p => p.ProductId == vm.SelectedItem.ProductId).Book = null;
+            await Assert.ThrowsAnyAsync<RpcException>(() => vm.GetProductInfo());
+            Assert.False(vm.IsGetProductInfo);
+            await app.Close();
         }
 
         // J10: from the bottom bar's search, a hot-search suggestion runs its search (no match: the empty text shows);
-        // a typed keyword lists the stories whose titles match.
+        // a typed keyword lists the stories whose titles match, also one sent while a search still waits for its results.
         [Fact]
         public async Task J10_SuggestionAndKeywordSearchFromTheBottomBar()
         {
@@ -156,7 +170,15 @@ namespace BraroNo.Tests
 
             await OnMain(() => { Find<CustomEntry>(page).Text = "小兔子"; Find<ImageButton>(page).SendClicked(); return 0; });
             await RunningApp.Until(() => Rows(list).Count > 0 && !Read(() => ((SearchViewModel)page.BindingContext).IsBusy));
-            Assert.Equal(new[] { "小兔子（粤语）", "小兔子乖乖（上）", "小兔子乖乖（下）" }, Titles(list));
+            var found = Titles(list);
+            Assert.Equal(new[] { "小兔子（粤语）", "小兔子乖乖（上）", "小兔子乖乖（下）" }, found);
+
+            using var held = new SemaphoreSlim(0);
+            app.Servers.Called += (method, args) => { if (method == "search_media_simple" && (string)args[2] == "魔法画册") held.Wait(); };
+            await OnMain(() => { FormsPlatform.TapItem(suggestions, "魔法画册"); return 0; });
+            await OnMain(() => { Find<CustomEntry>(page).Text = "小兔子"; Find<ImageButton>(page).SendClicked(); return 0; });
+            held.Release();
+            await RunningApp.Until(() => Titles(list).SequenceEqual(found) && !Read(() => ((SearchViewModel)page.BindingContext).IsBusy));
         }
 
         // J11: "我的收藏" lists the current baby's bookmarks in bookmark order, with the story just liked on the player last.

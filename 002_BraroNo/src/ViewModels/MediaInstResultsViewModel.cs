@@ -189,11 +189,10 @@ namespace BraroNo.ViewModels
         {
             try
             {
-                // Set before the await so the UI shows loading. It is cleared only after the
-                // details arrive.
+                // Set before the await so the UI shows loading. It is cleared once the request
+                // ends, whether the details arrive or it fails.
                 IsGetProductInfo = true;
                 MediaProductInfo = await App.RpcClient.MediaProductDetails(SelectedItem.ProductId);
-                IsGetProductInfo = false;
             }
             catch (ConnectRpcException)
             {
@@ -204,6 +203,10 @@ namespace BraroNo.ViewModels
             catch (TimeoutRpcException)
             {
                 MessagingCenter.Send(this, "RequestTimeOut", "网络异常,请重试");
+            }
+            finally
+            {
+                IsGetProductInfo = false;
             }
         }
 

@@ -65,12 +65,15 @@ namespace BraroNo.ViewModels
             }
         }
 
-        public override Task Search(string keyword)
+        public override async Task Search(string keyword)
         {
-            // A new search restarts from the first page.
+            // A new search waits for a running search or page load to end, so it is not dropped,
+            // then restarts from the first page.
+            while (IsBusy)
+                await Task.Delay(100);
             _offset = 0;
             _keyword = keyword;
-            return InnerSearch(_keyword, true);
+            await InnerSearch(_keyword, true);
         }
 
         protected override Task LoadMore()

@@ -20,6 +20,7 @@ namespace BraroNo.ViewModels
         bool isLoadFail;
         Task loadingTask;
         readonly Foundation _fd;
+        readonly System.ComponentModel.PropertyChangedEventHandler _onCurrentChannelChanged;
         Command _refreshCommand;
         
 
@@ -69,15 +70,23 @@ namespace BraroNo.ViewModels
         {
             _fd = fd;
             ChannelInfos = new ObservableRangeCollection<ChannelInfo>();
+            // The handler reaches this view model through a weak reference, so the long-lived
+            // player and Foundation do not keep it alive and the finalizer below runs.
+            var self = new WeakReference<StoryFmViewModel>(this);
+            var onCurrentChannelChanged = _onCurrentChannelChanged = (sender, args) =>
+            {
+                if (self.TryGetTarget(out var vm))
+                    vm.OnCurrentChannelChanged(sender, args);
+            };
             // If the player does not exist yet, waits for Foundation to report it and then
             // subscribes.
             if (fd.StoryPlayer != null) 
-            fd.StoryPlayer.PropertyChanged += OnCurrentChannelChanged;
+            fd.StoryPlayer.PropertyChanged += onCurrentChannelChanged;
             else
                 fd.PropertyChanged += (sender, args) =>
                 {
                     if (args.PropertyName == nameof(fd.StoryPlayer) && fd.StoryPlayer != null)
-                    fd.StoryPlayer.PropertyChanged += OnCurrentChannelChanged;
+                    fd.StoryPlayer.PropertyChanged += onCurrentChannelChanged;
                 };
         }
 
@@ -87,7 +96,7 @@ namespace BraroNo.ViewModels
         ~StoryFmViewModel()
         {
             if (_fd.StoryPlayer != null)
-                _fd.StoryPlayer.PropertyChanged -= OnCurrentChannelChanged;
+                _fd.StoryPlayer.PropertyChanged -= _onCurrentChannelChanged;
         }
 
         void OnCurrentChannelChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)

@@ -271,18 +271,24 @@ namespace BraroNo.Views
             {
                 return;
             }
-            // The modal is pushed before the selected item is set and product info is fetched, so
-            // the slide opens at once and fills in as its shared binding context updates.
-            await SafePushModalAsync(MediaInstSlideView, false);
+            try
+            {
+                // The modal is pushed before the selected item is set and product info is fetched,
+                // so the slide opens at once and fills in as its shared binding context updates.
+                await SafePushModalAsync(MediaInstSlideView, false);
 
-            var mediaInstResultsViewModel = BindingContext as MediaInstResultsViewModel;
-            mediaInstResultsViewModel.SelectedItem = pqi;
+                var mediaInstResultsViewModel = BindingContext as MediaInstResultsViewModel;
+                mediaInstResultsViewModel.SelectedItem = pqi;
 
 
-            await mediaInstResultsViewModel.GetProductInfo();
-
-            // Cleared only after product info has loaded, so taps during the fetch are ignored.
-            _pushing = 0;
+                await mediaInstResultsViewModel.GetProductInfo();
+            }
+            finally
+            {
+                // Cleared only once product info has loaded or failed, so taps during the fetch are
+                // ignored and a failure does not shut out later taps.
+                _pushing = 0;
+            }
         }
 
         Task OnItemAppearing(object sender, ItemVisibilityEventArgs args)
