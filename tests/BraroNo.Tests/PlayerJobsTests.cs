@@ -30,9 +30,17 @@ namespace BraroNo.Tests
         static void TapView(View view) => ((TapGestureRecognizer)view.GestureRecognizers[0]).SendTapped(view);
         static PlayState? State(RunningApp app) => app.Fd.StoryPlayer.CurrentStoryItem?.PlayState;
         static long Pcm(RunningApp app) => new FileInfo(Path.Combine(app.DataDir, "out.pcm")).Length;
-        static bool Marked(RunningApp app, string method, int id)
+        // Marked among the calls after the first `after` ones.
+        static bool Marked(RunningApp app, string method, int id, int after = 0)
         {
-            lock (app.Calls) return app.Calls.Any(c => c.Method == method && Convert.ToInt32(c.Args[1]) == id);
+            lock (app.Calls) return app.Calls.Skip(after).Any(c => c.Method == method && Convert.ToInt32(c.Args[1]) == id);
+        }
+
+        // The player stopped with nothing selected, as while a new queue is chosen.
+        static async Task NoStory(RunningApp app)
+        {
+            await app.Fd.StoryPlayer.Stop();
+            app.Fd.StoryPlayer.SelectMedia((ChannelInfo)null, () => Task.FromResult(new List<PlayQueueInfo>()));
         }
 
         static async Task<RunningApp> Playing()
@@ -93,7 +101,8 @@ namespace BraroNo.Tests
         }
 
         // J3: "Story" shows the playing story's book info, abstract, related and suggested stories; a story the account
-        // may not play alerts and plays nothing; another requestable story plays.
+        // may not play alerts and plays nothing; another requestable story plays. With no suggestions their list hides
+        // with its title, and with no story in the player the info still loads.
         [Fact]
         public async Task StoryDetails()
         {
@@ -113,12 +122,19 @@ namespace BraroNo.Tests
             await TapItem<PlayQueueInfo>(lists[1], i => i.MediaId == 1003);
             await RunningApp.Until(() => Marked(app, "pq_mark_start", 1003));
             Assert.False(Marked(app, "pq_mark_start", 1002));
+
+            var vm = new BookInfoViewModel(app.Fd, app.Fd.StoryPlayer.CurrentStoryInfo);
+            Assert.False(Lists(await Device.InvokeOnMainThreadAsync(() => new BookInfoView(app.Fd) { BindingContext = vm }))[1].IsVisible);
+            await NoStory(app);
+            await vm.GetInfos();
+            Assert.False(vm.IsBusy);
             await app.Close();
         }
 
-        // J4: "Speaker" shows the playing story's narrator and their stories, more at the end of the list; tapping one
-        // plays it, also one that shares the playing story's audio (1005 and 1001); a narrator of the catalogue's grid with
-        // no stories shows "还没有故事哦~".
+        // J4: "Speaker" shows the playing story's narrator and their stories (one row template), more at the end of the list
+        // (once, however often the last row appears); tapping one plays it, also one that shares the playing story's audio
+        // (1005 and 1001), and also with no story in the player; a narrator of the catalogue's grid with no stories shows
+        // "还没有故事哦~".
         [Fact]
         public async Task Narrator()
         {
@@ -137,12 +153,26 @@ namespace BraroNo.Tests
             var header = await Device.InvokeOnMainThreadAsync(() => Tree(((IListViewController)list).HeaderElement).OfType<Label>().Select(l => l.Text).ToList());
             Assert.Contains("兔子姐姐", header);
             Assert.Equal(1001, app.Fd.StoryPlayer.CurrentStoryInfo.MediaId);
+            var rows = Items(list).OfType<PlayQueueInfo>().ToArray();
+            var selector = ((ExtendedListView)list).ItemTemplateSelector;
+            Assert.Same(selector.SelectTemplate(rows[0], list), selector.SelectTemplate(rows[1], list));
             await TapItem<PlayQueueInfo>(list, i => i.MediaId == 1005);
             await RunningApp.Until(() => Marked(app, "pq_mark_start", 1005));
-            await OnMain(() => list.SendCellAppearing(new ViewCell { BindingContext = Items(list).Last() }));
+            await OnMain(() =>
+            {
+                var last = new ViewCell { BindingContext = Items(list).Last() };
+                list.SendCellAppearing(last);
+                list.SendCellAppearing(last);
+            });
             await RunningApp.Until(() => Items(list).Count() == 11);
             await TapItem<PlayQueueInfo>(list, i => i.MediaId == 3007);
             await RunningApp.Until(() => Marked(app, "pq_mark_start", 3007));
+            Assert.Equal(11, Items(list).Count());
+            await NoStory(app);
+            int heard;
+            lock (app.Calls) heard = app.Calls.Count;
+            await TapItem<PlayQueueInfo>(list, i => i.MediaId == 3006);
+            await RunningApp.Until(() => Marked(app, "pq_mark_start", 3006, heard));
 
             await OnMain(() => Top.Navigation.PopAsync());
             await OnMain(() => Tree(Home.Children[0]).OfType<ImageButton>().ElementAt(2).SendClicked());
@@ -154,7 +184,8 @@ namespace BraroNo.Tests
             await app.Close();
         }
 
-        // J5: "Expend" shows the playing story's extra content (media_inst_details) grouped by kind, its book last.
+        // J5: "Expend" shows the playing story's extra content (media_inst_details) grouped by kind, its book last; a
+        // server error for it shows.
         [Fact]
         public async Task ExtendedContent()
         {
@@ -164,6 +195,9 @@ namespace BraroNo.Tests
             var groups = Items(Lists(Top).Single()).Cast<Grouping<MediaContentExtCore.ExtType, MediaContentExtCore>>().ToList();
             Assert.Equal(new[] { MediaContentExtCore.ExtType.Question, MediaContentExtCore.ExtType.Book }, groups.Select(g => g.Key));
             Assert.Equal("小兔子为什么不开门？", groups[0].Single().Content);
+            lock (app.Servers.State) app.Servers.State.Insts[4000] = new Backend.Inst { InstId = 4000 };
+            await new ExpandViewModel(app.Fd, 4000).LoadContent();
+            await RunningApp.Until(() => app.Shown.ToArray().Any(l => l.StartsWith("alert: 发生错误 | 获取扩展内容出错")));
             await app.Close();
         }
 

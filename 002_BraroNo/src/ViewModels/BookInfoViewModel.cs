@@ -295,8 +295,8 @@ namespace BraroNo.ViewModels
 
 			foreach (var i in siblingInsts)
 			{
-				// Assumes the player has a current story.
-				if (i.MediaId == Fd.StoryPlayer.CurrentStoryInfo.MediaId)
+				// With no current story in the player, none is playing.
+				if (i.MediaId == Fd.StoryPlayer.CurrentStoryInfo?.MediaId)
 				{
 					i.IsPlaying = true;
 				}

@@ -54,13 +54,13 @@ namespace BraroNo.ViewModels
             });
             try
             {
-                // The continuation runs only on success; on a fault or cancel the awaited
-                // continuation is itself canceled, which the TaskCanceledException handler
-                // catches, so RPC errors may end up there instead of in the RpcException handler.
+                // The continuation also runs on a fault or cancel: GetResult rethrows the RPC's own
+                // exception, so an RPC error reaches the RpcException handler and a cancel the
+                // TaskCanceledException handler.
                 await _fd.RpcClient.MediaInstDetails(_instId).ContinueWith(t => {
                     // Items are sorted by Order before grouping, so each group keeps that order;
                     // groups appear in the order their type first occurs.
-                    IEnumerable<Grouping<MediaContentExtCore.ExtType, MediaContentExtCore>> groupExts = t.Result.ContentExt.OrderBy(content => content.Order).GroupBy(content => content.Type).Select(contentGroup => new Grouping<MediaContentExtCore.ExtType, MediaContentExtCore>(contentGroup.Key, contentGroup));
+                    IEnumerable<Grouping<MediaContentExtCore.ExtType, MediaContentExtCore>> groupExts = t.GetAwaiter().GetResult().ContentExt.OrderBy(content => content.Order).GroupBy(content => content.Type).Select(contentGroup => new Grouping<MediaContentExtCore.ExtType, MediaContentExtCore>(contentGroup.Key, contentGroup));
                     IEnumerable<MediaContentExtCore> contentExtBooks = t.Result.FileInfo.BookInfos.Select(book => StoryBookInfo.CovertToExtCore(book));
                     IEnumerable<Grouping<MediaContentExtCore.ExtType, MediaContentExtCore>> groupBookExts = contentExtBooks.GroupBy(bookExt => bookExt.Type).Select(bookGroup => new Grouping<MediaContentExtCore.ExtType, MediaContentExtCore>(bookGroup.Key, bookGroup));
                     Device.BeginInvokeOnMainThread(() => {
@@ -69,7 +69,7 @@ namespace BraroNo.ViewModels
                         Exts.AddRange(groupExts.Concat(groupBookExts));
                     });
                     IsBusy = false;
-                }, TaskContinuationOptions.OnlyOnRanToCompletion).ConfigureAwait(false);
+                }).ConfigureAwait(false);
             }
             catch (StoryPlayer.Core.RpcException)
             {

@@ -204,7 +204,7 @@ namespace BraroNo.ViewModels
 		public async Task LoadMoreNarratorMedias(object sender, ItemVisibilityEventArgs args)
 		{
 			int count = NarratorInfos.Count;
-			// Infinite scroll: fetches the next page only when the last row appears, no full load
+			// Infinite scroll: fetches the next page only when the last row appears, no load
 			// is running, and the server still has more.
 			if (IsBusy || 
 				count <= 0 ||
@@ -212,10 +212,15 @@ namespace BraroNo.ViewModels
 				_hadGetMedias >= TotalMediaCount) {
 				return;
 			}
+			// Busy while the page loads, so the last row appearing again starts no second load
+			// on the shared buffer and offset.
+			IsBusy = true;
 			try { 
 				await LoadNarratorMedias (NarratorId, Limit, _hadGetMedias);
 			} catch (RpcException) {
 				SendRpcErrorSig (this, "获取讲读者故事列表出错");
+			} finally {
+				IsBusy = false;
 			}
 		}
 

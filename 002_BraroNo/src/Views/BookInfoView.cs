@@ -252,10 +252,11 @@ namespace BraroNo.Views
 		        Padding = new Thickness(Device.OnPlatform(10, 0, 0), 0)
 		    };
 
-            // Only the title block is bound here; the suggestion list has no visibility binding of
-            // its own.
+            // The title block and the suggestion list show together, as the siblings' do.
             stackSuggests.SetBinding(IsVisibleProperty, "NeedShowSuggest");
             stackSuggests.SetBinding(IsEnabledProperty, "NeedShowSuggest");
+            suggestList.SetBinding(IsVisibleProperty, "NeedShowSuggest");
+            suggestList.SetBinding(IsEnabledProperty, "NeedShowSuggest");
 
             var busy = new ActivityIndicator
 			{

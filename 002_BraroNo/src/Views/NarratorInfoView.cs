@@ -66,16 +66,13 @@ namespace BraroNo.Views
                   if (item != null && item.Requestable)
                   {
                       var player = fd.StoryPlayer;
-                      // With no player or no current story there is nothing to compare against, so
-                      // the tap does nothing and the selection stays set.
+                      // With no player the tap does nothing and the selection stays set.
                       if (player == null)
                           return;
                       var currentItem = player.CurrentStoryInfo;
-                      if (currentItem == null)
-                          return;
-                      // A different file switches the media; only the story already loaded toggles
-                      // play and pause.
-                      if (!currentItem.FileIdent.SequenceEqual(item.FileIdent))
+                      // No current story or a different file switches the media; only the story
+                      // already loaded toggles play and pause.
+                      if (currentItem == null || !currentItem.FileIdent.SequenceEqual(item.FileIdent))
                       {
                           await ViewModel.SelectMedia(item);
                           return;
@@ -210,15 +207,18 @@ namespace BraroNo.Views
         }
 
         /// <summary>
-        /// Rows get MediaListCell only for PlayQueueInfo; any other item gets no template.
+        /// Rows get MediaListCell only for PlayQueueInfo; any other item gets no template. Every
+        /// row gets the same template instance, as Android's list counts each one as a row type.
         /// </summary>
         class MediaTemplateSelector : DataTemplateSelector
         {
+            readonly DataTemplate _mediaTemplate = new DataTemplate(typeof(MediaListCell));
+
             protected override DataTemplate OnSelectTemplate(object item, BindableObject container)
             {
                 if (item is PlayQueueInfo)
                 {
-                    return new DataTemplate(typeof(MediaListCell));
+                    return _mediaTemplate;
                 }
                 return null;
             }
