@@ -116,7 +116,9 @@ namespace BraroNo
 				}
 				set
 				{
-					if (Equals(_notifyFilter, value))
+					// Compared with what is stored, not by reference: the getter's own collection,
+					// changed and assigned back, is still saved.
+					if (value.SequenceEqual(Helpers.Settings.NotifyFilter.Select(c => c == '1')))
 						return;
 
 					var nf = "";

@@ -66,12 +66,16 @@ namespace BraroNo.Tests
             return (SettingView)Top;
         }
 
-        // J19: the two switches store their settings; with auto-play off the next start does not play.
+        // J19: a row's columns fit the screen's width; the two switches store their settings; with auto-play off the next
+        // start does not play.
         [Fact]
         public async Task J19_PlaybackSettings()
         {
             using var app = await Start(new RunningApp());
             var settings = await OpenSettings(app);
+            var row = (Grid)new SettingItemCell().View;
+            Assert.InRange(row.Padding.HorizontalThickness + row.ColumnDefinitions.Sum(c => c.Width.Value), 1,
+                DependencyService.Get<DependencyServices.IDevice>().GetWidthDp() + 0.5);
             await OnMain(() => { Tap(settings, "自动播放"); Tap(settings, "在3G/4G下播放"); });
             Assert.Equal(("停用", "启用"), (Row(settings, "自动播放").Text, Row(settings, "在3G/4G下播放").Text));
             await app.Close();
@@ -84,7 +88,8 @@ namespace BraroNo.Tests
             await again.Close();
         }
 
-        // J20: the five switches are stored as the filter string; a push of a kind switched off is not shown.
+        // J20: the five switches are stored as the filter string, also when Foundation's filter is changed and assigned back;
+        // a push of a kind switched off is not shown.
         [Fact]
         public async Task J20_NotificationFilter()
         {
@@ -103,6 +108,10 @@ namespace BraroNo.Tests
             app.Servers.Push("pushtext", "ad", "优惠", "广告");
             await RunningApp.Until(() => output.Count("[notification] 优惠 | 广告") > 0);
             Assert.Equal(0, output.Count("节日快乐"));
+            var filter = app.Fd.NotifyFilter;
+            filter[4] = true;
+            app.Fd.NotifyFilter = filter;
+            Assert.Equal("11111", BraroNo.Helpers.Settings.NotifyFilter);
             await app.Close();
         }
 
@@ -137,7 +146,7 @@ namespace BraroNo.Tests
 
         // J22: a versionupdate push or the row "软件更新" checks; a newer version shows with its changes and "下载" downloads
         // the update file into the files folder with progress, a failed download shows "下载新版本出错"; with none the
-        // checking view just closes.
+        // checking view just closes. A version error message downloads under an overlay that comes down when it ends.
         [Fact]
         public async Task J22_AppUpdate()
         {
@@ -153,7 +162,10 @@ namespace BraroNo.Tests
                 await OnMain(() => Tap(Tree(Top).OfType<LabelButton>().Single(b => b.Text == "下载")));
             }
 
-            await RunningApp.Until(() => app.Called("pq_mark_start"));
+            await RunningApp.Until(() => app.Called("pq_mark_start") && Application.Current.MainPage.Navigation.ModalStack.Count == 0);
+            await OnMain(() => MessagingCenter.Send<object>(new BraroNo.Helpers.VersionUpdateHelper(app.Fd.AppUpdateClient), "AppVersionError"));
+            await RunningApp.Until(() => Shown(app, "alert: 警告 | 下载新版本出错") > 0);
+            await RunningApp.Until(() => Application.Current.MainPage.Navigation.ModalStack.Count == 0, 10);
             (newest.Url, var url) = ("missing.apk", newest.Url);
             app.Servers.Push("pushaction", "versionupdate", "{}");
             await Download();

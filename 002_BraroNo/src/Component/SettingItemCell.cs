@@ -9,14 +9,15 @@ namespace BraroNo.Component
 			var contentWidthScale = (double)Application.Current.Resources["ContentScaleX"];
 			var contentHeightScale = (double)Application.Current.Resources["ContentScaleY"];
 
-			// Only padding and images scale with ContentScaleX/Y; the three columns stay 170, 766
-			// and 84 units, 1020 in total. At a scale of 0.5 the side padding is 15.
+			// Padding, columns and images scale with ContentScaleX/Y: the three columns of 170, 766
+			// and 84 units and the side padding of 30 fill the 1080 reference width. At a scale of
+			// 0.5 the side padding is 15.
 			var grid = new Grid{
 				Padding = new Thickness(30 * contentWidthScale, 0),
 				ColumnDefinitions = new ColumnDefinitionCollection{
-					new ColumnDefinition{ Width = new GridLength(170, GridUnitType.Absolute) },
-					new ColumnDefinition{ Width = new GridLength(766, GridUnitType.Absolute) },
-					new ColumnDefinition{ Width = new GridLength(84, GridUnitType.Absolute) }
+					new ColumnDefinition{ Width = new GridLength(170 * contentWidthScale, GridUnitType.Absolute) },
+					new ColumnDefinition{ Width = new GridLength(766 * contentWidthScale, GridUnitType.Absolute) },
+					new ColumnDefinition{ Width = new GridLength(84 * contentWidthScale, GridUnitType.Absolute) }
 				},
 				ColumnSpacing = 0
 			};

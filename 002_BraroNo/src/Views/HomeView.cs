@@ -113,14 +113,15 @@ namespace BraroNo.Views
                 var updateHelper = (VersionUpdateHelper)sender;
                 bool res = true;
 
+                var versionLoadingView = new AppLoadingView();
                 Device.BeginInvokeOnMainThread(async () =>
                 {
                     // This overlay is a separate instance from _loadingView, so the AppLoading
-                    // handler never pops it.
-                    await Navigation.PushModalAsync(new AppLoadingView());
+                    // handler never pops it; the end of the download below does.
+                    await Navigation.PushModalAsync(versionLoadingView);
                 });
 
-                // The download runs off the main thread; only the alert is marshalled back.
+                // The download runs off the main thread; the pop and the alert are marshalled back.
                 Task.Run(async () =>
                 {
                     try
@@ -131,6 +132,11 @@ namespace BraroNo.Views
                     {
                         res = false;
                     }
+                    Device.BeginInvokeOnMainThread(async () =>
+                    {
+                        if (Navigation.ModalStack.LastOrDefault() == versionLoadingView)
+                            await Navigation.PopModalAsync(false);
+                    });
 
                     // Only AppUpdateException leads to the warning; other exceptions end the task
                     // without an alert.

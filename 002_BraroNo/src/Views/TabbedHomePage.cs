@@ -104,9 +104,10 @@ namespace BraroNo.Views
                 var updateHelper = (VersionUpdateHelper)sender;
                 bool res = true;
 
-                // This overlay is a separate instance from _loadingView and is never popped in
-                // this handler.
-                Device.BeginInvokeOnMainThread(async () => await this.Navigation.PushModalAsync(new AppLoadingView()));
+                // This overlay is a separate instance from _loadingView; it is popped once the
+                // download ends, before the alert of a failure.
+                var versionLoadingView = new AppLoadingView();
+                Device.BeginInvokeOnMainThread(async () => await this.Navigation.PushModalAsync(versionLoadingView));
                 var task = Task.Run(async () => {
                     if (res)
                     {
@@ -119,6 +120,11 @@ namespace BraroNo.Views
                         {
                             hasException = true;
                         }
+                        Device.BeginInvokeOnMainThread(async () =>
+                        {
+                            if (Navigation.ModalStack.LastOrDefault() == versionLoadingView)
+                                await Navigation.PopModalAsync(false);
+                        });
                         if (hasException)
                         {
 							Device.BeginInvokeOnMainThread(async () => await DisplayAlert("警告", "下载新版本出错", "确定"));
