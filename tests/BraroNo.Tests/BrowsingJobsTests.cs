@@ -70,6 +70,10 @@ namespace BraroNo.Tests
             using var app = await new RunningApp().Start();
             var fm = await ShowTab<StoryFmView>(app);
             var list = Read(() => Find<ListView>(fm));
+            // A channel row's columns fit the screen's width.
+            var row = Read(() => (Grid)new ChannelListCell().View);
+            Assert.InRange(row.Padding.HorizontalThickness + row.ColumnDefinitions.Sum(c => c.Width.Value), 1,
+                DependencyService.Get<DependencyServices.IDevice>().GetWidthDp() + 0.5);
             await RunningApp.Until(() => Rows(list).Count > 2);
             Assert.Equal(new[] { "我的频道", "最近更新", "卡哚故事频道", "睡前故事", "粤语故事" },
                 Rows(list).Cast<ChannelInfo>().Select(c => c.Title));

@@ -145,15 +145,15 @@ namespace BraroNo.Views
 				{
 					new ColumnDefinition
 					{
-						Width=new GridLength(263,GridUnitType.Absolute)
+						Width=new GridLength(263 * (double)Application.Current.Resources["ContentScaleX"],GridUnitType.Absolute)
 					},
 					new ColumnDefinition
 					{
-						Width=new GridLength(542,GridUnitType.Absolute)
+						Width=new GridLength(542 * (double)Application.Current.Resources["ContentScaleX"],GridUnitType.Absolute)
 					},
 					new ColumnDefinition
 					{
-						Width=new GridLength(165,GridUnitType.Absolute)
+						Width=new GridLength(165 * (double)Application.Current.Resources["ContentScaleX"],GridUnitType.Absolute)
 					}
 				},
 				RowDefinitions=
