@@ -226,11 +226,13 @@ namespace BraroNo.Views
 
         class InfoTemplateSelector : DataTemplateSelector
         {
+            readonly DataTemplate _infoTemplate = new DataTemplate(typeof(NarratorInfoCell));
+
             protected override DataTemplate OnSelectTemplate(object item, BindableObject container)
             {
                 if (item is NarratorInfo)
                 {
-                    return new DataTemplate(typeof(NarratorInfoCell));
+                    return _infoTemplate;
                 }
                 return null;
             }
